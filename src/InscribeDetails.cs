@@ -16,10 +16,10 @@ namespace ZalraRia.Kindle.Runtime
         {
             // The capability is resolved again on every call. It is null until the plugin is ready
             // or when that contract version is not offered.
-            if (!Meadworks.Crucible.Plugin.IsReady) return null;
+            if (!Cyribex.Crucible.Plugin.IsReady) return null;
             Tuple<Func<object, string>, Func<object, string>,
                 Func<object, Tuple<string, string, float, string, string, string>[]>> provider;
-            return Meadworks.Crucible.Plugin.Services.Capabilities.TryResolve(
+            return Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve(
                 "meadworks.items.decoration",
                 Meadworks.Contracts.ItemDecorationContract.ContractVersion, out provider)
                 ? provider : null;

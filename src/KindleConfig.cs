@@ -6,7 +6,7 @@ using ZalraRia.Kindle.Recipes;
 using BepInEx.Configuration;
 using Jotunn.Extensions;
 using UnityEngine;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using Object = UnityEngine.Object;
 
 namespace ZalraRia.Kindle.Runtime
@@ -19,7 +19,7 @@ namespace ZalraRia.Kindle.Runtime
     {
         public const string LockedValuesKey = "Locked Player Values";
 
-        private const string Product = "com.meadworks.kindle";
+        private const string Product = "com.cyribex.kindle";
         private const float RefreshSeconds = 0.5f;
 
         private readonly ConfigFile file;
@@ -31,7 +31,7 @@ namespace ZalraRia.Kindle.Runtime
 
         public event EventHandler Changed;
 
-        private KindleConfig(ConfigFile file, MeadworksLog log)
+        private KindleConfig(ConfigFile file, CyribexLog log)
         {
             this.file = file;
 
@@ -64,7 +64,7 @@ namespace ZalraRia.Kindle.Runtime
                     configAttributes: new ConfigurationManagerAttributes { Browsable = false, ReadOnly = true });
                 // The migration step takes schema 0 to 1. It runs while autosave is still off and
                 // after every setting is bound, because MigrateDefaults indexes entries directly.
-                MeadworksConfig.EnsureSchema(file, 1,
+                CyribexConfig.EnsureSchema(file, 1,
                     new[] { new MigrationStep(0, 1, () => MigrateDefaults(log)) });
             }
             finally { file.SaveOnConfigSet = autosave; }
@@ -79,7 +79,7 @@ namespace ZalraRia.Kindle.Runtime
             Changed?.Invoke(this, EventArgs.Empty);
         }
 
-        public static KindleConfig Bind(ConfigFile file, MeadworksLog log)
+        public static KindleConfig Bind(ConfigFile file, CyribexLog log)
         {
             if (file == null) throw new ArgumentNullException(nameof(file));
             if (log == null) throw new ArgumentNullException(nameof(log));
@@ -87,7 +87,7 @@ namespace ZalraRia.Kindle.Runtime
             // Only non-local settings are tracked for blocked edits. Shutdown untracks the same
             // set.
             foreach (var setting in config.entries.Where(p => p.Key.Scope != SettingScope.Local))
-                MeadworksBlockedOptions.Track(Product, setting.Value,
+                CyribexBlockedOptions.Track(Product, setting.Value,
                     Map(setting.Key.Scope), gamepadAccessible: true);
             // Refresh runs once here so the nearby-chests read-only state is correct before the
             // first Tick.
@@ -160,7 +160,7 @@ namespace ZalraRia.Kindle.Runtime
                 case SettingScope.ServerAuthoritative:
                     // A server-authoritative value is resolved against the server and falls back
                     // to the setting's default, then normalized.
-                    return setting.Normalize(MeadworksConfig.Effective(
+                    return setting.Normalize(CyribexConfig.Effective(
                         entry, Product, ConfigScope.ServerAuthoritative, setting.Default, true));
                 case SettingScope.Cheat:
                     // A cheat value is passed through without Normalize.
@@ -204,7 +204,7 @@ namespace ZalraRia.Kindle.Runtime
         {
             if (cheat == null || cheat.Scope != SettingScope.Cheat)
                 throw new ArgumentException("Expected a Kindle cheat.", nameof(cheat));
-            return MeadworksBlockedOptions.TryUse(Product, cheat.Id, ConfigScope.Cheat, label,
+            return CyribexBlockedOptions.TryUse(Product, cheat.Id, ConfigScope.Cheat, label,
                 gamepadAccessible: true);
         }
 
@@ -216,7 +216,7 @@ namespace ZalraRia.Kindle.Runtime
             // either way.
             if (setting == KindleSettings.Tracker.CountNearbyChests && !KindleTracker.NearbyAvailable)
             {
-                if (MessageHud.instance != null && MeadworksHeadless.AllowsUi)
+                if (MessageHud.instance != null && CyribexHeadless.AllowsUi)
                     MessageHud.instance.ShowMessage(MessageHud.MessageType.Center,
                         KindleText.Text("needs_burrow"));
                 return false;
@@ -224,7 +224,7 @@ namespace ZalraRia.Kindle.Runtime
             // Local settings can always be changed. Other scopes go through the blocked-options
             // check.
             return setting.Scope == SettingScope.Local
-                || MeadworksBlockedOptions.TryEdit(Product, setting.Id, Map(setting.Scope), label,
+                || CyribexBlockedOptions.TryEdit(Product, setting.Id, Map(setting.Scope), label,
                     gamepadAccessible: true);
         }
 
@@ -245,7 +245,7 @@ namespace ZalraRia.Kindle.Runtime
             // Subscribers are dropped so that late events do not reach a shut-down config.
             Changed = null;
             foreach (var setting in settingsByEntry.Values.Where(s => s.Scope != SettingScope.Local))
-                MeadworksBlockedOptions.Untrack(entries[setting]);
+                CyribexBlockedOptions.Untrack(entries[setting]);
         }
 
         private void Refresh()
@@ -255,7 +255,7 @@ namespace ZalraRia.Kindle.Runtime
             nearbyTag.ReadOnly = KindleTracker.NearbyAvailable ? (bool?)null : true;
         }
 
-        private void MigrateDefaults(MeadworksLog log)
+        private void MigrateDefaults(CyribexLog log)
         {
             var migrated = new List<string>();
             foreach (KeyValuePair<KindleSetting<string>, string> change in KindleDefaultsMigration.Changes)
@@ -281,7 +281,7 @@ namespace ZalraRia.Kindle.Runtime
         private static bool CheatLocked()
         {
             // IsLocked shorthand for the cheat scope.
-            return MeadworksAuthority.Decide(Product, ConfigScope.Cheat, true).Source
+            return CyribexAuthority.Decide(Product, ConfigScope.Cheat, true).Source
                 == ConfigValueSource.CheatLocked;
         }
 
@@ -293,13 +293,13 @@ namespace ZalraRia.Kindle.Runtime
             // The locked-values setting is bound hidden. It gets no range and no dependency.
             if (setting == KindleSettings.Server.LockedPlayerSettings)
             {
-                entry = MeadworksConfig.BindHidden(file, setting.Section, setting.Key,
+                entry = CyribexConfig.BindHidden(file, setting.Section, setting.Key,
                     (string)setting.DefaultValue, setting.Description,
                     ConfigScope.ServerAuthoritative);
             }
             else if (Shortcuts.Contains(setting))
             {
-                entry = MeadworksConfig.Bind(file, setting.Section, setting.Key,
+                entry = CyribexConfig.Bind(file, setting.Section, setting.Key,
                     KeyboardShortcut.Deserialize((string)setting.DefaultValue),
                     Describe(setting, null), Map(setting.Scope));
             }
@@ -317,7 +317,7 @@ namespace ZalraRia.Kindle.Runtime
                     case KindleSetting<string> s: entry = Bind(s, null); break;
                     case KindleSetting<RecipeView> rv: entry = Bind(rv, null); break;
                     case KindleSetting<TrackerFont> tf: entry = Bind(tf, null); break;
-                    case KindleSetting<SalvageRounding> sr: entry = Bind(sr, null); break;
+                    case KindleSetting<RoundingMode> sr: entry = Bind(sr, null); break;
                     default: throw new NotSupportedException(setting.Id + ": unsupported value type " + setting.ValueType.Name + ".");
                 }
             }
@@ -383,10 +383,10 @@ namespace ZalraRia.Kindle.Runtime
         private ConfigEntry<T> Bind<T>(KindleSetting<T> setting, AcceptableValueBase acceptable)
         {
             if (setting.Scope != SettingScope.Cheat)
-                return MeadworksConfig.Bind(file, setting.Section, setting.Key, setting.Default,
+                return CyribexConfig.Bind(file, setting.Section, setting.Key, setting.Default,
                     Describe(setting, acceptable), Map(setting.Scope));
             // A cheat is bound with its Safe value and without a dependency from Describe.
-            return MeadworksConfig.BindCheat(file, setting.Section, setting.Key,
+            return CyribexConfig.BindCheat(file, setting.Section, setting.Key,
                 setting.Safe, setting.Description, acceptable);
         }
     }

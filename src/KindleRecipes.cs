@@ -666,7 +666,7 @@ namespace ZalraRia.Kindle.Runtime {
       tiles?.Forget();
       tiles = KitTileList.For(gui.m_recipeListRoot, gui.m_recipeListSpace, gui.m_recipeListBaseSize, null);
       if (tiles == null) return;
-      tiles.View = config.Get(KindleSettings.RecipeList.RecipeView);
+      tiles.View = (KitTileView)config.Get(KindleSettings.RecipeList.RecipeView);
       tiles.Arrange(gui.m_availableRecipes.Where(p => p.InterfaceElement).Select(p => (RectTransform)p.InterfaceElement.transform).ToList());
 
       Decorate(gui);

@@ -123,7 +123,7 @@ internal static class KindleAlmanac
     {
         // Both plugins must be ready before asking for an authority decision; otherwise the import
         // is refused outright.
-        if (!Cyribex.Crucible.Plugin.IsReady || !Kindle.Plugin.Ready) throw new InvalidOperationException("Kindle configuration owner is unavailable.");
+        if (!Cyribex.Crucible.Plugin.IsReady || !Plugin.Ready) throw new InvalidOperationException("Kindle configuration owner is unavailable.");
         var decision = CyribexAuthority.Decide(
             "com.cyribex.kindle",
             Cyribex.Crucible.ConfigScope.Client,

@@ -5,7 +5,7 @@ using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 using ZalraRia.Meadworks.Contracts;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 
 namespace ZalraRia.Kindle.Runtime;
 
@@ -29,8 +29,8 @@ internal static class TrackerCounts
         {
             // Uses the same capability name and version as Tick, but ignores the nearby-chests
             // setting and session state.
-            return Plugin.IsReady &&
-                   Plugin.Services.Capabilities.TryResolve(
+            return Cyribex.Crucible.Plugin.IsReady &&
+                   Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve(
                        "meadworks.resources.async",
                        new(2, 0),
                        out IAsyncResourceProvider _
@@ -104,7 +104,7 @@ internal static class TrackerCounts
 
     internal static void Tick(IReadOnlyList<TrackedRecipe> tracked)
     {
-        SessionSnapshot snapshot = Plugin.Session;
+        SessionSnapshot snapshot = Cyribex.Crucible.Plugin.Session;
         IAsyncResourceProvider next = null;
 
         if (KindleTracker.Active &&
@@ -113,7 +113,7 @@ internal static class TrackerCounts
             !string.IsNullOrEmpty(snapshot.SessionId) &&
             KindleTracker.Settings.Get(Config.KindleSettings.Tracker.CountNearbyChests))
         {
-            Plugin.Services.Capabilities.TryResolve(
+            Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve(
                 "meadworks.resources.async",
                 new(2, 0),
                 out next

@@ -1,8 +1,8 @@
 using TMPro;
 using UnityEngine;
 using ZalraRia.Kindle.Config;
-using ZalraRia.Meadworks.Crucible;
-using ZalraRia.Meadworks.Crucible.UI;
+using ZalraRia.Cyribex.Crucible;
+using ZalraRia.Cyribex.Crucible.UI;
 
 namespace ZalraRia.Kindle.Runtime;
 
@@ -85,8 +85,8 @@ internal static class TrackerStyle
 
             if (!FontResolver.UsesGameFont(Language))
             {
-                FontChoice choice = MeadworksFonts.Choose(Language);
-                UnityEngine.Font font = MeadworksFonts.For(Language, Mathf.RoundToInt(Size));
+                FontChoice choice = CyribexFonts.Choose(Language);
+                UnityEngine.Font font = CyribexFonts.For(Language, Mathf.RoundToInt(Size));
 
                 // Only dynamic fonts are kept for destruction; other kinds are not owned here.
                 if (choice.Kind == FontKind.Dynamic)

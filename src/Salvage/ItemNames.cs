@@ -46,7 +46,7 @@ public static class ItemNames
             ? ""
             : InscribeDetails.Name(
                 item,
-                Meadworks.Crucible.UI.KitLocalize.Text(item.m_shared.m_name)
+                Cyribex.Crucible.UI.KitLocalize.Text(item.m_shared.m_name)
             );
     }
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Kindle.Salvage;
 using UnityEngine;
 
@@ -29,7 +29,7 @@ namespace ZalraRia.Kindle.Runtime.Salvage
             new CapabilityLink<Func<IReadOnlyList<Tuple<object, object>>>>(ItemsId, ContractVersion);
         private static readonly CapabilityLink<Func<object, object, Action, int>> take =
             new CapabilityLink<Func<object, object, Action, int>>(TakeId, ContractVersion);
-        private static CapabilityRegistry Registry => Plugin.IsReady ? Plugin.Services.Capabilities : null;
+        private static CapabilityRegistry Registry => Cyribex.Crucible.Plugin.IsReady ? Cyribex.Crucible.Plugin.Services.Capabilities : null;
 
         // The take's answer for a chest that is not coming this way.
         private const int GivenUp = 3;
@@ -423,8 +423,8 @@ namespace ZalraRia.Kindle.Runtime.Salvage
         private static bool TryGet(out Tuple<Func<object, string[]>, Func<object, float>, Func<int, string>> provider)
         {
             provider = null;
-            return Plugin.IsReady
-                && link.TryGet(Plugin.Services.Capabilities, out provider)
+            return Cyribex.Crucible.Plugin.IsReady
+                && link.TryGet(Cyribex.Crucible.Plugin.Services.Capabilities, out provider)
                 && provider != null && provider.Item1 != null && provider.Item2 != null && provider.Item3 != null;
         }
 

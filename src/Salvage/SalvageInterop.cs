@@ -4,7 +4,7 @@ using System.Globalization;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using ZalraRia.Meadworks.Contracts;
-using ZalraRia.Meadworks.Crucible;
+using ZalraRia.Cyribex.Crucible;
 
 namespace ZalraRia.Kindle.Runtime.Salvage
 {
@@ -20,7 +20,7 @@ namespace ZalraRia.Kindle.Runtime.Salvage
         // simply sorts as unstarred, exactly as in a stock game.
         private static readonly CapabilityLink<Func<IReadOnlyCollection<string>>> favourites =
             new CapabilityLink<Func<IReadOnlyCollection<string>>>("meadworks.items.favorites", FavouritesContract.ContractVersion);
-        private static CapabilityRegistry Registry => Plugin.IsReady ? Plugin.Services.Capabilities : null;
+        private static CapabilityRegistry Registry => Cyribex.Crucible.Plugin.IsReady ? Cyribex.Crucible.Plugin.Services.Capabilities : null;
 
         internal static bool Favourite(ItemDrop.ItemData item)
         {

@@ -56,14 +56,14 @@ namespace ZalraRia.Kindle.Runtime.Salvage
         }
         private static void Synchronized(object sender, ConfigurationSynchronizationEventArgs args)
         {
-            if (Plugin.IsReady && args.UpdatedPluginGUIDs != null &&
+            if (Cyribex.Crucible.Plugin.IsReady && args.UpdatedPluginGUIDs != null &&
                 args.UpdatedPluginGUIDs.Contains("com.cyribex.kindle"))
             { syncReceipt.Observe(); synchronizedGeneration = syncReceipt.CurrentGeneration; nextRead = 0f; }
         }
         internal static void Tick()
         {
-            if (!initialized || !Plugin.IsReady) return;
-            long gen = Plugin.Session.Generation;
+            if (!initialized || !Cyribex.Crucible.Plugin.IsReady) return;
+            long gen = Cyribex.Crucible.Plugin.Session.Generation;
             if (observedGeneration != gen)
             { observedGeneration = gen; applied = null; Ready = false; SalvageRules.Apply(null); nextRead = 0f; }
             if (Time.unscaledTime < nextRead) return;
@@ -71,10 +71,10 @@ namespace ZalraRia.Kindle.Runtime.Salvage
         }
         internal static void Reload()
         {
-            if (!initialized || !Plugin.IsReady) return;
+            if (!initialized || !Cyribex.Crucible.Plugin.IsReady) return;
             try
             {
-                bool remote = Plugin.Session.Role == SessionRole.Client;
+                bool remote = Cyribex.Crucible.Plugin.Session.Role == SessionRole.Remote;
                 AuthorityDecision decision = CyribexAuthority.Decide(
                     "com.cyribex.kindle", ConfigScope.Shared, synchronizedBinding: true);
                 if (remote && decision.Source == ConfigValueSource.Synchronized)
@@ -82,7 +82,7 @@ namespace ZalraRia.Kindle.Runtime.Salvage
                     synchronizedGeneration = syncReceipt.CurrentGeneration;
                     // A client applies the shared payload only once it was received for the
                     // current session generation; until then Ready stays false.
-                    if (synchronizedGeneration != Plugin.Session.Generation)
+                    if (synchronizedGeneration != Cyribex.Crucible.Plugin.Session.Generation)
                     { Ready = false; return; }
                     Apply(CyribexConfig.Effective(carrier, "com.cyribex.kindle",
                         ConfigScope.Shared, "", authoritativeRead: true)); return;
@@ -167,16 +167,16 @@ namespace ZalraRia.Kindle.Runtime.Salvage
         }
         private static void DocumentOwner()
         {
-            if (!initialized || !Plugin.IsReady || Thread.CurrentThread.ManagedThreadId != ownerThread)
+            if (!initialized || !Cyribex.Crucible.Plugin.IsReady || Thread.CurrentThread.ManagedThreadId != ownerThread)
                 throw new InvalidOperationException("Salvage documents require their live owning thread.");
         }
         private static string ReadDocument(string name)
         {
             DocumentOwner();
-            if (Plugin.Session.Role == SessionRole.Client)
+            if (Cyribex.Crucible.Plugin.Session.Role == SessionRole.Remote)
             {
                 string current;
-                if (!Ready || observedGeneration != Plugin.Session.Generation ||
+                if (!Ready || observedGeneration != Cyribex.Crucible.Plugin.Session.Generation ||
                     !Files.TryGetValue(name, out current))
                     throw new InvalidOperationException("Current-session salvage content is not ready.");
                 return current;
@@ -195,21 +195,21 @@ namespace ZalraRia.Kindle.Runtime.Salvage
             // Limit is 1048576 UTF-8 bytes, not characters; null text gets the same message.
             if (text == null || System.Text.Encoding.UTF8.GetByteCount(text) > 1048576)
                 return new[] { "Salvage text exceeds 1 MiB." };
-            var docs = Plugin.Session.Role == SessionRole.Client ? Files.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase) : DiskDocuments();
+            var docs = Cyribex.Crucible.Plugin.Session.Role == SessionRole.Remote ? Files.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase) : DiskDocuments();
             if (!docs.ContainsKey(name)) return new[] { "The registered salvage file no longer exists." };
             docs[name] = text;
             var model = new SalvageModel();
             model.LoadAll(KindleAlmanac.Ordered(docs));
             // On clients validation always reports at least one error, so ApplyDocument never
             // writes there.
-            if (Plugin.Session.Role == SessionRole.Client)
+            if (Cyribex.Crucible.Plugin.Session.Role == SessionRole.Remote)
                 model.Errors.Insert(0, "Salvage files are read-only on remote clients.");
             return model.Errors.AsReadOnly();
         }
         private static bool ApplyDocument(string name, string original, string text)
         {
             DocumentOwner(); KindleAlmanac.Authority();
-            long session = Plugin.Session.Generation;
+            long session = Cyribex.Crucible.Plugin.Session.Generation;
             var before = DiskDocuments();
             // The editor's original text must match disk exactly, so an edit based on stale
             // content is refused.
@@ -226,7 +226,7 @@ namespace ZalraRia.Kindle.Runtime.Salvage
             try
             {
                 DocumentOwner(); KindleAlmanac.Authority();
-                if (Plugin.Session.Generation != session || KindleAlmanac.SetHash(DiskDocuments()) != beforeHash)
+                if (Cyribex.Crucible.Plugin.Session.Generation != session || KindleAlmanac.SetHash(DiskDocuments()) != beforeHash)
                     throw new InvalidOperationException("Salvage file-set or session changed during this edit.");
                 // File.Replace moves the temp file over the target and keeps the previous content
                 // as the backup.
@@ -249,7 +249,7 @@ namespace ZalraRia.Kindle.Runtime.Salvage
                         DocumentOwner(); KindleAlmanac.Authority();
                         // Rollback runs only while the session is unchanged and the file still
                         // holds this edit's text, so a later write is never overwritten.
-                        if (Plugin.Session.Generation != session || KindleAlmanac.ReadText(path) != text)
+                        if (Cyribex.Crucible.Plugin.Session.Generation != session || KindleAlmanac.ReadText(path) != text)
                             throw new InvalidOperationException("Current authority/content changed; rollback refused.");
                         // The backup is copied rather than used directly, because File.Replace
                         // consumes its source and the backup must survive for manual recovery.
