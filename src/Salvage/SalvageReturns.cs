@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using ZalraRia.Kindle.Config;
 using UnityEngine;
 
 namespace ZalraRia.Kindle.Runtime.Salvage
