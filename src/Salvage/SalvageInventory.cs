@@ -6,7 +6,7 @@ namespace ZalraRia.Kindle.Runtime.Salvage
     {
         /// <summary>
         /// Whether every return (chances counted as if they all came) fits once the item is gone:
-        /// first onto stacks of the same item, then into the free cells that count, plus the
+        /// first onto stacks of the same item (quality 1, same world level), then into the free cells that count, plus the
         /// salvaged item's own cell when it counts.
         /// </summary>
         public static bool Fits(Inventory inventory, ItemDrop.ItemData item, List<SalvageReturn> returns)
@@ -27,7 +27,8 @@ namespace ZalraRia.Kindle.Runtime.Salvage
                 int left = pair.Value;
                 foreach (ItemDrop.ItemData held in inventory.GetAllItems())
                 {
-                    if (held != item && held.m_shared != null && held.m_shared.m_name == pair.Key.Name && held.m_quality == 1)
+                    if (held != item && held.m_shared != null && held.m_shared.m_name == pair.Key.Name && held.m_quality == 1 &&
+                        held.m_worldLevel == pair.Key.Item.m_itemData.m_worldLevel)
                         left -= System.Math.Max(0, pair.Key.MaxStack - held.m_stack);
                 }
                 if (left > 0) free -= (left + pair.Key.MaxStack - 1) / pair.Key.MaxStack;
