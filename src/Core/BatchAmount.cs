@@ -9,9 +9,11 @@ namespace ZalraRia.Kindle.Core
     {
         private static Recipe followed;
 
-        // The last Limit, reused until the player, recipe, inventory or maximum changes.
+        // The last Limit, reused until the player, recipe, station, cheat, inventory or maximum changes.
         private static Player limitPlayer;
         private static Recipe limitRecipe;
+        private static CraftingStation limitStation;
+        private static bool limitFree;
         private static int limitChanges = -1;
         private static int limitMax = -1;
         private static int limitValue;
@@ -24,6 +26,7 @@ namespace ZalraRia.Kindle.Core
             followed = null;
             limitPlayer = null;
             limitRecipe = null;
+            limitStation = null;
             limitChanges = -1;
         }
 
@@ -59,26 +62,43 @@ namespace ZalraRia.Kindle.Core
             KindleConfig config = KindleBatch.Config;
             if (!player || !recipe || config == null) return 0;
             int max = config.Get(KindleSettings.Batch.MaxAmount);
+            CraftingStation station = player.GetCurrentCraftingStation();
+            bool free = player.NoCostCheat();
             if (ReferenceEquals(player, limitPlayer) && ReferenceEquals(recipe, limitRecipe)
+                && ReferenceEquals(station, limitStation) && free == limitFree
                 && limitChanges == KindleBatch.InventoryChanges && limitMax == max) return limitValue;
 
-            int crafts = max;
-            Inventory inventory = player.GetInventory();
-            foreach (Piece.Requirement requirement in recipe.m_resources)
-            {
-                if (requirement == null || !requirement.m_resItem) continue;
-                int need = requirement.GetAmount(1);
-                if (need <= 0) continue;
-                int have = inventory.CountItems(requirement.m_resItem.m_itemData.m_shared.m_name);
-                crafts = Math.Min(crafts, have / need);
-            }
-
+            int crafts = free ? max : Math.Min(max, Materials(player, recipe, station && station.m_upgrader));
             limitPlayer = player;
             limitRecipe = recipe;
+            limitStation = station;
+            limitFree = free;
             limitChanges = KindleBatch.InventoryChanges;
             limitMax = max;
             limitValue = Math.Max(0, crafts);
             return limitValue;
+        }
+
+        /// <summary>
+        /// Crafts the bag allows at quality 1. As the game does, only materials of the station's
+        /// kind count (upgrade materials only at an upgrader), and a recipe needing only one
+        /// ingredient allows as many as its best one.
+        /// </summary>
+        private static int Materials(Player player, Recipe recipe, bool upgrader)
+        {
+            Inventory inventory = player.GetInventory();
+            int least = int.MaxValue, most = 0;
+            foreach (Piece.Requirement requirement in recipe.m_resources)
+            {
+                if (requirement == null || !requirement.m_resItem || requirement.m_upgraderResource != upgrader) continue;
+                int need = requirement.GetAmount(1);
+                if (need <= 0) continue;
+                int crafts = inventory.CountItems(requirement.m_resItem.m_itemData.m_shared.m_name) / need;
+                least = Math.Min(least, crafts);
+                most = Math.Max(most, crafts);
+            }
+            if (least == int.MaxValue) return int.MaxValue;
+            return recipe.m_requireOnlyOneIngredient ? most : least;
         }
 
         /// <summary>Another step up still fits the recipe last followed.</summary>

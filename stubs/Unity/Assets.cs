@@ -1,30 +1,22 @@
 // Stand-in for UnityEngine's assets (no pixels, no glyphs): Sprite, Texture2D, Font, Material as named objects.
 namespace UnityEngine
 {
-    public class Texture : Object
-    {
-        public virtual int width { get; protected set; }
-        public virtual int height { get; protected set; }
-    }
+    public class Texture : Object { }
 
     public class Texture2D : Texture
     {
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        public Texture2D(int width, int height) { }
     }
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
-            new Sprite { texture = texture, rect = rect, name = texture ? texture.name : "" };
+            new Sprite { name = texture ? texture.name : "" };
     }
 
     public sealed class Font : Object
     {
-        public Font() { }
-        public Font(string name) { this.name = name; }
+        private Font(string name) { this.name = name; }
 
         /// <summary>No system fonts here: a named font object stands for the OS font.</summary>
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname);
@@ -33,6 +25,5 @@ namespace UnityEngine
     public class Material : Object
     {
         internal Material() { }
-        public Material(Material source) { name = source ? source.name : ""; }
     }
 }

@@ -15,7 +15,7 @@ namespace UnityEngine
         /// <summary>Runs one frame: time, Start of new behaviours, Update, pending destroys, then clears this frame's keys.</summary>
         public static void Frame(float deltaSeconds)
         {
-            Time.deltaTime = Time.unscaledDeltaTime = deltaSeconds;
+            Time.deltaTime = deltaSeconds;
             Time.time += deltaSeconds;
             Time.unscaledTime += deltaSeconds;
             Time.fixedTime += deltaSeconds;

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Events: UnityEvent with runtime listeners (AddListener/RemoveListener/RemoveAllListeners/Invoke).
+// Stand-in for UnityEngine.Events: UnityEvent with runtime listeners (AddListener/RemoveAllListeners/Invoke).
 using System;
 using System.Collections.Generic;
 
@@ -12,14 +12,12 @@ namespace UnityEngine.Events
     {
         private protected readonly List<Delegate> listeners = new List<Delegate>();
         public void RemoveAllListeners() => listeners.Clear();
-        public int GetListenerCount() => listeners.Count;
     }
 
     [Serializable]
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
         public void Invoke() { foreach (UnityAction a in listeners.ToArray()) a(); }
     }
 
@@ -27,7 +25,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in listeners.ToArray()) a(arg0); }
     }
 }

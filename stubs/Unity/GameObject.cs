@@ -54,22 +54,20 @@ namespace UnityEngine
             var old = transform;
             rt = new RectTransform();
             rt.go = this;
-            rt.localPosition = old.localPosition;
-            rt.localRotation = old.localRotation;
-            rt.localScale = old.localScale;
             if (old.parentT != null) old.parentT.children[old.parentT.children.IndexOf(old)] = rt;
             rt.parentT = old.parentT;
             rt.children.AddRange(old.children);
             foreach (var c in rt.children) c.parentT = rt;
+            rt.localPosition = old.localPosition;
+            rt.rotation = old.rotation;
+            rt.localScale = old.localScale;
             components[0] = rt;
             old.Destroyed();
             return rt;
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(components.OfType<T>()); }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
@@ -93,8 +91,6 @@ namespace UnityEngine
         public override string name { get => go != null ? go.name : base.name; set { if (go != null) go.name = value; else base.name = value; } }
 
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
-        public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);

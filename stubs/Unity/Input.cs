@@ -16,12 +16,6 @@ namespace UnityEngine
 
     public enum CursorLockMode { None, Locked, Confined }
 
-    public static class Cursor
-    {
-        public static CursorLockMode lockState { get; set; }
-        public static bool visible { get; set; } = true;
-    }
-
     // Unity's key numbers, so names and numbers in config files mean the same keys.
     public enum KeyCode
     {

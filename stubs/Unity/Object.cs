@@ -18,7 +18,6 @@ namespace UnityEngine
         public Object() { Live.Add(this); }
 
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
-        public int GetInstanceID() => id;
         public override string ToString() => name + " (" + GetType().Name + ")";
 
         private static bool Alive(Object o) => o is not null && !o.destroyed;
@@ -40,7 +39,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Clone(original, parent);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             var clone = (T)Cloner.Clone(original, null);
@@ -49,9 +47,9 @@ namespace UnityEngine
             return clone;
         }
 
+        /// <summary>Live objects of the type; components only on active objects.</summary>
         public static T[] FindObjectsOfType<T>() where T : Object =>
             Live.OfType<T>().Where(o => !(o is Component c) || c.gameObject.activeInHierarchy).ToArray();
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
         // Called when the object is really destroyed.
         internal virtual void Destroyed() { destroyed = true; Live.Remove(this); }
@@ -89,9 +87,7 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
         public static float fixedTime { get; internal set; }
-        public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
         public static double realtimeSinceStartupAsDouble { get; internal set; }
         public static int frameCount { get; internal set; }
     }

@@ -18,7 +18,6 @@ namespace TMPro
 
     public class TMP_FontAsset : ScriptableObject
     {
-        public Font sourceFontFile { get; private set; }
         public Texture2D[] atlasTextures { get; set; }
         public Material material { get; set; }
 
@@ -27,7 +26,7 @@ namespace TMPro
             if (!font) return null;
             return new TMP_FontAsset
             {
-                name = font.name, sourceFontFile = font,
+                name = font.name,
                 atlasTextures = new[] { new Texture2D(1024, 1024) { name = font.name + " Atlas" } },
                 material = new Material { name = font.name + " Material" },
             };

@@ -55,8 +55,6 @@ namespace UnityEngine
             list.Remove(this);
             list.Insert(Math.Clamp(index, 0, list.Count), this);
         }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         // The position relative to the parent's origin (a RectTransform's comes from its anchors).
         internal virtual Vector3 LocalPos { get => m_LocalPosition; set => m_LocalPosition = value; }
@@ -66,7 +64,6 @@ namespace UnityEngine
             get => parentT == null ? LocalPos : parentT.TransformPoint(LocalPos);
             set => LocalPos = parentT == null ? value : parentT.InverseTransformPoint(value);
         }
-        public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value; }
         public Quaternion rotation
         {
             get => parentT == null ? m_LocalRotation : parentT.rotation * m_LocalRotation;
@@ -76,7 +73,6 @@ namespace UnityEngine
         public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformPoint(Vector3 point) => position + rotation * point;
         public Vector3 InverseTransformPoint(Vector3 point) => Quaternion.Inverse(rotation) * (point - position);
