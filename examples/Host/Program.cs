@@ -46,7 +46,8 @@ namespace KindleHost
             if (mods) foreach (Type type in ModPlugins()) Chainloader.Load(manager, type);
             Chainloader.Load(manager, typeof(ZalraRia.Kindle.Runtime.Plugin));
 
-            // The game's part: the world loads after the plug-ins, before the first frame.
+            // The game's part: the plug-ins start on the first frame, then the world loads.
+            Engine.Frame(Commands.Step);
             World loaded = World.Load(world);
             loaded.Build(headless);
             Engine.Frame(Commands.Step);
