@@ -42,7 +42,10 @@ namespace KindleHost
   target | map on|off | cursor free|locked
   wear ITEM DURABILITY | give ITEM N
   yes | no                  answer the open dialog
-  show [list|recipe|buttons|tracker|hud|inventory|settings|tooltip NAME|N|all]
+  mod salvage_tab|salvage_yaml | mod salvage_can|salvage_item|favourite ITEM
+                            another mod resolves Kindle's capability (or stars ITEM as a favourites mod)
+  import preview|apply      Crucible's import window: preview OpenKeep's import, then apply that preview
+  show [list|recipe|buttons|tracker|hud|inventory|settings|data|tooltip NAME|N|all]
   help | quit";
 
         private static World world;
@@ -142,13 +145,18 @@ namespace KindleHost
                     ZCursor.IsVisible = free;
                     break;
                 case "wear":
-                    ItemDrop.ItemData worn = Me.GetInventory().GetAllItemsInGridOrder().FirstOrDefault(i => Show.Prefab(i) == Arg(0))
-                                             ?? throw new ArgumentException("no " + Arg(0) + " in the inventory");
+                    ItemDrop.ItemData worn = Held(Arg(0));
                     worn.m_durability = float.Parse(Arg(1));
                     break;
                 case "give": world.Give(Arg(0), a.Length > 1 ? int.Parse(a[1]) : 1); break;
                 case "yes":
                 case "no": Answer(verb == "yes"); break;
+                case "mod": Say("mod " + rest + ": " + Mod(Arg(0), a.Length > 1 ? a[1] : null)); break;
+                case "import":
+                    ConversionRegistration import = CyribexConversion.Find("kindle.openkeep") ?? throw new InvalidOperationException("no import registered");
+                    if (Arg(0) == "preview") Say((preview = import.Preview()).ToString());
+                    else Say(import.Apply(preview ?? throw new InvalidOperationException("preview first"), new Dictionary<string, string>(), true).ToString());
+                    break;
                 case "show": Show.Print(rest); return true;
                 case "help": Console.WriteLine(Help); return true;
                 case "quit": return false;
@@ -157,6 +165,36 @@ namespace KindleHost
             // Every action takes a frame, so what a player would see next has settled.
             Frames(1);
             return true;
+        }
+
+        private static ItemDrop.ItemData Held(string prefab) =>
+            Me.GetInventory().GetAllItemsInGridOrder().FirstOrDefault(i => Show.Prefab(i) == prefab) ?? throw new ArgumentException("no " + prefab + " in the inventory");
+
+        private static object preview;
+        private static readonly HashSet<string> stars = new HashSet<string>();
+
+        /// <summary>What another mod gets from Kindle's capabilities, resolved by id and contract 1.0 as any mod would.</summary>
+        private static object Mod(string what, string item)
+        {
+            CapabilityRegistry capabilities = ZalraRia.Cyribex.Crucible.Plugin.Services.Capabilities;
+            var v1 = new Version(1, 0);
+            switch (what)
+            {
+                case "salvage_tab": return capabilities.TryResolve("cyribex.crafting.salvage_tab", v1, out Func<bool> tab) ? tab() : "absent";
+                case "salvage_can": return capabilities.TryResolve("cyribex.crafting.salvage_can", v1, out Func<object, bool> can) ? can(Held(item)) : "absent";
+                case "salvage_item": return capabilities.TryResolve("cyribex.crafting.salvage_item", v1, out Func<object, object, bool> salvage) ? salvage(Me, Held(item)) : "absent";
+                case "salvage_yaml":
+                    return capabilities.TryResolve("cyribex.crafting.salvage_yaml", v1, out Func<IReadOnlyDictionary<string, string>> files)
+                        ? string.Join(", ", files().Select(f => f.Key + " (" + f.Value.Length + " chars)")) : "absent";
+                case "favourite":
+                    // A favourites mod (Meadworks Items' asterisk) offers its starred item names.
+                    if (stars.Count == 0)
+                        ZalraRia.Cyribex.Crucible.Plugin.Services.Register(new ProductMetadata("host.items", "Items", v1, v1, v1, MultiplayerPolicy.SelectedClientMayUse, "host"))
+                            .AddCapability("meadworks.items.favorites", v1, (Func<IReadOnlyCollection<string>>)(() => stars));
+                    stars.Add(item ?? throw new ArgumentException("mod favourite ITEM"));
+                    return "starred";
+                default: throw new ArgumentException("mod salvage_tab|salvage_can ITEM|salvage_item ITEM|salvage_yaml|favourite ITEM");
+            }
         }
 
         private static void Say(string text) => Console.WriteLine(text);

@@ -27,9 +27,10 @@ namespace KindleHost
                 case "hud": Messages(); break;
                 case "inventory": Inventory(); break;
                 case "settings": Settings(); break;
+                case "data": Data(); break;
                 case "tooltip" when a.Length > 1: Tooltip(a[1]); break;
                 case "all": List(); Recipe(); Tracker(); Messages(); Inventory(); break;
-                default: Console.WriteLine("error: show list|recipe|buttons|tracker|hud|inventory|settings|tooltip NAME|N|all"); break;
+                default: Console.WriteLine("error: show list|recipe|buttons|tracker|hud|inventory|settings|data|tooltip NAME|N|all"); break;
             }
         }
 
@@ -135,6 +136,13 @@ namespace KindleHost
             + (item.m_customData.Count > 0 ? " data " + string.Join(",", item.m_customData.Keys) : "");
 
         internal static string Prefab(ItemDrop.ItemData item) => item.m_dropPrefab ? item.m_dropPrefab.name : item.m_shared.m_name;
+
+        // The character's stored data: custom data and unique keys.
+        private static void Data()
+        {
+            foreach (var pair in Player.m_localPlayer.m_customData.Concat(Player.m_localPlayer.m_uniqueKeyValues).OrderBy(p => p.Key, StringComparer.Ordinal))
+                Console.WriteLine("data " + pair.Key + " = " + pair.Value);
+        }
 
         private static void Settings()
         {

@@ -47,6 +47,7 @@ namespace KindleHost
     {
         public string Item;
         public int Stack = 1, Quality = 1, WorldLevel;
+        public bool Equipped;
         public float? Durability;
         public int[] Grid;
         public Dictionary<string, string> CustomData = new Dictionary<string, string>();
@@ -55,6 +56,8 @@ namespace KindleHost
     public sealed class PlaceDef
     {
         public string Name, Title = "$piece_chest";
+        /// <summary>A cart's own crafting station (its name token), not Kindle's.</summary>
+        public string Station;
         public float[] Position = { 0f, 0f, 0f };
         public int Width = 5, Height = 2;
         public List<StackDef> Items = new List<StackDef>();
@@ -150,6 +153,7 @@ namespace KindleHost
             {
                 var go = Place(d.Name ?? "Cart", d.Position);
                 go.AddComponent<ZNetView>();
+                if (d.Station != null) go.AddComponent<CraftingStation>().m_name = d.Station;
                 go.AddComponent<Vagon>();
             }
             foreach (PlaceDef d in Chests)
@@ -245,6 +249,7 @@ namespace KindleHost
             item.m_stack = s.Stack;
             item.m_quality = s.Quality;
             item.m_worldLevel = s.WorldLevel;
+            item.m_equipped = s.Equipped;
             item.m_durability = s.Durability ?? item.GetMaxDurability();
             item.m_customData = new Dictionary<string, string>(s.CustomData ?? new Dictionary<string, string>());
             return item;

@@ -52,6 +52,12 @@ namespace ZalraRia.Cyribex.Crucible
             return new Handle(registration);
         }
 
+        /// <summary>The import registered under the id (as Crucible's import window lists them), or null.</summary>
+        public static ConversionRegistration Find(string id)
+        {
+            lock (registered) return registered.TryGetValue(id, out var found) ? found : null;
+        }
+
         public static IConversionTarget Target(ConfigFile config) => new ConfigFileTarget(config ?? throw new ArgumentNullException(nameof(config)));
 
         private sealed class Handle(ConversionRegistration registration) : IDisposable
