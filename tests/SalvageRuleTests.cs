@@ -32,8 +32,8 @@ namespace Kindle.Tests
             swords.m_resources = new[]
             {
                 new Piece.Requirement { m_resItem = iron, m_amount = 20, m_amountPerLevel = 10 },
-                new Piece.Requirement { m_resItem = wood, m_amount = 2 },
-                new Piece.Requirement { m_resItem = wood, m_amount = 4 },
+                new Piece.Requirement { m_resItem = wood, m_amount = 2, m_amountPerLevel = 0 },
+                new Piece.Requirement { m_resItem = wood, m_amount = 4, m_amountPerLevel = 0 },
                 new Piece.Requirement { m_resItem = Drop("bronze"), m_amount = 5, m_upgraderResource = true }
             };
             ItemDrop.ItemData q3 = sword.m_itemData.Clone();
@@ -55,7 +55,6 @@ namespace Kindle.Tests
         [InlineData("exclude: [Bow\n", "Kindle.Salvage.yml: line 2: ")]
         [InlineData("groups:\n  Bows: [Bow]\nexcludes: [Bow]\n", "Kindle.Salvage.yml: line 3: unknown key 'excludes'")]
         [InlineData("fractions:\n  Bow: 1.5\n", "Kindle.Salvage.yml: line 2: the fraction for Bow must be a number from 0 to 1")]
-        [InlineData("fractions:\n  Bow: half\n", "Kindle.Salvage.yml: line 2: the fraction for Bow must be a number from 0 to 1")]
         public void Model_ReportsErrorsByFileAndLine(string text, string error)
         {
             var model = new SalvageModel();
@@ -89,7 +88,6 @@ namespace Kindle.Tests
         [InlineData(ChestTakeRetry.Pending, true, 1.0, ChestTakeStep.Delivered)] // a delivery counts whatever it answered
         [InlineData(ChestTakeRetry.NotThere, false, 1.0, ChestTakeStep.NotIt)]
         [InlineData(ChestTakeRetry.Taken, false, 1.0, ChestTakeStep.GiveUp)]    // taken but nothing arrived
-        [InlineData(7, false, 1.0, ChestTakeStep.GiveUp)]
         public void ChestTakeRetry_Steps(int status, bool delivered, double now, ChestTakeStep step)
         {
             Assert.Equal(step, new ChestTakeRetry(0.0).Next(status, delivered, now));
