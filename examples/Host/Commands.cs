@@ -39,7 +39,6 @@ namespace KindleHost
   set Section.Key VALUE     set a Kindle setting as a config manager would
   server Section.Key VALUE  the server's synced value (seen on a remote client)
   language NAME | role solo|host|remote | cheats on|off
-  target | map on|off | cursor free|locked
   wear ITEM DURABILITY | give ITEM N
   yes | no                  answer the open dialog
   mod salvage_tab|salvage_yaml | mod salvage_can|salvage_item|favourite ITEM
@@ -49,7 +48,6 @@ namespace KindleHost
   help | quit";
 
         private static World world;
-        private static GameObject manager;
         private static GameObject hovered;
 
         private static Player Me => world.LocalPlayer;
@@ -58,7 +56,6 @@ namespace KindleHost
         public static void Run(TextReader input, World loaded, GameObject pluginHost)
         {
             world = loaded;
-            manager = pluginHost;
             string line;
             while ((line = input.ReadLine()) != null)
             {
@@ -69,7 +66,7 @@ namespace KindleHost
                 catch (Exception e) { Console.WriteLine("error: " + (e is TargetInvocationException t ? t.InnerException : e).Message); }
             }
             // Quitting the game destroys the plug-ins (OnDestroy).
-            UnityEngine.Object.Destroy(manager);
+            UnityEngine.Object.Destroy(pluginHost);
             Engine.Frame(Step);
         }
 
@@ -133,17 +130,6 @@ namespace KindleHost
                 case "language": world.SetLanguage(rest); break;
                 case "role": world.SetRole(World.Parse(Arg(0))); break;
                 case "cheats": world.SetCheats(On(Arg(0))); break;
-                case "target":
-                    Me.m_targeted = true;
-                    Frames(1);
-                    Me.m_targeted = false;
-                    return true;
-                case "map": Minimap.s_open = On(Arg(0)); break;
-                case "cursor":
-                    bool free = Arg(0) == "free";
-                    ZCursor.LockState = free ? CursorLockMode.None : CursorLockMode.Locked;
-                    ZCursor.IsVisible = free;
-                    break;
                 case "wear":
                     ItemDrop.ItemData worn = Held(Arg(0));
                     worn.m_durability = float.Parse(Arg(1));
@@ -207,10 +193,11 @@ namespace KindleHost
             for (int i = 0; i < count; i++) Engine.Frame(Step);
         }
 
-        /// <summary>The first active object of that name (UI or world).</summary>
-        internal static GameObject Find(string name) =>
-            Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g && g.activeInHierarchy && g.name == name)
-            ?? throw new ArgumentException("no active object named '" + name + "'");
+        /// <summary>The first active object of that name (UI or world), or null.</summary>
+        internal static GameObject Active(string name) =>
+            Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g && g.activeInHierarchy && g.name == name);
+
+        internal static GameObject Find(string name) => Active(name) ?? throw new ArgumentException("no active object named '" + name + "'");
 
         /// <summary>The recipe list's visible rows, top to bottom and left to right as drawn.</summary>
         internal static List<GameObject> Rows()
@@ -296,7 +283,7 @@ namespace KindleHost
 
         private static void Answer(bool yes)
         {
-            GameObject dialog = Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g && g.activeInHierarchy && g.name == "Kit_confirm");
+            GameObject dialog = Active("Kit_confirm");
             if (dialog) { Click(dialog.transform.Find(yes ? "yes" : "no").gameObject, InputButton.Left); return; }
             if (UnifiedPopup.Current is YesNoPopup popup) { (yes ? popup.yesCallback : popup.noCallback)?.Invoke(); return; }
             throw new InvalidOperationException("no dialog is open");

@@ -8,7 +8,6 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
-using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Cyribex.Crucible.UI;
 
 namespace KindleHost
@@ -21,7 +20,7 @@ namespace KindleHost
             string config = Path.Combine(Directory.GetCurrentDirectory(), "host-config");
             string world = Path.Combine(AppContext.BaseDirectory, "world.json");
             var extra = new List<string[]>();
-            bool mods = false, headless = false;
+            bool mods = false;
             for (int i = 0; i < args.Length; i++)
                 switch (args[i])
                 {
@@ -29,15 +28,13 @@ namespace KindleHost
                     case "--world" when i + 1 < args.Length: world = Path.GetFullPath(args[++i]); break;
                     case "--plugin" when i + 1 < args.Length && args[i + 1].Split(':').Length == 3: extra.Add(args[++i].Split(':')); break;
                     case "--mods": mods = true; break;
-                    case "--headless": headless = true; break;
                     default:
-                        Console.WriteLine("usage: Host [--config DIR] [--world FILE] [--plugin GUID:NAME:VERSION]... [--mods] [--headless]");
+                        Console.WriteLine("usage: Host [--config DIR] [--world FILE] [--plugin GUID:NAME:VERSION]... [--mods]");
                         return 2;
                 }
 
             // BepInEx's part: the config folder, the plug-ins known to be there, then each plug-in in dependency order.
             Paths.ConfigPath = config;
-            CyribexHeadless.Headless = headless;
             var manager = new GameObject("BepInEx_Manager");
             Chainloader.Declare("com.jotunn.jotunn", "Jotunn", "2.30.2");
             foreach (string[] info in extra) Chainloader.Declare(info[0], info[1], info[2]);
@@ -49,7 +46,7 @@ namespace KindleHost
             // The game's part: the plug-ins start on the first frame, then the world loads.
             Engine.Frame(Commands.Step);
             World loaded = World.Load(world);
-            loaded.Build(headless);
+            loaded.Build();
             Engine.Frame(Commands.Step);
             loaded.Synchronize();
             Console.WriteLine("host: ready");

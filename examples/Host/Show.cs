@@ -73,7 +73,7 @@ namespace KindleHost
             Console.WriteLine("craft: " + Flat(craft.GetComponentInChildren<TMP_Text>(true).text) + " ("
                               + (!craft.gameObject.activeInHierarchy ? "hidden" : craft.interactable ? "usable" : "not usable") + ")"
                               + (gui.m_craftProgressPanel.gameObject.activeInHierarchy ? " crafting" : ""));
-            GameObject batch = Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g && g.activeInHierarchy && g.name == "Kindle_batch");
+            GameObject batch = Commands.Active("Kindle_batch");
             if (batch) Console.WriteLine("amount: " + batch.transform.Find("field").GetComponent<TMP_InputField>().text);
             Button repair = gui.m_repairButton;
             Console.WriteLine("repair: " + (!repair.gameObject.activeInHierarchy ? "hidden" : repair.interactable ? "usable" : "not usable"));
@@ -116,7 +116,7 @@ namespace KindleHost
             for (; messagesShown < all.Count; messagesShown++)
                 Console.WriteLine("message " + all[messagesShown].type + ": " + Flat(all[messagesShown].text));
             if (UnifiedPopup.Current is PopupBase popup) Console.WriteLine("popup: " + Flat(popup.header) + " / " + Flat(popup.text));
-            GameObject dialog = Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g && g.activeInHierarchy && g.name == "Kit_confirm");
+            GameObject dialog = Commands.Active("Kit_confirm");
             if (dialog) Console.WriteLine("dialog: " + string.Join(" / ", dialog.GetComponentsInChildren<TMP_Text>().Select(t => Flat(t.text))));
         }
 

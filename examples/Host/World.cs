@@ -13,10 +13,9 @@ namespace KindleHost
 {
     public sealed class ItemDef
     {
-        public string Prefab, Name, Description = "", Type = "Misc", Icon;
+        public string Prefab, Name, Description = "", Type = "Misc";
         public int MaxStack = 1, MaxQuality = 1;
-        public float Durability, DurabilityPerLevel = 50f, Weight = 1f, Food, FoodStamina, FoodEitr, FoodRegen;
-        public bool CanRepair = true;
+        public float Durability, DurabilityPerLevel = 50f, Weight = 1f, Food, FoodStamina, FoodRegen;
     }
 
     public sealed class ResourceDef
@@ -29,8 +28,7 @@ namespace KindleHost
     public sealed class RecipeDef
     {
         public string Name, Item, Station, RepairStation;
-        public int Amount = 1, MinStationLevel = 1, SortWeight = 100;
-        public bool OnlyOne;
+        public int Amount = 1, SortWeight = 100;
         public List<ResourceDef> Resources = new List<ResourceDef>();
     }
 
@@ -40,13 +38,13 @@ namespace KindleHost
         public float[] Position = { 0f, 0f, 0f };
         public int Level = 1;
         public float Range = 20f, UseDistance = 2f;
-        public bool CanRepair = true, Upgrader, BasicRecipes, CraftTab = true;
+        public bool CanRepair = true, BasicRecipes;
     }
 
     public sealed class StackDef
     {
         public string Item;
-        public int Stack = 1, Quality = 1, WorldLevel;
+        public int Stack = 1, Quality = 1;
         public bool Equipped;
         public float? Durability;
         public int[] Grid;
@@ -91,7 +89,7 @@ namespace KindleHost
 
         public static World Load(string path) => JsonConvert.DeserializeObject<World>(File.ReadAllText(path));
 
-        public void Build(bool headless)
+        public void Build()
         {
             SetLanguage(Language);
             Game.m_worldLevel = WorldLevel;
@@ -111,17 +109,15 @@ namespace KindleHost
                 s.m_name = d.Name;
                 s.m_description = d.Description;
                 s.m_itemType = Enum.Parse<ItemDrop.ItemData.ItemType>(d.Type, true);
-                s.m_icons = new[] { Icon(d.Icon ?? d.Prefab) };
+                s.m_icons = new[] { Icon(d.Prefab) };
                 s.m_maxStackSize = d.MaxStack;
                 s.m_maxQuality = d.MaxQuality;
                 s.m_weight = d.Weight;
                 s.m_useDurability = d.Durability > 0f;
                 s.m_maxDurability = d.Durability;
                 s.m_durabilityPerLevel = d.DurabilityPerLevel;
-                s.m_canBeReparied = d.CanRepair;
                 s.m_food = d.Food;
                 s.m_foodStamina = d.FoodStamina;
-                s.m_foodEitr = d.FoodEitr;
                 s.m_foodRegen = d.FoodRegen;
                 data.m_durability = data.GetMaxDurability();
                 data.m_dropPrefab = go;
@@ -142,8 +138,6 @@ namespace KindleHost
                 recipe.m_amount = d.Amount;
                 recipe.m_craftingStation = d.Station != null ? stationPrefabs[d.Station] : null;
                 recipe.m_repairStation = d.RepairStation != null ? stationPrefabs[d.RepairStation] : null;
-                recipe.m_minStationLevel = d.MinStationLevel;
-                recipe.m_requireOnlyOneIngredient = d.OnlyOne;
                 recipe.m_listSortWeight = d.SortWeight;
                 recipe.m_resources = d.Resources.Select(r => new Piece.Requirement
                     { m_resItem = Prefab(r.Item), m_amount = r.Amount, m_amountPerLevel = r.PerLevel, m_upgraderResource = r.Upgrader }).ToArray();
@@ -179,13 +173,9 @@ namespace KindleHost
             foreach (var pair in Player.UniqueKeys) LocalPlayer.AddUniqueKeyValue(pair.Key, pair.Value);
             LocalPlayer.m_noPlacementCost = Player.NoCost;
 
-            // A dedicated server has no screen.
-            if (!headless)
-            {
-                Hud.Create();
-                new GameObject("MessageHud").AddComponent<MessageHud>();
-                InventoryGui.Create();
-            }
+            Hud.Create();
+            new GameObject("MessageHud").AddComponent<MessageHud>();
+            InventoryGui.Create();
             SetSession(Parse(Role), CheatsAllowed);
         }
 
@@ -248,7 +238,6 @@ namespace KindleHost
             ItemDrop.ItemData item = Prefab(s.Item).m_itemData.Clone();
             item.m_stack = s.Stack;
             item.m_quality = s.Quality;
-            item.m_worldLevel = s.WorldLevel;
             item.m_equipped = s.Equipped;
             item.m_durability = s.Durability ?? item.GetMaxDurability();
             item.m_customData = new Dictionary<string, string>(s.CustomData ?? new Dictionary<string, string>());
@@ -277,20 +266,16 @@ namespace KindleHost
             station.m_rangeBuild = d.Range;
             station.m_useDistance = d.UseDistance;
             station.m_canRepair = d.CanRepair;
-            station.m_upgrader = d.Upgrader;
             station.m_showBasicRecipies = d.BasicRecipes;
-            station.m_hasCraftTab = d.CraftTab;
             return station;
         }
 
         private static GameObject Place(string name, float[] position)
         {
             var go = new GameObject(name);
-            go.transform.position = V(position);
+            go.transform.position = new Vector3(position[0], position[1], position[2]);
             return go;
         }
-
-        public static Vector3 V(float[] p) => p == null || p.Length < 3 ? Vector3.zero : new Vector3(p[0], p[1], p[2]);
 
         private static Sprite Icon(string name) =>
             Sprite.Create(new Texture2D(64, 64) { name = name }, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f));

@@ -33,8 +33,6 @@ namespace ZalraRia.Kindle.Config
         /// <summary>Enum names for an enum setting, empty otherwise.</summary>
         public abstract IEnumerable<string> Choices { get; }
         public abstract object NormalizeBoxed(object value);
-
-        public override string ToString() => Id;
     }
 
     public sealed class KindleSetting<T> : KindleSetting
@@ -43,7 +41,7 @@ namespace ZalraRia.Kindle.Config
 
         /// <summary>A setting without a range. A cheat's safe value is what it has while cheats are refused.</summary>
         public KindleSetting(string section, string key, string description, T value,
-            SettingScope scope = SettingScope.Local, T safe = default)
+            SettingScope scope, T safe = default)
             : base(section, key, description, scope)
         {
             Default = value;
@@ -52,7 +50,7 @@ namespace ZalraRia.Kindle.Config
 
         /// <summary>A number kept between minimum and maximum.</summary>
         public KindleSetting(string section, string key, string description, T value, T minimum, T maximum,
-            SettingScope scope = SettingScope.Local)
+            SettingScope scope)
             : this(section, key, description, value, scope)
         {
             Minimum = minimum;

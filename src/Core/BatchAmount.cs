@@ -9,25 +9,12 @@ namespace ZalraRia.Kindle.Core
     {
         private static Recipe followed;
 
-        // The last Limit, reused until the player, recipe, station, cheat, inventory or maximum changes.
-        private static Player limitPlayer;
-        private static Recipe limitRecipe;
-        private static CraftingStation limitStation;
-        private static bool limitFree;
-        private static int limitChanges = -1;
-        private static int limitMax = -1;
-        private static int limitValue;
-
         public static int Value { get; private set; } = 1;
 
         public static void Reset()
         {
             Value = 1;
             followed = null;
-            limitPlayer = null;
-            limitRecipe = null;
-            limitStation = null;
-            limitChanges = -1;
         }
 
         public static void Set(int amount)
@@ -62,21 +49,9 @@ namespace ZalraRia.Kindle.Core
             KindleConfig config = KindleBatch.Config;
             if (!player || !recipe || config == null) return 0;
             int max = config.Get(KindleSettings.Batch.MaxAmount);
+            if (player.NoCostCheat()) return Math.Max(0, max);
             CraftingStation station = player.GetCurrentCraftingStation();
-            bool free = player.NoCostCheat();
-            if (ReferenceEquals(player, limitPlayer) && ReferenceEquals(recipe, limitRecipe)
-                && ReferenceEquals(station, limitStation) && free == limitFree
-                && limitChanges == KindleBatch.InventoryChanges && limitMax == max) return limitValue;
-
-            int crafts = free ? max : Math.Min(max, Materials(player, recipe, station && station.m_upgrader));
-            limitPlayer = player;
-            limitRecipe = recipe;
-            limitStation = station;
-            limitFree = free;
-            limitChanges = KindleBatch.InventoryChanges;
-            limitMax = max;
-            limitValue = Math.Max(0, crafts);
-            return limitValue;
+            return Math.Max(0, Math.Min(max, Materials(player, recipe, station && station.m_upgrader)));
         }
 
         /// <summary>

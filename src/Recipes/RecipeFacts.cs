@@ -9,13 +9,11 @@ namespace ZalraRia.Kindle.Recipes
         {
             Name = name ?? "";
             Prefab = prefab ?? "";
-            Amount = amount;
             Upgrader = upgrader;
         }
 
         public string Name { get; }
         public string Prefab { get; }
-        public int Amount { get; }
         /// <summary>Needed only at an upgrading station.</summary>
         public bool Upgrader { get; }
     }
@@ -29,9 +27,7 @@ namespace ZalraRia.Kindle.Recipes
             Name = name ?? "";
             Item = itemPrefab ?? "";
             Required = required ?? Array.Empty<RecipeMaterial>();
-            CanCraft = canCraft;
             SortWeight = sortWeight;
-            Quality = quality;
             Category = category;
         }
 
@@ -40,9 +36,7 @@ namespace ZalraRia.Kindle.Recipes
         public string Name { get; }
         public string Item { get; }
         public RecipeMaterial[] Required { get; }
-        public bool CanCraft { get; }
         public int SortWeight { get; }
-        public int Quality { get; }
         public RecipeCategory Category { get; }
     }
 

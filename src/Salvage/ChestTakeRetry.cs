@@ -18,7 +18,7 @@ namespace ZalraRia.Kindle.Salvage
     /// </summary>
     public sealed class ChestTakeRetry
     {
-        public const int Taken = 0, Pending = 1, NotThere = 2, GivenUp = 3;
+        public const int Taken = 0, Pending = 1, NotThere = 2;
         public const double Timeout = 3.0;
 
         private readonly double start;

@@ -13,7 +13,7 @@ public sealed class ItemGroups
 
     public ItemGroups(YamlGroupTable table)
     {
-        this.table = table ?? new YamlGroupTable();
+        this.table = table;
     }
 
     public bool IsGroup(string name) => table.IsGroup(name);
