@@ -39,6 +39,7 @@ namespace KindleHost
   set Section.Key VALUE     set a Kindle setting as a config manager would
   server Section.Key VALUE  the server's synced value (seen on a remote client)
   language NAME | role solo|host|remote | cheats on|off
+  target | map on|off | cursor free|locked
   wear ITEM DURABILITY | give ITEM N
   yes | no                  answer the open dialog
   mod salvage_tab|salvage_yaml | mod salvage_can|salvage_item|favourite ITEM
@@ -130,6 +131,17 @@ namespace KindleHost
                 case "language": world.SetLanguage(rest); break;
                 case "role": world.SetRole(World.Parse(Arg(0))); break;
                 case "cheats": world.SetCheats(On(Arg(0))); break;
+                case "target":
+                    Me.m_targeted = true;
+                    Frames(1);
+                    Me.m_targeted = false;
+                    return true;
+                case "map": Minimap.s_open = On(Arg(0)); break;
+                case "cursor":
+                    bool free = Arg(0) == "free";
+                    ZCursor.LockState = free ? CursorLockMode.None : CursorLockMode.Locked;
+                    ZCursor.IsVisible = free;
+                    break;
                 case "wear":
                     ItemDrop.ItemData worn = Held(Arg(0));
                     worn.m_durability = float.Parse(Arg(1));
