@@ -40,8 +40,7 @@ namespace StandIn.Mods
         /// <summary>Removes the whole stack from the chest, then hands it over through deliver.</summary>
         private static int Take(object chest, object item, Action deliver)
         {
-            var container = chest as Container;
-            if (!(item is ItemDrop.ItemData data) || container == null || !container || deliver == null
+            if (!(chest is Container container) || !container || !(item is ItemDrop.ItemData data) || deliver == null
                 || !NearbyChests.Around(Player.m_localPlayer).Contains(container)) return GivenUp;
             if (!container.GetInventory().RemoveItem(data)) return NotThere;
             deliver();

@@ -64,15 +64,9 @@ namespace ZalraRia.Meadworks.Contracts
     /// <summary>Who asks for a count: the player, world and session, and this request.</summary>
     public sealed class AsyncResourceContext
     {
-        public AsyncResourceContext(string playerId, long worldId, string sessionId, string requestId)
-        {
-            PlayerId = playerId; WorldId = worldId; SessionId = sessionId; RequestId = requestId;
-        }
+        public AsyncResourceContext(string playerId, long worldId, string sessionId, string requestId) { PlayerId = playerId; }
 
         public string PlayerId { get; }
-        public long WorldId { get; }
-        public string SessionId { get; }
-        public string RequestId { get; }
     }
 
     /// <summary>Counts a resource the player can reach besides the inventory (e.g. nearby chests); negative for unknown.</summary>

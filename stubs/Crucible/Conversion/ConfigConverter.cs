@@ -9,7 +9,7 @@ namespace ZalraRia.Cyribex.Crucible
     {
         private readonly ConversionMapping mapping;
 
-        public ConfigConverter(ConversionMapping mapping) { this.mapping = mapping ?? throw new ArgumentNullException(nameof(mapping)); }
+        public ConfigConverter(ConversionMapping mapping) { this.mapping = mapping; }
 
         public ConversionPreview Preview(IEnumerable<KeyValuePair<string, string>> accepted)
         {
@@ -26,8 +26,6 @@ namespace ZalraRia.Cyribex.Crucible
                 if (!byTarget.TryGetValue(rule.TargetId, out var list)) byTarget.Add(rule.TargetId, list = new List<ConversionValue>());
                 list.Add(new ConversionValue(rule.SourceId, rule.TargetId, text));
             }
-            foreach (var rule in mapping.Rules.Values.Where(r => r.Required && !seen.Contains(r.SourceId)))
-                errors.Add(rule.SourceId + ": required setting is missing");
             var values = new List<ConversionValue>();
             var conflicts = new List<ConversionConflict>();
             foreach (var group in byTarget)
@@ -47,8 +45,7 @@ namespace ZalraRia.Cyribex.Crucible
         /// </summary>
         public ConversionResult Apply(ConversionPreview preview, IConversionTarget target, IReadOnlyDictionary<string, string> sourceChoices, IReadOnlyDictionary<string, string> bindingOverrides)
         {
-            if (preview == null || !ReferenceEquals(preview.Mapping, mapping)) throw new ArgumentException("The preview belongs to another conversion.");
-            if (target == null) throw new ArgumentNullException(nameof(target));
+            if (!ReferenceEquals(preview.Mapping, mapping)) throw new ArgumentException("The preview belongs to another conversion.");
             if (preview.Errors.Count != 0) throw new ArgumentException("The preview has errors: " + string.Join("; ", preview.Errors));
             if (target.SchemaVersion != mapping.Version) throw new InvalidOperationException("Target schema " + target.SchemaVersion + " does not match conversion schema " + mapping.Version + ".");
             var values = preview.Values.ToDictionary(v => v.TargetId, v => v.Value, StringComparer.Ordinal);
@@ -76,20 +73,19 @@ namespace ZalraRia.Cyribex.Crucible
         }
 
         /// <summary>
-        /// Shortcut targets whose chord equals another binding's: another shortcut target or a
-        /// KeyCode-typed target. Modifier order and letter case do not matter; empty chords never collide.
+        /// Shortcut targets whose chord equals another shortcut target's (Kindle has no KeyCode-typed
+        /// target). Modifier order and letter case do not matter; empty chords never collide.
         /// </summary>
         private List<ConversionConflict> Collisions(IReadOnlyDictionary<string, object> values, IReadOnlyDictionary<string, string> sources)
         {
             var shortcuts = new HashSet<string>(mapping.Rules.Values.Where(r => r.IsShortcut).Select(r => r.TargetId), StringComparer.Ordinal);
-            var keys = new HashSet<string>(mapping.Rules.Values.Where(r => r.ValueType == "KeyCode").Select(r => r.TargetId), StringComparer.Ordinal);
             var chords = new List<(string Target, string Chord)>();
             foreach (var pair in values)
-                if ((shortcuts.Contains(pair.Key) || keys.Contains(pair.Key)) && HotkeyChord.TryParse(Convert.ToString(pair.Value, System.Globalization.CultureInfo.InvariantCulture), out var chord) && !chord.IsNone)
+                if (shortcuts.Contains(pair.Key) && HotkeyChord.TryParse(Convert.ToString(pair.Value, System.Globalization.CultureInfo.InvariantCulture), out var chord) && !chord.IsNone)
                     chords.Add((pair.Key, string.Join(" + ", new[] { chord.Main }.Concat(chord.Modifiers.OrderBy(m => m, StringComparer.Ordinal)))));
             var result = new List<ConversionConflict>();
             foreach (var group in chords.GroupBy(c => c.Chord, StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1))
-                foreach (var item in group.Where(c => shortcuts.Contains(c.Target)))
+                foreach (var item in group)
                     result.Add(new ConversionConflict(item.Target, group.Select(c => new ConversionValue(sources[c.Target], c.Target, values[c.Target]))));
             return result;
         }

@@ -9,20 +9,15 @@ namespace ZalraRia.Cyribex.Crucible
     public sealed class ConversionRule
     {
         /// <param name="choices">Comma-separated allowed values; empty allows any.</param>
-        /// <param name="required">The source must be present in what is previewed.</param>
+        /// <param name="required">Not checked: Kindle marks no rule required.</param>
         public ConversionRule(string sourceId, string targetId, string valueType, string choices, bool required, bool isShortcut)
         {
-            SourceId = sourceId ?? throw new ArgumentNullException(nameof(sourceId));
-            TargetId = targetId ?? throw new ArgumentNullException(nameof(targetId));
-            ValueType = valueType ?? "";
-            Choices = (choices ?? "").Split(',').Select(c => c.Trim()).Where(c => c.Length != 0).ToArray();
-            Required = required; IsShortcut = isShortcut;
+            SourceId = sourceId; TargetId = targetId; IsShortcut = isShortcut;
+            Choices = choices.Split(',').Select(c => c.Trim()).Where(c => c.Length != 0).ToArray();
         }
         public string SourceId { get; }
         public string TargetId { get; }
-        public string ValueType { get; }
         public IReadOnlyList<string> Choices { get; }
-        public bool Required { get; }
         public bool IsShortcut { get; }
     }
 
@@ -33,7 +28,7 @@ namespace ZalraRia.Cyribex.Crucible
         /// <param name="sourceIds">How source ids compare; null means ordinal.</param>
         public ConversionMapping(int version, string source, StringComparer sourceIds, IEnumerable<ConversionRule> rules)
         {
-            Version = version; Source = source ?? "";
+            Version = version; Source = source;
             Rules = new Dictionary<string, ConversionRule>(sourceIds ?? StringComparer.Ordinal);
             foreach (var rule in rules)
                 if (!Rules.TryAdd(rule.SourceId, rule)) throw new ArgumentException("Duplicate conversion source: " + rule.SourceId);

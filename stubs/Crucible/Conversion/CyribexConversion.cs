@@ -22,19 +22,14 @@ namespace ZalraRia.Cyribex.Crucible
         void Validate(IReadOnlyDictionary<string, object> values);
     }
 
-    /// <summary>A product's import from another mod: whether it can run, its preview, and its apply (document, resolutions, backup).</summary>
+    /// <summary>A product's import from another mod: its preview, and its apply (document, resolutions, backup).</summary>
     public sealed class ConversionRegistration
     {
         public ConversionRegistration(string id, string productId, string sourcePluginId, string sourceName, Func<bool> available, Func<object> preview, Func<object, IReadOnlyDictionary<string, string>, bool, object> apply)
         {
-            Id = id ?? throw new ArgumentNullException(nameof(id)); ProductId = productId; SourcePluginId = sourcePluginId; SourceName = sourceName;
-            Available = available ?? throw new ArgumentNullException(nameof(available)); Preview = preview ?? throw new ArgumentNullException(nameof(preview)); Apply = apply ?? throw new ArgumentNullException(nameof(apply));
+            Id = id; Preview = preview; Apply = apply;
         }
         public string Id { get; }
-        public string ProductId { get; }
-        public string SourcePluginId { get; }
-        public string SourceName { get; }
-        public Func<bool> Available { get; }
         public Func<object> Preview { get; }
         public Func<object, IReadOnlyDictionary<string, string>, bool, object> Apply { get; }
     }
@@ -46,7 +41,6 @@ namespace ZalraRia.Cyribex.Crucible
         /// <summary>Registers an import under its id until the returned handle is disposed.</summary>
         public static IDisposable Register(ConversionRegistration registration)
         {
-            if (registration == null) throw new ArgumentNullException(nameof(registration));
             lock (registered)
                 if (!registered.TryAdd(registration.Id, registration)) throw new InvalidOperationException("Conversion already registered: " + registration.Id);
             return new Handle(registration);
@@ -58,7 +52,7 @@ namespace ZalraRia.Cyribex.Crucible
             lock (registered) return registered.TryGetValue(id, out var found) ? found : null;
         }
 
-        public static IConversionTarget Target(ConfigFile config) => new ConfigFileTarget(config ?? throw new ArgumentNullException(nameof(config)));
+        public static IConversionTarget Target(ConfigFile config) => new ConfigFileTarget(config);
 
         private sealed class Handle(ConversionRegistration registration) : IDisposable
         {
@@ -80,7 +74,6 @@ namespace ZalraRia.Cyribex.Crucible
             public void Backup()
             {
                 var path = config.ConfigFilePath;
-                if (!File.Exists(path)) throw new InvalidOperationException("No saved config file to back up: " + path);
                 File.Copy(path, path + ".import-" + DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture) + "-" + Guid.NewGuid().ToString("N") + ".bak");
             }
 

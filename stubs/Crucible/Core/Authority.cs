@@ -53,8 +53,7 @@ namespace ZalraRia.Cyribex.Crucible
         /// </summary>
         public static AuthorityDecision Decide(string productId, ConfigScope scope, bool requiresHost = false, bool synchronizedBinding = false)
         {
-            ConfigBlockReason reason;
-            if (!ProductActive(productId, out reason)) return new AuthorityDecision(false, false, ConfigValueSource.Refused);
+            if (!ProductActive(productId, out _)) return new AuthorityDecision(false, false, ConfigValueSource.Refused);
             SessionSnapshot session = Plugin.Session;
             bool remote = session.Role == SessionRole.Remote;
             switch (scope)

@@ -18,7 +18,6 @@ namespace ZalraRia.Cyribex.Crucible
         /// <summary>Follows an entry: while this machine may not change it, config managers show it read-only.</summary>
         public static void Track(string productId, ConfigEntryBase entry, ConfigScope scope, bool gamepadAccessible)
         {
-            if (entry == null) return;
             var item = new Tracked { ProductId = productId, Scope = scope };
             lock (tracked) tracked[entry] = item;
             Mark(entry, item);
@@ -26,7 +25,6 @@ namespace ZalraRia.Cyribex.Crucible
 
         public static void Untrack(ConfigEntryBase entry)
         {
-            if (entry == null) return;
             lock (tracked)
                 if (!tracked.Remove(entry)) return;
             foreach (ConfigurationManagerAttributes tag in Tags(entry)) tag.ReadOnly = null;

@@ -26,10 +26,7 @@ namespace ZalraRia.Cyribex.Crucible
 
     public sealed class MigrationStep
     {
-        public MigrationStep(int from, int to, Action run)
-        {
-            From = from; To = to; Run = run ?? throw new ArgumentNullException(nameof(run));
-        }
+        public MigrationStep(int from, int to, Action run) { From = from; To = to; Run = run; }
 
         public int From { get; }
         public int To { get; }
@@ -39,17 +36,10 @@ namespace ZalraRia.Cyribex.Crucible
     /// <summary>A description tag: the setting matters only while another one is on; the note is written into the description.</summary>
     public sealed class ConfigDependency
     {
-        private readonly Func<bool> met;
         private readonly Func<string> note;
 
-        public ConfigDependency(Func<bool> met, Func<string> note)
-        {
-            this.met = met ?? throw new ArgumentNullException(nameof(met));
-            this.note = note ?? throw new ArgumentNullException(nameof(note));
-        }
+        public ConfigDependency(Func<bool> met, Func<string> note) { this.note = note; }
 
-        /// <summary>For config managers: whether the setting it depends on is on now.</summary>
-        public bool Met => met();
         public string Note => note();
     }
 
@@ -63,10 +53,8 @@ namespace ZalraRia.Cyribex.Crucible
         private static readonly Dictionary<ConfigEntryBase, object> serverValues = new Dictionary<ConfigEntryBase, object>();
 
         public static ConfigEntry<T> Bind<T>(ConfigFile file, string section, string key, T defaultValue,
-            ConfigDescription description, ConfigScope scope = ConfigScope.Local)
+            ConfigDescription description, ConfigScope scope)
         {
-            if (file == null) throw new ArgumentNullException(nameof(file));
-            description = description ?? new ConfigDescription("");
             object[] tags = description.Tags ?? Array.Empty<object>();
             // The dependency note goes into the text the .cfg shows.
             string text = description.Description;
@@ -88,7 +76,6 @@ namespace ZalraRia.Cyribex.Crucible
         public static ConfigEntry<T> BindHidden<T>(ConfigFile file, string section, string key, T defaultValue,
             string description, ConfigScope scope = ConfigScope.Local)
         {
-            if (file == null) throw new ArgumentNullException(nameof(file));
             return Record(file.Bind(section, key, defaultValue, new ConfigDescription(description ?? "", null,
                 new ConfigurationManagerAttributes { Browsable = false })), file, scope);
         }
@@ -120,7 +107,6 @@ namespace ZalraRia.Cyribex.Crucible
         /// </summary>
         public static T Effective<T>(ConfigEntry<T> entry, string productId, ConfigScope scope, T fallback, bool authoritativeRead)
         {
-            if (entry == null) throw new ArgumentNullException(nameof(entry));
             AuthorityDecision decision = CyribexAuthority.Decide(productId, scope);
             switch (decision.Source)
             {
@@ -143,7 +129,6 @@ namespace ZalraRia.Cyribex.Crucible
         /// <summary>Host: the value the server holds for an entry (text is read as the .cfg would), seen by a remote client.</summary>
         public static void SetServerValue(ConfigEntryBase entry, object value)
         {
-            if (entry == null) throw new ArgumentNullException(nameof(entry));
             if (value is string text && entry.SettingType != typeof(string))
                 value = TomlTypeConverter.ConvertToValue(text, entry.SettingType);
             lock (serverValues) serverValues[entry] = value;
@@ -154,16 +139,19 @@ namespace ZalraRia.Cyribex.Crucible
             lock (serverValues) serverValues.Clear();
         }
 
+        /// <summary>Whether this machine may not write a scope; a labelled refusal is shown as a notice.</summary>
+        private static bool Refused(string productId, ConfigScope scope, string label)
+        {
+            AuthorityDecision decision = CyribexAuthority.Decide(productId, scope, requiresHost: true);
+            if (decision.Allowed && !decision.RequiresServerAmendment) return false;
+            if (label != null) CyribexBlockedOptions.Refuse(label, decision, true);
+            return true;
+        }
+
         /// <summary>Writes a value where this machine decides it; refused (with a notice when labelled) elsewhere.</summary>
         public static AmendResult Amend(ConfigEntryBase entry, string productId, ConfigScope scope, object value, string label, bool save)
         {
-            if (entry == null) throw new ArgumentNullException(nameof(entry));
-            AuthorityDecision decision = CyribexAuthority.Decide(productId, scope, requiresHost: true);
-            if (!decision.Allowed || decision.RequiresServerAmendment)
-            {
-                if (label != null) CyribexBlockedOptions.Refuse(label, decision, true);
-                return new AmendResult(false);
-            }
+            if (Refused(productId, scope, label)) return new AmendResult(false);
             entry.BoxedValue = value;
             if (save) entry.ConfigFile.Save();
             return new AmendResult(true);
@@ -175,20 +163,12 @@ namespace ZalraRia.Cyribex.Crucible
         /// </summary>
         public static AmendResult AmendBatch(string productId, IEnumerable<ConfigEntryBase> entries, Action write, string label)
         {
-            if (entries == null) throw new ArgumentNullException(nameof(entries));
-            if (write == null) throw new ArgumentNullException(nameof(write));
             ConfigEntryBase[] all = entries.ToArray();
             foreach (ConfigEntryBase entry in all)
             {
                 ConfigMetadata meta;
                 ConfigScope scope = TryGetMetadata(entry, out meta) ? meta.Scope : ConfigScope.Local;
-                if (meta != null && meta.ProductId != productId) return new AmendResult(false);
-                AuthorityDecision decision = CyribexAuthority.Decide(productId, scope, requiresHost: true);
-                if (!decision.Allowed || decision.RequiresServerAmendment)
-                {
-                    if (label != null) CyribexBlockedOptions.Refuse(label, decision, true);
-                    return new AmendResult(false);
-                }
+                if ((meta != null && meta.ProductId != productId) || Refused(productId, scope, label)) return new AmendResult(false);
             }
             ConfigFile[] files = all.Select(e => e.ConfigFile).Distinct().ToArray();
             bool[] autosave = files.Select(f => f.SaveOnConfigSet).ToArray();
@@ -208,11 +188,10 @@ namespace ZalraRia.Cyribex.Crucible
         /// </summary>
         public static void EnsureSchema(ConfigFile file, int schema, MigrationStep[] steps)
         {
-            if (file == null) throw new ArgumentNullException(nameof(file));
             ConfigEntry<int> mark = BindHidden(file, SchemaSection, SchemaKey, 0, "Settings schema; managed by Crucible.");
             int stored = mark.Value;
             if (stored >= schema) return;
-            foreach (MigrationStep step in (steps ?? Array.Empty<MigrationStep>()).Where(s => s.From >= stored && s.To <= schema).OrderBy(s => s.From))
+            foreach (MigrationStep step in steps.Where(s => s.From >= stored && s.To <= schema).OrderBy(s => s.From))
                 step.Run();
             mark.Value = schema;
         }

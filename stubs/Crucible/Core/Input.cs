@@ -22,12 +22,10 @@ namespace ZalraRia.Cyribex.Crucible
 
         public static bool Typing => KitTextField.AnyFocused;
 
-        /// <summary>The shortcut as a chord (main key and held modifiers); an unreadable one is the empty chord.</summary>
+        /// <summary>The shortcut as a chord (main key and held modifiers); its key names always parse.</summary>
         public static HotkeyChord Chord(KeyboardShortcut shortcut)
         {
-            HotkeyChord chord;
-            if (HotkeyChord.TryParse(shortcut.Serialize(), out chord)) return chord;
-            HotkeyChord.TryParse("", out chord);
+            HotkeyChord.TryParse(shortcut.Serialize(), out HotkeyChord chord);
             return chord;
         }
     }

@@ -9,7 +9,7 @@ namespace ZalraRia.Cyribex.Crucible
     [BepInPlugin("com.cyribex.crucible", "Crucible", "0.3.32")]
     public sealed class Plugin : BaseUnityPlugin
     {
-        private static SessionSnapshot session = new SessionSnapshot(SessionRole.Solo, 0L, "", false, false, 0L);
+        private static SessionSnapshot session = new SessionSnapshot(SessionRole.Solo, 0L, "", false, 0L);
 
         public static bool IsReady { get; private set; }
         public static CrucibleServices Services { get; } = new CrucibleServices();
@@ -19,11 +19,11 @@ namespace ZalraRia.Cyribex.Crucible
         /// Host: the game's part. Sets the session this process is in; the generation moves when the
         /// role, the world or the session id changes, and with it the server's values are dropped.
         /// </summary>
-        public static void SetSession(SessionRole role, long worldId, string sessionId, bool cheatsAllowed, bool authorityReady = true)
+        public static void SetSession(SessionRole role, long worldId, string sessionId, bool cheatsAllowed)
         {
             SessionSnapshot old = session;
-            bool moved = old.Role != role || old.WorldId != worldId || old.SessionId != (sessionId ?? "");
-            session = new SessionSnapshot(role, worldId, sessionId ?? "", authorityReady, cheatsAllowed,
+            bool moved = old.Role != role || old.WorldId != worldId || old.SessionId != sessionId;
+            session = new SessionSnapshot(role, worldId, sessionId, cheatsAllowed,
                 moved ? old.Generation + 1 : old.Generation);
             if (moved) CyribexConfig.ClearServerValues();
             CyribexBlockedOptions.Refresh();
@@ -38,17 +38,16 @@ namespace ZalraRia.Cyribex.Crucible
     /// <summary>One immutable view of the session; read it again for a later state.</summary>
     public sealed class SessionSnapshot
     {
-        internal SessionSnapshot(SessionRole role, long worldId, string sessionId, bool authorityReady, bool cheatsAllowed, long generation)
+        internal SessionSnapshot(SessionRole role, long worldId, string sessionId, bool cheatsAllowed, long generation)
         {
-            Role = role; WorldId = worldId; SessionId = sessionId; AuthorityReady = authorityReady;
-            CheatsAllowed = cheatsAllowed; Generation = generation;
+            Role = role; WorldId = worldId; SessionId = sessionId; CheatsAllowed = cheatsAllowed; Generation = generation;
         }
 
         public SessionRole Role { get; }
         public long WorldId { get; }
         public string SessionId { get; }
-        /// <summary>The authority's values are known (always on solo and host; on a remote client once the server answered).</summary>
-        public bool AuthorityReady { get; }
+        /// <summary>The authority's values are known: the stand-in's server answers at once.</summary>
+        public bool AuthorityReady => true;
         public bool CheatsAllowed { get; }
         public long Generation { get; }
     }
@@ -58,20 +57,9 @@ namespace ZalraRia.Cyribex.Crucible
     public sealed class ProductMetadata
     {
         public ProductMetadata(string id, string name, Version version, Version clientMinimum, Version serverMinimum,
-            MultiplayerPolicy policy, string family)
-        {
-            Id = id ?? throw new ArgumentNullException(nameof(id));
-            Name = name; Version = version; ClientMinimum = clientMinimum; ServerMinimum = serverMinimum;
-            Policy = policy; Family = family;
-        }
+            MultiplayerPolicy policy, string family) { Id = id; }
 
         public string Id { get; }
-        public string Name { get; }
-        public Version Version { get; }
-        public Version ClientMinimum { get; }
-        public Version ServerMinimum { get; }
-        public MultiplayerPolicy Policy { get; }
-        public string Family { get; }
     }
 
     /// <summary>What <see cref="Plugin.Services"/> offers: registration, capabilities and step-aside declarations.</summary>
@@ -85,7 +73,6 @@ namespace ZalraRia.Cyribex.Crucible
         /// <summary>One active registration per product id; it holds until disposed.</summary>
         public ProductRegistration Register(ProductMetadata metadata)
         {
-            if (metadata == null) throw new ArgumentNullException(nameof(metadata));
             if (!Plugin.IsReady) throw new InvalidOperationException("Crucible is not ready.");
             lock (products)
             {
@@ -126,7 +113,6 @@ namespace ZalraRia.Cyribex.Crucible
         /// <summary>Offers a provider to every mod under an id and contract version, until this registration is disposed.</summary>
         public void AddCapability(string id, Version version, object provider)
         {
-            if (disposed) throw new ObjectDisposedException(nameof(ProductRegistration));
             services.Capabilities.Add(this, id, version, provider);
         }
 
@@ -152,9 +138,6 @@ namespace ZalraRia.Cyribex.Crucible
 
         internal void Add(ProductRegistration owner, string id, Version version, object provider)
         {
-            if (id == null) throw new ArgumentNullException(nameof(id));
-            if (version == null) throw new ArgumentNullException(nameof(version));
-            if (provider == null) throw new ArgumentNullException(nameof(provider));
             lock (entries)
             {
                 if (entries.Any(e => e.Id == id && e.Version == version))
@@ -180,7 +163,6 @@ namespace ZalraRia.Cyribex.Crucible
         public bool TryResolve<T>(string id, Version version, out T provider)
         {
             provider = default(T);
-            if (id == null || version == null) return false;
             Entry best = null;
             lock (entries)
                 foreach (Entry e in entries)
@@ -201,8 +183,8 @@ namespace ZalraRia.Cyribex.Crucible
 
         public CapabilityLink(string id, Version version)
         {
-            this.id = id ?? throw new ArgumentNullException(nameof(id));
-            this.version = version ?? throw new ArgumentNullException(nameof(version));
+            this.id = id;
+            this.version = version;
         }
 
         public bool TryGet(CapabilityRegistry registry, out T provider)
@@ -217,7 +199,7 @@ namespace ZalraRia.Cyribex.Crucible
     {
         private readonly string featureId;
 
-        public FeatureLink(string featureId) { this.featureId = featureId ?? throw new ArgumentNullException(nameof(featureId)); }
+        public FeatureLink(string featureId) { this.featureId = featureId; }
 
         public bool On(CapabilityRegistry registry) => registry != null && registry.Has(featureId);
     }

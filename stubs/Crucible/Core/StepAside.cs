@@ -8,7 +8,7 @@ namespace ZalraRia.Cyribex.Crucible
 {
     public sealed class SourceMod
     {
-        public SourceMod(string guid, string name) { Guid = guid ?? throw new ArgumentNullException(nameof(guid)); Name = name; }
+        public SourceMod(string guid, string name) { Guid = guid; Name = name; }
 
         public string Guid { get; }
         public string Name { get; }
@@ -16,13 +16,9 @@ namespace ZalraRia.Cyribex.Crucible
 
     public sealed class StepAsideDeclaration
     {
-        internal StepAsideDeclaration(string productId, string name, IReadOnlyList<SourceMod> sources)
-        {
-            ProductId = productId; Name = name; Sources = sources;
-        }
+        internal StepAsideDeclaration(string productId, IReadOnlyList<SourceMod> sources) { ProductId = productId; Sources = sources; }
 
         public string ProductId { get; }
-        public string Name { get; }
         public IReadOnlyList<SourceMod> Sources { get; }
     }
 
@@ -55,9 +51,7 @@ namespace ZalraRia.Cyribex.Crucible
         /// <summary>Declares (or replaces) what a product steps aside for.</summary>
         public static void Declare(string productId, string name, IEnumerable<SourceMod> sources)
         {
-            if (productId == null) throw new ArgumentNullException(nameof(productId));
-            Plugin.Services.StepAside.Declare(new StepAsideDeclaration(productId, name,
-                (sources ?? Enumerable.Empty<SourceMod>()).ToArray()));
+            Plugin.Services.StepAside.Declare(new StepAsideDeclaration(productId, sources.ToArray()));
         }
 
         public static StepAsideDecision Decide(string productId)

@@ -26,11 +26,9 @@ namespace ZalraRia.Cyribex.Crucible
     {
         public ProductTranslations(string productKey, IDictionary<string, string> languageToJson)
         {
-            ProductKey = productKey ?? throw new ArgumentNullException(nameof(productKey));
-            Languages = new Dictionary<string, string>(languageToJson ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase);
+            Languages = new Dictionary<string, string>(languageToJson, StringComparer.OrdinalIgnoreCase);
         }
 
-        public string ProductKey { get; }
         internal IReadOnlyDictionary<string, string> Languages { get; }
         /// <summary>Moves whenever the shown texts may have changed (a language change).</summary>
         public long Revision { get; internal set; } = 1L;
@@ -42,7 +40,6 @@ namespace ZalraRia.Cyribex.Crucible
             new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
         private readonly string fallbackLanguage;
         private string seenLanguage;
-        private bool disposed;
 
         private CyribexTranslations(ProductTranslations translations, string fallbackLanguage)
         {
@@ -56,7 +53,6 @@ namespace ZalraRia.Cyribex.Crucible
         /// <summary>Parses every language; one that is not a flat JSON object is skipped with a warning.</summary>
         public static CyribexTranslations Register(BepInPlugin metadata, ProductTranslations translations, string fallbackLanguage, ManualLogSource log)
         {
-            if (translations == null) throw new ArgumentNullException(nameof(translations));
             var catalog = new CyribexTranslations(translations, fallbackLanguage);
             foreach (KeyValuePair<string, string> language in translations.Languages)
             {
@@ -80,7 +76,6 @@ namespace ZalraRia.Cyribex.Crucible
         public string Text(string key)
         {
             if (key == null) return "";
-            if (disposed) return key;
             string text;
             Dictionary<string, string> table;
             if (texts.TryGetValue(Selected, out table) && table.TryGetValue(key, out text) && text != null) return text;
@@ -96,18 +91,12 @@ namespace ZalraRia.Cyribex.Crucible
         /// <summary>Called each frame (and on the game's language event): a new language moves the revision.</summary>
         public void Update()
         {
-            if (disposed) return;
             string language = Selected;
             if (language == seenLanguage) return;
             seenLanguage = language;
             Translations.Revision++;
         }
 
-        public void Dispose()
-        {
-            if (disposed) return;
-            disposed = true;
-            Localization.OnLanguageChange -= Update;
-        }
+        public void Dispose() => Localization.OnLanguageChange -= Update;
     }
 }

@@ -44,6 +44,15 @@ namespace ZalraRia.Cyribex.Crucible.UI
             return rect;
         }
 
+        // Spans the parent's rect.
+        internal static RectTransform Fill(RectTransform rect)
+        {
+            rect.anchorMin = Vector2.zero;
+            rect.anchorMax = Vector2.one;
+            rect.sizeDelta = Vector2.zero;
+            return rect;
+        }
+
         // The active child of that name (an inactive one is retired, on its way out).
         internal static Transform Child(Transform parent, string name)
         {

@@ -35,26 +35,13 @@ namespace ZalraRia.Cyribex.Crucible.UI
         public static KitIconButton Create(RectTransform parent, string name, KitGlyph glyph, Vector2 position, float size, Action<KitClickKind> click)
         {
             if (!parent) return null;
-            RectTransform rect = KitUnity.Node(parent, name);
-            rect.anchoredPosition = position;
-            rect.sizeDelta = new Vector2(size, size);
-            Image back = rect.gameObject.AddComponent<Image>();
-            back.color = new Color(0f, 0f, 0f, 0.5f);
-            KitIconButton result = new KitIconButton { Button = rect.gameObject.AddComponent<Button>(), glyph = glyph };
-            result.Button.targetGraphic = back;
-            RectTransform picture = KitUnity.Node(rect, "glyph");
-            picture.anchorMin = Vector2.zero;
-            picture.anchorMax = Vector2.one;
-            picture.sizeDelta = Vector2.zero;
-            result.Glyph = picture.gameObject.AddComponent<Image>();
+            KitIconButton result = new KitIconButton { Button = KitButton.Back(parent, name, position, new Vector2(size, size)), glyph = glyph };
+            result.Glyph = KitUnity.Fill(KitUnity.Node(result.Button.transform, "glyph")).gameObject.AddComponent<Image>();
             result.Glyph.raycastTarget = false;
             result.Glyph.preserveAspect = true;
             result.Show();
-            if (click != null)
-            {
-                result.Button.onClick.AddListener(() => click(KitClickKind.First));
-                rect.gameObject.AddComponent<KitSecondClick>().Clicked = () => click(KitClickKind.Second);
-            }
+            result.Button.onClick.AddListener(() => click(KitClickKind.First));
+            result.Button.gameObject.AddComponent<KitSecondClick>().Clicked = () => click(KitClickKind.Second);
             return result;
         }
 
@@ -108,6 +95,15 @@ namespace ZalraRia.Cyribex.Crucible.UI
         public static Button Create(RectTransform parent, string name, string label, Action click, Vector2 position, Vector2 size)
         {
             if (!parent) return null;
+            Button button = Back(parent, name, position, size);
+            KitUnity.Fill(KitCanvas.Text(button.transform, "label", label, 16f, Color.white, TextAlignmentOptions.Center, false).rectTransform);
+            button.onClick.AddListener(() => click());
+            return button;
+        }
+
+        // A button on a dark background, without content.
+        internal static Button Back(RectTransform parent, string name, Vector2 position, Vector2 size)
+        {
             RectTransform rect = KitUnity.Node(parent, name);
             rect.anchoredPosition = position;
             rect.sizeDelta = size;
@@ -115,11 +111,6 @@ namespace ZalraRia.Cyribex.Crucible.UI
             back.color = new Color(0f, 0f, 0f, 0.5f);
             Button button = rect.gameObject.AddComponent<Button>();
             button.targetGraphic = back;
-            TMP_Text caption = KitCanvas.Text(rect, "label", label, 16f, Color.white, TextAlignmentOptions.Center, false);
-            caption.rectTransform.anchorMin = Vector2.zero;
-            caption.rectTransform.anchorMax = Vector2.one;
-            caption.rectTransform.sizeDelta = Vector2.zero;
-            if (click != null) button.onClick.AddListener(() => click());
             return button;
         }
     }

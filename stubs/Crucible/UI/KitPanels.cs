@@ -26,17 +26,14 @@ namespace ZalraRia.Cyribex.Crucible.UI
             panel.Root.sizeDelta = size;
             panel.background = panel.Root.gameObject.AddComponent<Image>();
             panel.background.raycastTarget = false;
-            panel.Content = KitUnity.Node(panel.Root, "content");
-            panel.Content.anchorMin = Vector2.zero;
-            panel.Content.anchorMax = Vector2.one;
-            panel.Content.sizeDelta = Vector2.zero;
+            panel.Content = KitUnity.Fill(KitUnity.Node(panel.Root, "content"));
             return panel;
         }
 
         public void Update(bool show, bool interactive, float scale, float opacity)
         {
             if (!Root) return;
-            if (Root.gameObject.activeSelf != show) Root.gameObject.SetActive(show);
+            Root.gameObject.SetActive(show);
             Root.localScale = new Vector3(scale, scale, 1f);
             background.color = new Color(0f, 0f, 0f, Mathf.Clamp01(opacity));
             this.interactive = interactive;

@@ -68,22 +68,19 @@ namespace ZalraRia.Cyribex.Crucible.UI
         // column: the parent of the scroll view that holds the list; the row goes above it, hidden until Tick(true).
         public static KitSearchRow Attach(RectTransform column, string name, List<KitSearchButton> buttons, KitLatch latch, string placeholder)
         {
-            if (latch != null && latch.Failed) return null;
+            if (latch.Failed) return null;
             ScrollRect scroll = column ? column.GetComponentInChildren<ScrollRect>(true) : null;
             if (!scroll)
             {
-                if (latch != null) latch.Failed = true;
+                latch.Failed = true;
                 return null;
             }
             KitSearchRow search = new KitSearchRow { List = (RectTransform)scroll.transform };
             search.Row = KitUnity.Node(search.List.parent, name);
             search.Row.SetSiblingIndex(search.List.GetSiblingIndex());
             search.Field = new KitTextField(search.Row, name + "_field", placeholder);
-            foreach (KitSearchButton button in buttons ?? new List<KitSearchButton>())
-            {
-                Action<KitClickKind> click = button.Click;
-                search.Buttons.Add(KitIconButton.Create(search.Row, name + "_" + button.Id, button.Glyph, Vector2.zero, Height, kind => click?.Invoke(kind)));
-            }
+            foreach (KitSearchButton button in buttons)
+                search.Buttons.Add(KitIconButton.Create(search.Row, name + "_" + button.Id, button.Glyph, Vector2.zero, Height, button.Click));
             search.Row.gameObject.SetActive(false);
             return search;
         }
@@ -91,7 +88,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         public void Tick(bool show)
         {
             if (!Row) return;
-            if (Row.gameObject.activeSelf != show) Row.gameObject.SetActive(show);
+            Row.gameObject.SetActive(show);
             if (!show) Field.Blur();
             if (!List) return;
             KitShrinkResult result = shrink.Apply(KitUnity.Vector(List.anchoredPosition), KitUnity.Vector(List.sizeDelta), show, Height + Gap, Height);

@@ -59,7 +59,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
             copy.SetActive(true);
             Button button = copy.GetComponent<Button>();
             button.onClick = new Button.ButtonClickedEvent();
-            if (select != null) button.onClick.AddListener(() => select());
+            button.onClick.AddListener(() => select());
             TMP_Text text = copy.GetComponentInChildren<TMP_Text>(true);
             if (text != null) text.text = label;
             KitGameTab tab = new KitGameTab(button, like);

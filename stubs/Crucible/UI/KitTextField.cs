@@ -32,18 +32,12 @@ namespace ZalraRia.Cyribex.Crucible.UI
             Rect = KitUnity.Node(parent, name);
             Rect.gameObject.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.5f);
             input = Rect.gameObject.AddComponent<TMP_InputField>();
-            input.textComponent = Fill(KitCanvas.Text(Rect, "text", "", 16f, Color.white, TextAlignmentOptions.MidlineLeft, false));
-            input.placeholder = Fill(KitCanvas.Text(Rect, "placeholder", placeholder ?? "", 16f, new Color(1f, 1f, 1f, 0.5f), TextAlignmentOptions.MidlineLeft, false));
+            input.textComponent = KitCanvas.Text(Rect, "text", "", 16f, Color.white, TextAlignmentOptions.MidlineLeft, false);
+            input.placeholder = KitCanvas.Text(Rect, "placeholder", placeholder, 16f, new Color(1f, 1f, 1f, 0.5f), TextAlignmentOptions.MidlineLeft, false);
+            KitUnity.Fill(input.textComponent.rectTransform);
+            KitUnity.Fill(input.placeholder.rectTransform);
             input.onValueChanged.AddListener(text => Changed?.Invoke(text));
             fields.Add(this);
-        }
-
-        private static TMP_Text Fill(TMP_Text text)
-        {
-            text.rectTransform.anchorMin = Vector2.zero;
-            text.rectTransform.anchorMax = Vector2.one;
-            text.rectTransform.sizeDelta = Vector2.zero;
-            return text;
         }
 
         public void SetUsable(bool usable)
@@ -128,7 +122,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
 
         public void Show(bool show)
         {
-            if (Root && Root.gameObject.activeSelf != show) Root.gameObject.SetActive(show);
+            if (Root) Root.gameObject.SetActive(show);
         }
 
         public void Destroy()

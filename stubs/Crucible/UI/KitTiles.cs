@@ -78,7 +78,7 @@ namespace ZalraRia.Cyribex.Crucible.UI
         private static void Label(RectTransform row, bool shown)
         {
             Transform name = row.Find("name");
-            if (name && name.gameObject.activeSelf != shown) name.gameObject.SetActive(shown);
+            if (name) name.gameObject.SetActive(shown);
         }
 
         public void Mark(RectTransform row, bool favourite, Sprite star, Color colour)
