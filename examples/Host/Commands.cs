@@ -45,6 +45,7 @@ namespace KindleHost
   mod salvage_tab|salvage_yaml | mod salvage_can|salvage_item|favourite ITEM
                             another mod resolves Kindle's capability (or stars ITEM as a favourites mod)
   import preview|apply      Crucible's import window: preview OpenKeep's import, then apply that preview
+  edit FILE NEWTEXTFILE     Crucible's data-file editor: save NEWTEXTFILE's text as Kindle's file FILE
   show [list|recipe|buttons|tracker|hud|inventory|settings|data|tooltip NAME|N|all]
   help | quit";
 
@@ -154,6 +155,11 @@ namespace KindleHost
                     ConversionRegistration import = CyribexConversion.Find("kindle.openkeep") ?? throw new InvalidOperationException("no import registered");
                     if (Arg(0) == "preview") Say((preview = import.Preview()).ToString());
                     else Say(import.Apply(preview ?? throw new InvalidOperationException("preview first"), new Dictionary<string, string>(), true).ToString());
+                    break;
+                case "edit":
+                    DataFileRegistration file = CyribexDataFiles.Find("com.cyribex.kindle", Arg(0)) ?? throw new ArgumentException("no data file " + Arg(0));
+                    IReadOnlyList<string> errors = file.Edit(File.ReadAllText(Arg(1)));
+                    Say("edit " + Arg(0) + ": " + (errors.Count == 0 ? "saved" : "refused: " + string.Join("; ", errors)));
                     break;
                 case "show": Show.Print(rest); return true;
                 case "help": Console.WriteLine(Help); return true;

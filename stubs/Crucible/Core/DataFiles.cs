@@ -7,20 +7,38 @@ namespace ZalraRia.Cyribex.Crucible
 {
     public sealed class DataFileRegistration
     {
-        // read, validate and apply are for Crucible's editor, which the stand-in does not have.
         public DataFileRegistration(string productId, string name, string path, Func<string> read,
             Func<string, IReadOnlyList<string>> validate, Func<string, string, bool> apply)
         {
-            ProductId = productId; Name = name;
+            ProductId = productId; Name = name; this.read = read; this.validate = validate; this.apply = apply;
         }
+
+        private readonly Func<string> read;
+        private readonly Func<string, IReadOnlyList<string>> validate;
+        private readonly Func<string, string, bool> apply;
 
         public string ProductId { get; }
         public string Name { get; }
+
+        /// <summary>The editor's save: the text is checked first, then applied over the text it was read as.</summary>
+        public IReadOnlyList<string> Edit(string text)
+        {
+            string original = read();
+            IReadOnlyList<string> errors = validate(text);
+            if (errors.Count > 0) return errors;
+            return apply(original, text) ? errors : new[] { "The product did not apply the text." };
+        }
     }
 
     public static class CyribexDataFiles
     {
         private static readonly List<DataFileRegistration> files = new List<DataFileRegistration>();
+
+        /// <summary>The file a product offers under that name, or null.</summary>
+        public static DataFileRegistration Find(string productId, string name)
+        {
+            lock (files) return files.FirstOrDefault(f => f.ProductId == productId && string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
+        }
 
         /// <summary>Offers a file until the handle is disposed; one file per product and name.</summary>
         public static IDisposable Register(DataFileRegistration registration)
