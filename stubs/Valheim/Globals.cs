@@ -1,7 +1,7 @@
 // Stand-in for the game's small globals (no engine behind them): texts, buttons, cursor, world keys, world level, names.
 using System;
 using System.Collections.Generic;
-using System.Text;
+using System.Text.RegularExpressions;
 using UnityEngine;
 
 /// <summary>The game's translation table: `$word` tokens are replaced from it; `$KEY_x` names the key bound to button x.</summary>
@@ -25,24 +25,8 @@ public class Localization
     }
 
     /// <summary>Replaces every `$word` (letters, digits, `_`); a word missing from the table shows as `[word]`, as in the game.</summary>
-    public string Localize(string text)
-    {
-        if (string.IsNullOrEmpty(text)) return text ?? "";
-        var sb = new StringBuilder();
-        int i = 0;
-        while (i < text.Length)
-        {
-            int start = text.IndexOf('$', i);
-            int end = start + 1;
-            while (start >= 0 && end < text.Length && (char.IsLetterOrDigit(text[end]) || text[end] == '_')) end++;
-            if (start < 0) { sb.Append(text, i, text.Length - i); break; }
-            sb.Append(text, i, start - i);
-            if (end == start + 1) sb.Append('$');
-            else sb.Append(Translate(text.Substring(start + 1, end - start - 1)));
-            i = end;
-        }
-        return sb.ToString();
-    }
+    public string Localize(string text) =>
+        string.IsNullOrEmpty(text) ? text ?? "" : Regex.Replace(text, @"\$(\w+)", m => Translate(m.Groups[1].Value));
 
     private string Translate(string word)
     {
@@ -80,8 +64,8 @@ public static class ZInput
     public static bool GetButtonDown(string name) =>
         Pressed(name) || s_bindings.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
 
-    public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
-    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
+    public static bool GetKey(KeyCode key) => Input.GetKey(key);
+    public static bool GetKeyDown(KeyCode key) => Input.GetKeyDown(key);
 
     internal static string BoundKey(string button) => s_bindings.TryGetValue(button, out KeyCode key) ? key.ToString() : button;
 }
@@ -98,16 +82,15 @@ public enum GlobalKeys
     NoWorkbench,
 }
 
-/// <summary>The world's global keys.</summary>
+/// <summary>The world's global keys; a plain world sets none.</summary>
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
-    public HashSet<GlobalKeys> m_globalKeysEnums = new HashSet<GlobalKeys>();
 
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 
-    public bool GetGlobalKey(GlobalKeys key) => m_globalKeysEnums.Contains(key);
+    public bool GetGlobalKey(GlobalKeys key) => false;
 }
 
 public class Game : MonoBehaviour
@@ -129,28 +112,22 @@ public static class Utils
 
 public class Skills
 {
-    public enum SkillType { None = 0, Crafting = 107 }
+    public enum SkillType { Crafting = 107 }
 }
 
-/// <summary>The game's gamepad rumble; the stand-in only counts the selection buzzes.</summary>
+/// <summary>The game's gamepad rumble; there is no gamepad to buzz.</summary>
 public class GamepadRumble
 {
     public static GamepadRumble instance { get; } = new GamepadRumble();
-    public int m_selectVibrations;
 
-    public void PlayGlobalSelectVibration() { m_selectVibrations++; }
+    public void PlayGlobalSelectVibration() { }
 }
 
-public struct Vector2i : IEquatable<Vector2i>
+public struct Vector2i
 {
     public int x, y;
 
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
 
-    public static bool operator ==(Vector2i a, Vector2i b) => a.x == b.x && a.y == b.y;
-    public static bool operator !=(Vector2i a, Vector2i b) => !(a == b);
-    public bool Equals(Vector2i other) => this == other;
-    public override bool Equals(object obj) => obj is Vector2i v && this == v;
-    public override int GetHashCode() => HashCode.Combine(x, y);
     public override string ToString() => "(" + x + ", " + y + ")";
 }

@@ -12,14 +12,17 @@ public class Hud : MonoBehaviour
     public GameObject m_rootObject;
     public BuildUi m_buildUi;
 
-    /// <summary>Host: a full-screen (1920 x 1080) HUD with its root and the build menu's piece button prefab.</summary>
-    public static Hud Create()
+    /// <summary>Host: a full-screen HUD with its root and the build menu's piece button prefab.</summary>
+    public static Hud Create() => Screen<Hud>("Hud");
+
+    /// <summary>A new full-screen (1920 x 1080) root object with the component.</summary>
+    internal static T Screen<T>(string name) where T : Component
     {
-        var go = new GameObject("Hud", typeof(RectTransform));
+        var go = new GameObject(name, typeof(RectTransform));
         var rect = (RectTransform)go.transform;
         rect.anchorMin = rect.anchorMax = rect.pivot = Vector2.zero;
         rect.sizeDelta = new Vector2(1920f, 1080f);
-        return go.AddComponent<Hud>();
+        return go.AddComponent<T>();
     }
 
     private void Awake()
@@ -68,12 +71,7 @@ public class MessageHud : MonoBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 
-    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
-    {
-        text = Localization.instance.Localize(text);
-        if (amount > 1) text += " x" + amount;
-        m_messages.Add((type, text));
-    }
+    public void ShowMessage(MessageType type, string text) { m_messages.Add((type, Localization.instance.Localize(text))); }
 }
 
 public class Minimap : MonoBehaviour
@@ -106,7 +104,7 @@ public class YesNoPopup : PopupBase
     public PopupButtonCallback yesCallback;
     public PopupButtonCallback noCallback;
 
-    public YesNoPopup(string header, string text, PopupButtonCallback yesCallback, PopupButtonCallback noCallback, bool active = true)
+    public YesNoPopup(string header, string text, PopupButtonCallback yesCallback, PopupButtonCallback noCallback)
     {
         this.header = header;
         this.text = text;
@@ -132,7 +130,6 @@ public static class UnifiedPopup
 /// <summary>Turns pointer events into the game's callbacks.</summary>
 public class UIInputHandler : MonoBehaviour, IPointerClickHandler, IPointerEnterHandler, IPointerExitHandler
 {
-    public Action<UIInputHandler> m_onLeftClick;
     public Action<UIInputHandler> m_onRightClick;
     public Action<UIInputHandler> m_onMiddleClick;
     public Action<UIInputHandler> m_onPointerEnter;
@@ -142,7 +139,6 @@ public class UIInputHandler : MonoBehaviour, IPointerClickHandler, IPointerEnter
     {
         switch (eventData.button)
         {
-            case PointerEventData.InputButton.Left: m_onLeftClick?.Invoke(this); break;
             case PointerEventData.InputButton.Right: m_onRightClick?.Invoke(this); break;
             case PointerEventData.InputButton.Middle: m_onMiddleClick?.Invoke(this); break;
         }

@@ -74,23 +74,15 @@ public class InventoryGui : MonoBehaviour
     public ItemDrop.ItemData m_craftUpgradeItem;
     public RecipeDataPair m_selectedRecipe;
     public List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
-    public Container m_currentContainer;
     private bool m_visible;
 
-    /// <summary>Host: a full-screen (1920 x 1080) inventory screen; it starts hidden.</summary>
-    public static InventoryGui Create()
-    {
-        var go = new GameObject("InventoryGui", typeof(RectTransform));
-        var rect = (RectTransform)go.transform;
-        rect.anchorMin = rect.anchorMax = rect.pivot = Vector2.zero;
-        rect.sizeDelta = new Vector2(1920f, 1080f);
-        return go.AddComponent<InventoryGui>();
-    }
+    /// <summary>Host: a full-screen inventory screen; it starts hidden.</summary>
+    public static InventoryGui Create() => Hud.Screen<InventoryGui>("InventoryGui");
 
     private void Awake()
     {
         instance = this;
-        if (!m_crafting) Build();
+        Build();
         m_inventoryRoot.gameObject.SetActive(false);
     }
 
@@ -101,11 +93,10 @@ public class InventoryGui : MonoBehaviour
     public void Show(Container container, int activeGroup = 1)
     {
         Player player = Player.m_localPlayer;
-        if (!player || player.IsDead() || player.InCutscene() || player.IsTeleporting()) return;
-        m_currentContainer = container;
+        if (!player) return;
         m_visible = true;
         m_inventoryRoot.gameObject.SetActive(true);
-        if (activeGroup >= 0 && activeGroup < m_uiGroups.Length) SetActiveGroup(m_uiGroups[activeGroup], false);
+        SetActiveGroup(m_uiGroups[activeGroup], false);
         UpdateCraftingPanel(true);
     }
 
@@ -114,8 +105,6 @@ public class InventoryGui : MonoBehaviour
         if (!m_visible) return;
         m_visible = false;
         m_inventoryRoot.gameObject.SetActive(false);
-        m_currentContainer = null;
-        m_dragItem = null;
         m_craftTimer = -1f;
     }
 
@@ -128,17 +117,17 @@ public class InventoryGui : MonoBehaviour
         Player player = Player.m_localPlayer;
         if (!m_visible)
         {
-            if (player && !player.IsDead() && ZInput.GetButtonDown("Inventory")) Show(null);
+            if (player && ZInput.GetButtonDown("Inventory")) Show(null);
             return;
         }
-        if (!player || player.IsDead() || ZInput.GetButtonDown("Inventory") || ZInput.GetKeyDown(KeyCode.Escape))
+        if (!player || ZInput.GetButtonDown("Inventory") || ZInput.GetKeyDown(KeyCode.Escape))
         {
             Hide();
             return;
         }
-        m_playerGrid.UpdateInventory(player.GetInventory(), player, m_dragItem);
-        UpdateRecipeGamepadInput();
         Inventory inventory = player.GetInventory();
+        m_playerGrid.UpdateInventory(inventory);
+        UpdateRecipeGamepadInput();
         if (m_watched != inventory)
         {
             if (m_watched != null) m_watched.m_onChanged -= OnInventoryChanged;
@@ -200,9 +189,8 @@ public class InventoryGui : MonoBehaviour
             m_craftingStationLevelRoot.gameObject.SetActive(false);
         }
 
-        bool free = player.NoCostCheat() || ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoWorkbench);
         bool craftShown = !station || station.m_hasCraftTab;
-        bool upgradeShown = station || free;
+        bool upgradeShown = station || player.NoCostCheat();
         m_tabCraft.gameObject.SetActive(craftShown);
         m_tabUpgrade.gameObject.SetActive(upgradeShown);
         bool craft = InCraftTab();
@@ -211,12 +199,8 @@ public class InventoryGui : MonoBehaviour
         m_tabCraft.interactable = !craft;
         m_tabUpgrade.interactable = craft;
 
-        var recipes = new List<Recipe>();
-        if (craft) player.GetAvailableRecipes(ref recipes);
-        else if (ObjectDB.instance)
-            recipes.AddRange(ObjectDB.instance.m_recipes.Where(r => r && r.m_enabled && r.m_item &&
-                (player.IsRecipeKnown(r.m_item.m_itemData.m_shared.m_name) || player.NoCostCheat())));
-        UpdateRecipeList(recipes);
+        // Crafting lists what the current station (or none) offers; upgrading checks the station per item.
+        UpdateRecipeList(player.KnownRecipes().Where(r => !craft || player.RequiredCraftingStation(r, 1)).ToList());
 
         if (m_availableRecipes.Count > 0) SetRecipe(Mathf.Max(0, GetSelectedRecipeIndex()), focusView);
         else SetRecipe(-1, focusView);
@@ -233,13 +217,13 @@ public class InventoryGui : MonoBehaviour
         {
             if (InCraftTab())
             {
-                AddRecipeToList(player, recipe, null, player.HaveRequirements(recipe, false, 1));
+                AddRecipeToList(player, recipe, null, player.HaveRequirements(recipe, 1));
                 continue;
             }
             foreach (var item in player.GetInventory().GetAllItems().ToList())
                 if (item.m_shared.m_name == recipe.m_item.m_itemData.m_shared.m_name && item.m_quality < item.m_shared.m_maxQuality &&
-                    player.RequiredCraftingStation(recipe, item.m_quality + 1, true))
-                    AddRecipeToList(player, recipe, item, player.HaveRequirements(recipe, false, item.m_quality + 1));
+                    player.RequiredCraftingStation(recipe, item.m_quality + 1))
+                    AddRecipeToList(player, recipe, item, player.HaveRequirements(recipe, item.m_quality + 1));
         }
         m_recipeListRoot.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, Mathf.Max(m_recipeListBaseSize, m_availableRecipes.Count * m_recipeListSpace));
     }
@@ -286,13 +270,8 @@ public class InventoryGui : MonoBehaviour
     }
 
     /// <summary>The selected row's place in the list, -1 when none.</summary>
-    public int GetSelectedRecipeIndex()
-    {
-        if (!m_selectedRecipe.Recipe) return -1;
-        for (int i = 0; i < m_availableRecipes.Count; i++)
-            if (m_availableRecipes[i].Recipe == m_selectedRecipe.Recipe && m_availableRecipes[i].ItemData == m_selectedRecipe.ItemData) return i;
-        return -1;
-    }
+    public int GetSelectedRecipeIndex() => !m_selectedRecipe.Recipe ? -1 :
+        m_availableRecipes.FindIndex(p => p.Recipe == m_selectedRecipe.Recipe && p.ItemData == m_selectedRecipe.ItemData);
 
     private void UpdateRecipeGamepadInput()
     {
@@ -306,6 +285,8 @@ public class InventoryGui : MonoBehaviour
     public void UpdateRecipe(Player player, float dt)
     {
         Recipe recipe = m_selectedRecipe.Recipe;
+        m_variantButton.gameObject.SetActive(false);
+        m_qualityPanel.gameObject.SetActive(false);
         if (recipe)
         {
             ItemDrop.ItemData upgrade = m_selectedRecipe.ItemData;
@@ -319,15 +300,13 @@ public class InventoryGui : MonoBehaviour
             m_recipeDecription.text = Localization.instance.Localize(ItemDrop.ItemData.GetTooltip(made, quality, true, Game.m_worldLevel));
             m_itemCraftType.gameObject.SetActive(upgrade != null);
             if (upgrade != null) m_itemCraftType.text = Localization.instance.Localize("$item_quality " + upgrade.m_quality + " → " + quality);
-            m_variantButton.gameObject.SetActive(false);
-            m_qualityPanel.gameObject.SetActive(false);
             var needed = player.Needed(recipe.m_resources, quality).ToList();
             for (int i = 0; i < m_recipeRequirementList.Length; i++)
                 if (i < needed.Count) SetupRequirement(m_recipeRequirementList[i].transform, needed[i], player, quality);
                 else HideRequirement(m_recipeRequirementList[i].transform);
             CraftingStation station = player.GetCurrentCraftingStation();
             m_minStationLevelIcon.gameObject.SetActive(recipe.GetRequiredStation(quality) && station && station.GetLevel() < recipe.GetRequiredStationLevel(quality));
-            m_craftButton.interactable = quality <= made.m_shared.m_maxQuality && player.HaveRequirements(recipe, false, quality) &&
+            m_craftButton.interactable = quality <= made.m_shared.m_maxQuality && player.HaveRequirements(recipe, quality) &&
                                          (upgrade != null || player.GetInventory().CanAddItem(made, recipe.m_amount));
             TMP_Text caption = m_craftButton.GetComponentInChildren<TMP_Text>(true);
             caption.text = Localization.instance.Localize(upgrade != null ? "$inventory_upgradebutton" : "$inventory_craftbutton");
@@ -338,8 +317,6 @@ public class InventoryGui : MonoBehaviour
             m_recipeName.enabled = false;
             m_recipeDecription.enabled = false;
             m_itemCraftType.gameObject.SetActive(false);
-            m_variantButton.gameObject.SetActive(false);
-            m_qualityPanel.gameObject.SetActive(false);
             m_minStationLevelIcon.gameObject.SetActive(false);
             foreach (GameObject row in m_recipeRequirementList) HideRequirement(row.transform);
             m_craftButton.interactable = false;
@@ -402,7 +379,7 @@ public class InventoryGui : MonoBehaviour
         ItemDrop.ItemData upgrade = m_selectedRecipe.ItemData;
         int quality = upgrade != null ? upgrade.m_quality + 1 : 1;
         int crafts = upgrade == null && m_multiCrafting ? Mathf.Max(1, m_multiCraftAmount) : 1;
-        if (quality > recipe.m_item.m_itemData.m_shared.m_maxQuality || !player.HaveRequirements(recipe, false, quality, crafts)) return;
+        if (quality > recipe.m_item.m_itemData.m_shared.m_maxQuality || !player.HaveRequirements(recipe, quality, crafts)) return;
         if (upgrade == null && !player.GetInventory().CanAddItem(recipe.m_item.m_itemData, recipe.m_amount))
         {
             player.Message(MessageHud.MessageType.Center, "$inventory_full");
@@ -411,8 +388,6 @@ public class InventoryGui : MonoBehaviour
         m_craftRecipe = recipe;
         m_craftUpgradeItem = upgrade;
         m_craftTimer = 0f;
-        CraftingStation station = player.GetCurrentCraftingStation();
-        (station ? station.m_craftItemEffects : m_craftItemEffects).Create(player.transform.position, Quaternion.identity);
     }
 
     /// <summary>Takes the materials and adds the item(s), or raises the upgraded item's quality.</summary>
@@ -425,7 +400,7 @@ public class InventoryGui : MonoBehaviour
         int crafts = upgrade == null && m_multiCrafting ? Mathf.Max(1, m_multiCraftAmount) : 1;
         Inventory inventory = player.GetInventory();
         if (quality > recipe.m_item.m_itemData.m_shared.m_maxQuality || upgrade != null && !inventory.ContainsItem(upgrade) ||
-            !player.HaveRequirements(recipe, false, quality, crafts))
+            !player.HaveRequirements(recipe, quality, crafts))
             return;
         if (!player.NoCostCheat())
         {
@@ -433,7 +408,7 @@ public class InventoryGui : MonoBehaviour
             // A recipe that needs only one of its ingredients takes the first one the player has enough of.
             if (recipe.m_requireOnlyOneIngredient)
                 taken = player.Needed(recipe.m_resources, quality).Where(r => player.Has(r, quality, crafts)).Take(1).ToArray();
-            player.ConsumeResources(taken, quality, -1, crafts);
+            player.ConsumeResources(taken, quality, crafts);
         }
         if (upgrade != null)
         {
@@ -457,8 +432,6 @@ public class InventoryGui : MonoBehaviour
                     ItemDrop.DropItem(made, made.m_stack, player.transform.position + player.transform.forward, Quaternion.identity);
             }
         }
-        CraftingStation station = player.GetCurrentCraftingStation();
-        if (station) station.m_craftItemDoneEffects.Create(player.transform.position, Quaternion.identity);
     }
 
     /// <summary>Repairs one worn item the station (or the no-cost cheat) can repair.</summary>
@@ -467,20 +440,12 @@ public class InventoryGui : MonoBehaviour
         Player player = Player.m_localPlayer;
         if (!player) return;
         CraftingStation station = player.GetCurrentCraftingStation();
-        if (station ? !station.m_canRepair || !station.CheckUsable(player, false) : !player.NoCostCheat()) return;
+        if (station ? !station.m_canRepair : !player.NoCostCheat()) return;
         var worn = new List<ItemDrop.ItemData>();
         player.GetInventory().GetWornItems(worn);
         ItemDrop.ItemData item = worn.FirstOrDefault(i => CanRepair(player, station, i));
-        if (item == null)
-        {
-            player.Message(MessageHud.MessageType.Center, "No more item to repair");
-        }
-        else
-        {
-            item.m_durability = item.GetMaxDurability();
-            if (station) station.m_repairItemDoneEffects.Create(station.transform.position, Quaternion.identity);
-            player.Message(MessageHud.MessageType.Center, "$msg_repaired " + item.m_shared.m_name);
-        }
+        if (item != null) item.m_durability = item.GetMaxDurability();
+        player.Message(MessageHud.MessageType.Center, item == null ? "No more item to repair" : "$msg_repaired " + item.m_shared.m_name);
         UpdateRepair();
     }
 

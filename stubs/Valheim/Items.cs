@@ -11,7 +11,6 @@ public class ItemDrop : MonoBehaviour
     public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
 
     public ItemData m_itemData = new ItemData();
-    public bool m_autoPickup = true;
 
     private void OnDestroy() { s_instances.Remove(this); }
 
@@ -30,16 +29,14 @@ public class ItemDrop : MonoBehaviour
         return drop;
     }
 
-    /// <summary>A dropped item is not picked up again at once.</summary>
-    public void OnPlayerDrop() { m_autoPickup = false; }
+    /// <summary>Nothing picks items up here, so there is no pickup to hold off.</summary>
+    public void OnPlayerDrop() { }
 
-    [Serializable]
     public class ItemData
     {
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
         public int m_quality = 1;
-        public int m_variant;
         public float m_durability = 100f;
         public bool m_equipped;
         public int m_worldLevel;
@@ -55,8 +52,7 @@ public class ItemDrop : MonoBehaviour
             return copy;
         }
 
-        public Sprite GetIcon() =>
-            m_shared.m_icons != null && m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
+        public Sprite GetIcon() => m_shared.m_icons?.FirstOrDefault();
 
         public float GetMaxDurability() => m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
 
@@ -102,13 +98,11 @@ public class ItemDrop : MonoBehaviour
 
         public enum ItemType
         {
-            None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7,
-            Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15,
-            Misc = 16, Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22,
-            AmmoNonEquipable = 23,
+            Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7, Ammo = 9,
+            Legs = 11, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16, Shoulder = 17, Utility = 18, Tool = 19,
+            TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23,
         }
 
-        [Serializable]
         public class SharedData
         {
             public string m_name = "";
@@ -155,7 +149,6 @@ public class Recipe : ScriptableObject
 
 public class Piece : MonoBehaviour
 {
-    [Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;
@@ -189,15 +182,13 @@ public class ObjectDB : MonoBehaviour
 /// <summary>A grid of item stacks; every change calls Changed.</summary>
 public class Inventory
 {
-    public string m_name;
     public int m_width;
     public int m_height;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
 
-    public Inventory(string name, Sprite bkg, int w, int h)
+    public Inventory(int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }
@@ -207,8 +198,6 @@ public class Inventory
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
-    public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
-    public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
 
     public List<ItemDrop.ItemData> GetAllItemsInGridOrder() =>
         m_inventory.OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).ToList();
@@ -232,12 +221,11 @@ public class Inventory
     private bool Stacks(ItemDrop.ItemData a, ItemDrop.ItemData b) =>
         a.m_shared.m_name == b.m_shared.m_name && a.m_quality == b.m_quality && a.m_worldLevel == b.m_worldLevel;
 
-    /// <summary>Whether the whole stack (or `stack` of it) would fit.</summary>
-    public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
+    /// <summary>Whether `stack` of the item would fit.</summary>
+    public bool CanAddItem(ItemDrop.ItemData item, int stack)
     {
-        if (stack <= 0) stack = item.m_stack;
         int max = Mathf.Max(1, item.m_shared.m_maxStackSize);
-        int room = GetEmptySlots() * max;
+        int room = (m_width * m_height - m_inventory.Count) * max;
         foreach (var held in m_inventory)
             if (Stacks(held, item)) room += Mathf.Max(0, max - held.m_stack);
         return room >= stack;
@@ -280,27 +268,6 @@ public class Inventory
         return item.m_stack <= 0;
     }
 
-    /// <summary>Puts `amount` of the item in the cell (x, y), stacking when the same item is there; false if it cannot.</summary>
-    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y)
-    {
-        if (x < 0 || y < 0 || x >= m_width || y >= m_height || amount <= 0) return false;
-        var held = GetItemAt(x, y);
-        if (held != null)
-        {
-            if (!Stacks(held, item) || held.m_stack + amount > Mathf.Max(1, held.m_shared.m_maxStackSize)) return false;
-            held.m_stack += amount;
-        }
-        else
-        {
-            var placed = item.Clone();
-            placed.m_stack = amount;
-            placed.m_gridPos = new Vector2i(x, y);
-            m_inventory.Add(placed);
-        }
-        Changed();
-        return true;
-    }
-
     public bool RemoveItem(ItemDrop.ItemData item)
     {
         if (!m_inventory.Remove(item)) return false;
@@ -308,20 +275,10 @@ public class Inventory
         return true;
     }
 
-    public bool RemoveItem(ItemDrop.ItemData item, int amount)
+    /// <summary>Takes `amount` of the named item (any quality), smallest stacks first.</summary>
+    public void RemoveItem(string name, int amount)
     {
-        if (!m_inventory.Contains(item)) return false;
-        item.m_stack -= Mathf.Min(amount, item.m_stack);
-        if (item.m_stack <= 0) m_inventory.Remove(item);
-        Changed();
-        return true;
-    }
-
-    /// <summary>Takes `amount` of the named item (any quality when itemQuality is -1), smallest stacks first.</summary>
-    public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
-    {
-        foreach (var item in m_inventory.Where(i => i.m_shared.m_name == name && (itemQuality < 0 || i.m_quality == itemQuality))
-                     .OrderBy(i => i.m_stack).ToList())
+        foreach (var item in m_inventory.Where(i => i.m_shared.m_name == name).OrderBy(i => i.m_stack).ToList())
         {
             if (amount <= 0) break;
             int take = Mathf.Min(item.m_stack, amount);
@@ -365,7 +322,7 @@ public class InventoryGrid : MonoBehaviour
     /// <summary>The cell the gamepad cursor is on (host-settable).</summary>
     public Vector2i m_selected;
 
-    public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
+    public void UpdateInventory(Inventory inventory)
     {
         m_inventory = inventory;
         if (m_elements.Count == inventory.GetWidth() * inventory.GetHeight()) return;

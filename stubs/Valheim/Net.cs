@@ -1,23 +1,10 @@
 // Stand-in for the game's network layer in a single process: object ids, network views, the scene's prefabs, the server link.
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public struct ZDOID : IEquatable<ZDOID>
+public readonly record struct ZDOID(uint ID)
 {
     public static readonly ZDOID None = default;
-
-    public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-
-    public long UserID { get; }
-    public uint ID { get; }
-
-    public static bool operator ==(ZDOID a, ZDOID b) => a.UserID == b.UserID && a.ID == b.ID;
-    public static bool operator !=(ZDOID a, ZDOID b) => !(a == b);
-    public bool Equals(ZDOID other) => this == other;
-    public override bool Equals(object obj) => obj is ZDOID other && this == other;
-    public override int GetHashCode() => HashCode.Combine(UserID, ID);
-    public override string ToString() => UserID + ":" + ID;
 }
 
 /// <summary>A networked object's data; here just its id.</summary>
@@ -36,7 +23,7 @@ public class ZNetView : MonoBehaviour
 
     private void Awake()
     {
-        m_zdo = new ZDO(new ZDOID(1, ++s_nextId));
+        m_zdo = new ZDO(new ZDOID(++s_nextId));
         ZNetScene.s_views[m_zdo.m_uid] = this;
     }
 
@@ -68,12 +55,10 @@ public class ZNetScene : MonoBehaviour
     public GameObject FindInstance(ZDOID id) => s_views.TryGetValue(id, out ZNetView view) && view ? view.gameObject : null;
 }
 
-/// <summary>The link to the server; connected unless the host says otherwise.</summary>
+/// <summary>The link to the server; in one process it is always connected.</summary>
 public class ZRpc
 {
-    public bool m_connected = true;
-
-    public bool IsConnected() => m_connected;
+    public bool IsConnected() => true;
 }
 
 public class ZNet : MonoBehaviour

@@ -1,23 +1,17 @@
 // Stand-in for the game's characters (no physics or animation): the local player, its inventory, recipes, data and station.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public class Character : MonoBehaviour
-{
-    /// <summary>Host-settable.</summary>
-    public bool m_dead;
-
-    public bool IsDead() => m_dead;
-}
-
-public class Humanoid : Character
+public class Humanoid : MonoBehaviour
 {
     /// <summary>8 by 4 unless the host replaces it.</summary>
-    public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    public Inventory m_inventory = new Inventory(8, 4);
 
     public Inventory GetInventory() => m_inventory;
+
+    /// <summary>Nothing fights or dies in a plain world.</summary>
+    public bool IsDead() => false;
 }
 
 public class Player : Humanoid
@@ -25,22 +19,21 @@ public class Player : Humanoid
     /// <summary>Host: the player the game is played as.</summary>
     public static Player m_localPlayer;
 
-    public long m_playerID = 1;
     /// <summary>Item names (`$item_x`) whose recipes the player knows.</summary>
     public HashSet<string> m_knownRecipes = new HashSet<string>();
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public Dictionary<string, string> m_uniqueKeyValues = new Dictionary<string, string>();
     /// <summary>Host-settable states.</summary>
-    public bool m_noPlacementCost, m_teleporting, m_inCutscene, m_placeMode, m_targeted;
-    /// <summary>Every RaiseSkill call, in order.</summary>
-    public List<KeyValuePair<Skills.SkillType, float>> m_skillRaises = new List<KeyValuePair<Skills.SkillType, float>>();
+    public bool m_noPlacementCost, m_targeted;
     private CraftingStation m_currentStation;
 
-    public long GetPlayerID() => m_playerID;
+    /// <summary>The one player of this world.</summary>
+    public long GetPlayerID() => 1;
     public bool NoCostCheat() => m_noPlacementCost;
-    public bool IsTeleporting() => m_teleporting;
-    public bool InCutscene() => m_inCutscene;
-    public bool InPlaceMode() => m_placeMode;
+    /// <summary>No teleports, cutscenes or building here.</summary>
+    public bool IsTeleporting() => false;
+    public bool InCutscene() => false;
+    public bool InPlaceMode() => false;
     public bool IsTargeted() => m_targeted;
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
 
@@ -48,56 +41,40 @@ public class Player : Humanoid
     public void RemoveUniqueKeyValue(string key) { m_uniqueKeyValues.Remove(key); }
     public bool TryGetUniqueKeyValue(string key, out string value) => m_uniqueKeyValues.TryGetValue(key, out value);
 
-    public void RaiseSkill(Skills.SkillType skill, float value = 1f)
-    {
-        m_skillRaises.Add(new KeyValuePair<Skills.SkillType, float>(skill, value));
-    }
+    /// <summary>Skills have no levels here.</summary>
+    public void RaiseSkill(Skills.SkillType skill, float value) { }
 
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
-        if (this == m_localPlayer && MessageHud.instance) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+        if (this == m_localPlayer && MessageHud.instance) MessageHud.instance.ShowMessage(type, msg);
     }
 
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
 
-    public void SetCraftingStation(CraftingStation station)
-    {
-        if (m_currentStation == station) return;
-        m_currentStation = station;
-    }
+    public void SetCraftingStation(CraftingStation station) { m_currentStation = station; }
 
     // The game drops the station once the player walks out of its reach (closing the inventory) or closes the inventory.
     private void Update()
     {
         if (this != m_localPlayer || !m_currentStation) return;
-        if (!m_currentStation.InUseDistance(this))
-        {
-            if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
-            SetCraftingStation(null);
-        }
-        else if (!InventoryGui.IsVisible()) SetCraftingStation(null);
+        if (!m_currentStation.InUseDistance(this) && InventoryGui.IsVisible()) InventoryGui.instance.Hide();
+        if (!InventoryGui.IsVisible()) SetCraftingStation(null);
     }
 
-    /// <summary>Recipes the player knows (all with the no-cost cheat) that the current station (or none) offers.</summary>
-    public void GetAvailableRecipes(ref List<Recipe> available)
-    {
-        if (!ObjectDB.instance) return;
-        foreach (var recipe in ObjectDB.instance.m_recipes)
-            if (recipe && recipe.m_enabled && recipe.m_item &&
-                (IsRecipeKnown(recipe.m_item.m_itemData.m_shared.m_name) || NoCostCheat()) && RequiredCraftingStation(recipe, 1, true))
-                available.Add(recipe);
-    }
+    /// <summary>The enabled recipes the player knows (all with the no-cost cheat).</summary>
+    internal IEnumerable<Recipe> KnownRecipes() =>
+        ObjectDB.instance ? ObjectDB.instance.m_recipes.Where(r => r && r.m_enabled && r.m_item &&
+            (IsRecipeKnown(r.m_item.m_itemData.m_shared.m_name) || NoCostCheat())) : Enumerable.Empty<Recipe>();
 
-    /// <summary>Whether the current station suits the recipe at this quality (name, and level when asked); the no-cost
-    /// cheat and the no-workbench world key need none.</summary>
-    internal bool RequiredCraftingStation(Recipe recipe, int qualityLevel, bool checkLevel)
+    /// <summary>Whether the current station suits the recipe at this quality (name and level); the no-cost cheat needs none.</summary>
+    internal bool RequiredCraftingStation(Recipe recipe, int qualityLevel)
     {
-        if (NoCostCheat() || ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoWorkbench)) return true;
+        if (NoCostCheat()) return true;
         CraftingStation required = recipe.GetRequiredStation(qualityLevel);
         if (required)
         {
             if (!m_currentStation || required.m_name != m_currentStation.m_name) return false;
-            return !checkLevel || m_currentStation.GetLevel() >= recipe.GetRequiredStationLevel(qualityLevel);
+            return m_currentStation.GetLevel() >= recipe.GetRequiredStationLevel(qualityLevel);
         }
         return !m_currentStation || m_currentStation.m_showBasicRecipies;
     }
@@ -114,9 +91,9 @@ public class Player : Humanoid
 
     /// <summary>Station suits and the materials for `amount` crafts are in the inventory (any one of them when the recipe
     /// needs only one); the no-cost cheat skips the materials.</summary>
-    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1)
+    public bool HaveRequirements(Recipe recipe, int qualityLevel, int amount = 1)
     {
-        if (!RequiredCraftingStation(recipe, qualityLevel, true)) return false;
+        if (!RequiredCraftingStation(recipe, qualityLevel)) return false;
         if (NoCostCheat()) return true;
         var needed = Needed(recipe.m_resources, qualityLevel).ToList();
         return recipe.m_requireOnlyOneIngredient
@@ -124,10 +101,10 @@ public class Player : Humanoid
             : needed.All(r => Has(r, qualityLevel, amount));
     }
 
-    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
+    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int multiplier)
     {
         foreach (var requirement in Needed(requirements, qualityLevel).ToList())
-            m_inventory.RemoveItem(requirement.m_resItem.m_itemData.m_shared.m_name, requirement.GetAmount(qualityLevel) * multiplier, itemQuality);
+            m_inventory.RemoveItem(requirement.m_resItem.m_itemData.m_shared.m_name, requirement.GetAmount(qualityLevel) * multiplier);
     }
 }
 
@@ -150,6 +127,6 @@ public class PlayerController : MonoBehaviour
 
     private bool TakeInput()
     {
-        return !m_character.IsDead() && !Minimap.IsOpen() && !UnifiedPopup.IsVisible();
+        return !Minimap.IsOpen() && !UnifiedPopup.IsVisible();
     }
 }

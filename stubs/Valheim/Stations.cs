@@ -1,23 +1,16 @@
 // Stand-in for the game's crafting stations, chests and carts (no physics): using them opens the inventory or works the cart.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
-/// <summary>Effects to play; the stand-in records where each was played.</summary>
+/// <summary>Effects to play; with no rendering there is nothing to show.</summary>
 public class EffectList
 {
-    public List<Vector3> m_played = new List<Vector3>();
-
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
-    {
-        m_played.Add(basePos);
-        return new GameObject[0];
-    }
+    public void Create(Vector3 basePos, Quaternion baseRot) { }
 }
 
 public class CraftingStation : MonoBehaviour
 {
-    private static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
-
     public string m_name = "";
     public Sprite m_icon;
     public float m_discoverRange = 4f;
@@ -41,18 +34,12 @@ public class CraftingStation : MonoBehaviour
     public EffectList m_repairItemDoneEffects = new EffectList();
     public EffectList m_craftItemDoneFailEffects = new EffectList();
 
-    private void Awake() { m_allStations.Add(this); }
-    private void OnDestroy() { m_allStations.Remove(this); }
-
     /// <summary>A station of that name whose build range (growing with its level) reaches the point, or null.</summary>
     public static CraftingStation HaveBuildStationInRange(string name, Vector3 point) =>
-        m_allStations.Find(s => s && s.isActiveAndEnabled && s.m_name == name &&
+        FindObjectsOfType<CraftingStation>().FirstOrDefault(s => s.isActiveAndEnabled && s.m_name == name &&
                                 Vector3.Distance(s.transform.position, point) < s.m_rangeBuild + s.m_extraRangePerLevel * (s.GetLevel() - 1));
 
-    public int GetLevel(bool checkExtensions = true)
-    {
-        return 1 + (checkExtensions ? m_extensions : 0);
-    }
+    public int GetLevel(bool checkExtensions = true) => 1 + m_extensions;
 
     public bool InUseDistance(Humanoid human)
     {
@@ -74,7 +61,6 @@ public class CraftingStation : MonoBehaviour
             player.Message(MessageHud.MessageType.Center, "$msg_cantuseatthisdistance");
             return false;
         }
-        if (!CheckUsable(player, true)) return false;
         player.SetCraftingStation(this);
         if (InventoryGui.instance) InventoryGui.instance.Show(null);
         return true;
@@ -89,7 +75,7 @@ public class Container : MonoBehaviour
     /// <summary>Made on first use with the width and height.</summary>
     public Inventory m_inventory;
 
-    public Inventory GetInventory() => m_inventory ??= new Inventory(m_name, null, m_width, m_height);
+    public Inventory GetInventory() => m_inventory ??= new Inventory(m_width, m_height);
 }
 
 /// <summary>A cart; add its ZNetView before it. Use attaches it to (or detaches it from) the user.</summary>
@@ -108,8 +94,6 @@ public class Vagon : MonoBehaviour
 
     private void OnDestroy() { m_instances.Remove(this); }
 
-    public bool IsAttached() => m_attachedTo;
-
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || !(character is Player player)) return false;
@@ -120,6 +104,6 @@ public class Vagon : MonoBehaviour
 
     public string GetHoverText()
     {
-        return Localization.instance.Localize("$tool_cart\n[<color=yellow><b>$KEY_Use</b></color>] " + (IsAttached() ? "$piece_cart_detach" : "$piece_cart_attach"));
+        return Localization.instance.Localize("$tool_cart\n[<color=yellow><b>$KEY_Use</b></color>] " + (m_attachedTo ? "$piece_cart_detach" : "$piece_cart_attach"));
     }
 }
