@@ -49,6 +49,7 @@ namespace Kindle.Tests
                 + "set Repair.On Station Open true\nopen piece_workbench\nshow hud\nshow inventory\nquit\n");
             Assert.Contains("tooltip: Repair all / Repairs 2 items.", output);
             Assert.Contains("message Center: Repaired 2 items.", output);
+            Assert.Contains("skill Crafting +1.39", output);
             // The forge repairs the sword and helmet it makes; the bow is the workbench's.
             Assert.Contains("SwordIron \"Iron sword\" x1 q2 durability 250/250", output);
             Assert.Contains("Bow \"Crude bow\" x1 q1 durability 40/100", output);

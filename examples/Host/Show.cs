@@ -128,6 +128,7 @@ namespace KindleHost
             foreach (ItemDrop.ItemData item in inventory.GetAllItemsInGridOrder()) Console.WriteLine("  " + item.m_gridPos + " " + Item(item));
             foreach (ItemDrop drop in ItemDrop.s_instances.Where(d => d && d.gameObject.activeInHierarchy))
                 Console.WriteLine("dropped: " + Item(drop.m_itemData));
+            foreach (var skill in Player.m_localPlayer.m_skills) Console.WriteLine("skill " + skill.Key + " +" + skill.Value.ToString("0.##"));
         }
 
         private static string Item(ItemDrop.ItemData item) =>

@@ -42,7 +42,9 @@ public class Player : Humanoid
     public bool TryGetUniqueKeyValue(string key, out string value) => m_uniqueKeyValues.TryGetValue(key, out value);
 
     /// <summary>Skills have no levels here.</summary>
-    public void RaiseSkill(Skills.SkillType skill, float value) { }
+    public readonly Dictionary<Skills.SkillType, float> m_skills = new Dictionary<Skills.SkillType, float>();
+
+    public void RaiseSkill(Skills.SkillType skill, float value) { m_skills[skill] = m_skills.GetValueOrDefault(skill) + value; }
 
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
