@@ -8,19 +8,18 @@ using BepInEx.Logging;
 
 namespace BepInEx.Configuration
 {
-    public sealed class ConfigDefinition : IEquatable<ConfigDefinition>
+    public sealed class ConfigDefinition
     {
         public ConfigDefinition(string section, string key)
         {
-            Section = section ?? throw new ArgumentNullException(nameof(section));
-            Key = key ?? throw new ArgumentNullException(nameof(key));
+            Section = section;
+            Key = key;
         }
 
         public string Section { get; }
         public string Key { get; }
 
-        public bool Equals(ConfigDefinition other) => other != null && Section == other.Section && Key == other.Key;
-        public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
+        public override bool Equals(object obj) => obj is ConfigDefinition other && Section == other.Section && Key == other.Key;
         public override int GetHashCode() => HashCode.Combine(Section, Key);
         public override string ToString() => Section + "." + Key;
     }
@@ -29,9 +28,9 @@ namespace BepInEx.Configuration
     {
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
-            Description = description ?? throw new ArgumentNullException(nameof(description));
+            Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
+            Tags = tags;
         }
 
         public string Description { get; }
@@ -42,9 +41,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
         public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
@@ -52,15 +48,14 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("minValue has to be lower than maxValue");
             MinValue = minValue;
             MaxValue = maxValue;
         }
 
-        public virtual T MinValue { get; }
-        public virtual T MaxValue { get; }
+        public T MinValue { get; }
+        public T MaxValue { get; }
 
         public override object Clamp(object value)
         {
@@ -76,11 +71,7 @@ namespace BepInEx.Configuration
             + " to " + TomlTypeConverter.ConvertToString(MaxValue, typeof(T));
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-        public ConfigEntryBase ChangedSetting { get; }
-    }
+    public sealed class SettingChangedEventArgs : EventArgs { }
 
     public abstract class ConfigEntryBase
     {
@@ -91,7 +82,7 @@ namespace BepInEx.Configuration
             Definition = definition;
             SettingType = settingType;
             DefaultValue = defaultValue;
-            Description = configDescription ?? new ConfigDescription("");
+            Description = configDescription;
         }
 
         public ConfigFile ConfigFile { get; }
@@ -115,8 +106,6 @@ namespace BepInEx.Configuration
 
         protected T ClampValue<T>(T value) =>
             Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
-
-        protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
 
         internal void WriteDescription(TextWriter writer)
         {
@@ -150,7 +139,7 @@ namespace BepInEx.Configuration
                 value = ClampValue(value);
                 if (Equals(typedValue, value)) return;
                 typedValue = value;
-                OnSettingChanged(this);
+                ConfigFile.OnSettingChanged(this);
             }
         }
 
@@ -165,7 +154,6 @@ namespace BepInEx.Configuration
     {
         internal static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
 
-        private readonly object ioLock = new object();
         private readonly BepInPlugin owner;
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         /// <summary>Values in the file that no entry is bound to; kept and written back.</summary>
@@ -174,7 +162,7 @@ namespace BepInEx.Configuration
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
-            ConfigFilePath = Path.GetFullPath(configPath ?? throw new ArgumentNullException(nameof(configPath)));
+            ConfigFilePath = Path.GetFullPath(configPath);
             owner = ownerMetadata;
             if (File.Exists(ConfigFilePath)) Reload();
             else if (saveOnInit) Save();
@@ -184,116 +172,93 @@ namespace BepInEx.Configuration
         public bool SaveOnConfigSet { get; set; } = true;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
-        public ConfigEntryBase this[ConfigDefinition key]
-        {
-            get { lock (ioLock) return entries[key]; }
-        }
+        public ConfigEntryBase this[ConfigDefinition key] => entries[key];
 
-        public ICollection<ConfigDefinition> Keys
-        {
-            get { lock (ioLock) return entries.Keys.ToList(); }
-        }
+        public ICollection<ConfigDefinition> Keys => entries.Keys.ToList();
 
         public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
         {
-            lock (ioLock)
-            {
-                entries.TryGetValue(new ConfigDefinition(section, key), out ConfigEntryBase raw);
-                entry = raw as ConfigEntry<T>;
-                return entry != null;
-            }
+            entries.TryGetValue(new ConfigDefinition(section, key), out ConfigEntryBase raw);
+            entry = raw as ConfigEntry<T>;
+            return entry != null;
         }
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
-            Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description ?? ""));
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) =>
-            Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
-
         /// <summary>Binds an entry (or returns the one bound already); a value already in the file wins over the default.</summary>
-        public ConfigEntry<T> Bind<T>(ConfigDefinition definition, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             if (!TomlTypeConverter.CanConvert(typeof(T)))
                 throw new ArgumentException("Type " + typeof(T) + " is not supported by the config system.");
-            lock (ioLock)
+            var definition = new ConfigDefinition(section, key);
+            if (entries.TryGetValue(definition, out ConfigEntryBase existing)) return (ConfigEntry<T>)existing;
+            var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
+            entries[definition] = entry;
+            if (orphans.TryGetValue(definition, out string stored))
             {
-                if (entries.TryGetValue(definition, out ConfigEntryBase existing)) return (ConfigEntry<T>)existing;
-                var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
-                entries[definition] = entry;
-                if (orphans.TryGetValue(definition, out string stored))
-                {
-                    entry.SetSerializedValue(stored);
-                    orphans.Remove(definition);
-                }
-                if (SaveOnConfigSet) Save();
-                return entry;
+                entry.SetSerializedValue(stored);
+                orphans.Remove(definition);
             }
+            if (SaveOnConfigSet) Save();
+            return entry;
         }
 
         /// <summary>Re-reads the file; entries whose value changed raise SettingChanged.</summary>
         public void Reload()
         {
-            lock (ioLock)
+            orphans.Clear();
+            reloading = true;
+            try
             {
-                orphans.Clear();
-                reloading = true;
-                try
+                string section = string.Empty;
+                foreach (string raw in File.ReadAllLines(ConfigFilePath))
                 {
-                    string section = string.Empty;
-                    foreach (string raw in File.ReadAllLines(ConfigFilePath))
-                    {
-                        string line = raw.Trim();
-                        if (line.StartsWith("#")) continue;
-                        if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2); continue; }
-                        string[] split = line.Split(new[] { '=' }, 2);
-                        if (split.Length != 2) continue;
-                        var definition = new ConfigDefinition(section, split[0].Trim());
-                        string value = split[1].Trim();
-                        if (entries.TryGetValue(definition, out ConfigEntryBase entry)) entry.SetSerializedValue(value);
-                        else orphans[definition] = value;
-                    }
+                    string line = raw.Trim();
+                    if (line.StartsWith("#")) continue;
+                    if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2); continue; }
+                    string[] split = line.Split(new[] { '=' }, 2);
+                    if (split.Length != 2) continue;
+                    var definition = new ConfigDefinition(section, split[0].Trim());
+                    string value = split[1].Trim();
+                    if (entries.TryGetValue(definition, out ConfigEntryBase entry)) entry.SetSerializedValue(value);
+                    else orphans[definition] = value;
                 }
-                finally { reloading = false; }
             }
+            finally { reloading = false; }
         }
 
         /// <summary>Writes every entry (with its description, type, default and range) and every orphan, by section.</summary>
         public void Save()
         {
-            lock (ioLock)
+            string directory = Path.GetDirectoryName(ConfigFilePath);
+            if (directory != null) Directory.CreateDirectory(directory);
+            var text = new StringWriter { NewLine = "\n" };
+            if (owner != null)
             {
-                string directory = Path.GetDirectoryName(ConfigFilePath);
-                if (directory != null) Directory.CreateDirectory(directory);
-                var text = new StringWriter { NewLine = "\n" };
-                if (owner != null)
-                {
-                    text.WriteLine("## Settings file was created by plugin " + owner.Name + " v" + owner.Version);
-                    text.WriteLine("## Plugin GUID: " + owner.GUID);
-                    text.WriteLine();
-                }
-                var all = entries.Select(p => (definition: p.Key, entry: p.Value, value: p.Value.GetSerializedValue()))
-                    .Concat(orphans.Select(p => (definition: p.Key, entry: (ConfigEntryBase)null, value: p.Value)));
-                foreach (var section in all.GroupBy(x => x.definition.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
-                {
-                    text.WriteLine("[" + section.Key + "]");
-                    foreach (var item in section)
-                    {
-                        text.WriteLine();
-                        item.entry?.WriteDescription(text);
-                        text.WriteLine(item.definition.Key + " = " + item.value);
-                    }
-                    text.WriteLine();
-                }
-                File.WriteAllText(ConfigFilePath, text.ToString(), new UTF8Encoding(false));
+                text.WriteLine("## Settings file was created by plugin " + owner.Name + " v" + owner.Version);
+                text.WriteLine("## Plugin GUID: " + owner.GUID);
+                text.WriteLine();
             }
+            var all = entries.Select(p => (definition: p.Key, entry: p.Value, value: p.Value.GetSerializedValue()))
+                .Concat(orphans.Select(p => (definition: p.Key, entry: (ConfigEntryBase)null, value: p.Value)));
+            foreach (var section in all.GroupBy(x => x.definition.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
+            {
+                text.WriteLine("[" + section.Key + "]");
+                foreach (var item in section)
+                {
+                    text.WriteLine();
+                    item.entry?.WriteDescription(text);
+                    text.WriteLine(item.definition.Key + " = " + item.value);
+                }
+                text.WriteLine();
+            }
+            File.WriteAllText(ConfigFilePath, text.ToString(), new UTF8Encoding(false));
         }
 
-        internal void OnSettingChanged(object sender, ConfigEntryBase changed)
+        internal void OnSettingChanged(object sender)
         {
             if (SaveOnConfigSet && !reloading) Save();
             EventHandler<SettingChangedEventArgs> handlers = SettingChanged;
             if (handlers == null) return;
-            var args = new SettingChangedEventArgs(changed);
+            var args = new SettingChangedEventArgs();
             foreach (EventHandler<SettingChangedEventArgs> handler in handlers.GetInvocationList())
             {
                 try { handler(sender, args); }

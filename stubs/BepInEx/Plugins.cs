@@ -42,7 +42,6 @@ namespace BepInEx
         public BepInPlugin Metadata { get; internal set; }
         /// <summary>Null for a plug-in that is only declared as present.</summary>
         public BaseUnityPlugin Instance { get; internal set; }
-        public override string ToString() => Metadata.Name + " " + Metadata.Version;
     }
 
     public static class Paths
@@ -59,8 +58,7 @@ namespace BepInEx
     {
         protected BaseUnityPlugin()
         {
-            BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>()
-                ?? throw new InvalidOperationException(GetType().FullName + " has no BepInPlugin attribute.");
+            BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
             if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info))
                 Chainloader.PluginInfos[metadata.GUID] = info = new PluginInfo { Metadata = metadata };
             info.Instance = this;
@@ -87,31 +85,26 @@ namespace BepInEx.Bootstrap
         /// <summary>
         /// Loads one plug-in as BepInEx does: checks its hard dependencies against the plug-ins
         /// already known, registers its info and adds it to the host object (Awake runs there).
-        /// Returns null when a dependency is missing or too old.
+        /// Does not load it when a dependency is missing or too old.
         /// </summary>
-        public static BaseUnityPlugin Load(GameObject host, Type pluginType)
+        public static void Load(GameObject host, Type pluginType)
         {
-            BepInPlugin metadata = pluginType.GetCustomAttribute<BepInPlugin>()
-                ?? throw new ArgumentException(pluginType.FullName + " has no BepInPlugin attribute.", nameof(pluginType));
+            BepInPlugin metadata = pluginType.GetCustomAttribute<BepInPlugin>();
             foreach (BepInDependency dependency in pluginType.GetCustomAttributes<BepInDependency>())
                 if (!PluginInfos.TryGetValue(dependency.DependencyGUID, out PluginInfo present)
                     || present.Metadata.Version < dependency.MinimumVersion)
                 {
                     log.LogError("Could not load [" + metadata.Name + " " + metadata.Version + "] because it needs "
                         + dependency.DependencyGUID + " " + dependency.MinimumVersion + " or newer.");
-                    return null;
+                    return;
                 }
             PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata };
             log.LogInfo("Loading [" + metadata.Name + " " + metadata.Version + "]");
-            return (BaseUnityPlugin)host.AddComponent(pluginType);
+            host.AddComponent(pluginType);
         }
 
         /// <summary>Makes another plug-in known as present (no instance), e.g. a mod Kindle steps aside for.</summary>
-        public static PluginInfo Declare(string guid, string name, string version)
-        {
-            var info = new PluginInfo { Metadata = new BepInPlugin(guid, name, version) };
-            PluginInfos[guid] = info;
-            return info;
-        }
+        public static void Declare(string guid, string name, string version) =>
+            PluginInfos[guid] = new PluginInfo { Metadata = new BepInPlugin(guid, name, version) };
     }
 }

@@ -67,7 +67,7 @@ namespace BepInEx.Configuration
     }
 
     /// <summary>A main key plus modifier keys; written as "Main + Modifier + ...", the first key being the main key.</summary>
-    public struct KeyboardShortcut : IEquatable<KeyboardShortcut>
+    public struct KeyboardShortcut
     {
         public static readonly KeyboardShortcut Empty = new KeyboardShortcut(KeyCode.None);
 
@@ -108,8 +108,7 @@ namespace BepInEx.Configuration
             return main != KeyCode.None && Input.GetKeyDown(main) && Modifiers.All(Input.GetKey);
         }
 
-        public bool Equals(KeyboardShortcut other) => Keys.SequenceEqual(other.Keys);
-        public override bool Equals(object obj) => obj is KeyboardShortcut other && Equals(other);
+        public override bool Equals(object obj) => obj is KeyboardShortcut other && Keys.SequenceEqual(other.Keys);
         public override int GetHashCode() => Keys.Aggregate(17, (hash, key) => hash * 31 + (int)key);
         public override string ToString() => Serialize();
     }

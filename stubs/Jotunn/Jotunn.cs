@@ -8,22 +8,16 @@ public sealed class ConfigurationManagerAttributes
 {
     public bool? Browsable;
     public bool? ReadOnly;
-    /// <summary>Set by Jotunn for synced entries: only an admin may change them on a server.</summary>
-    public bool? IsAdminOnly;
 }
 
 namespace Jotunn.Extensions
 {
     public static class ConfigFileExtensions
     {
-        /// <summary>Binds an entry whose description tags carry the manager attributes; synced marks it admin-only.</summary>
+        /// <summary>Binds an entry whose description tags carry the manager attributes (syncing is the host's part).</summary>
         public static ConfigEntry<T> BindConfig<T>(this ConfigFile configFile, string section, string key, T defaultValue,
-            string description, bool synced = true, ConfigurationManagerAttributes configAttributes = null)
-        {
-            ConfigurationManagerAttributes attributes = configAttributes ?? new ConfigurationManagerAttributes();
-            attributes.IsAdminOnly = synced;
-            return configFile.Bind(section, key, defaultValue, new ConfigDescription(description, null, attributes));
-        }
+            string description, bool synced, ConfigurationManagerAttributes configAttributes) =>
+            configFile.Bind(section, key, defaultValue, new ConfigDescription(description, null, configAttributes));
     }
 }
 
@@ -31,13 +25,8 @@ namespace Jotunn.Managers
 {
     public sealed class ConfigurationSynchronizationEventArgs : EventArgs
     {
-        public ConfigurationSynchronizationEventArgs(bool initialSynchronization, HashSet<string> updatedPluginGUIDs)
-        {
-            InitialSynchronization = initialSynchronization;
-            UpdatedPluginGUIDs = updatedPluginGUIDs;
-        }
+        public ConfigurationSynchronizationEventArgs(HashSet<string> updatedPluginGUIDs) { UpdatedPluginGUIDs = updatedPluginGUIDs; }
 
-        public bool InitialSynchronization { get; }
         public HashSet<string> UpdatedPluginGUIDs { get; }
     }
 
@@ -48,28 +37,21 @@ namespace Jotunn.Managers
         /// <summary>The host's part: a server's synced values have arrived for these plug-ins.</summary>
         public static void RaiseConfigurationSynchronized(bool initialSynchronization, params string[] updatedPluginGuids)
         {
-            OnConfigurationSynchronized?.Invoke(null,
-                new ConfigurationSynchronizationEventArgs(initialSynchronization, new HashSet<string>(updatedPluginGuids)));
+            OnConfigurationSynchronized?.Invoke(null, new ConfigurationSynchronizationEventArgs(new HashSet<string>(updatedPluginGuids)));
         }
     }
 }
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, VersionCheckOnly }
+    public enum CompatibilityLevel { VersionCheckOnly }
 
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum VersionStrictness { Minor }
 
+    /// <summary>Read by no one here: there is no network.</summary>
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class NetworkCompatibilityAttribute : Attribute
     {
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
-        {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceSameVersion = enforceSameVersion;
-        }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) { }
     }
 }

@@ -1,9 +1,7 @@
 // Stand-in for UnityEngine's assets (no pixels, no glyphs): Sprite, Texture2D, Font, Material as named objects.
 namespace UnityEngine
 {
-    public class Texture : Object { }
-
-    public class Texture2D : Texture
+    public class Texture2D : Object
     {
         public Texture2D(int width, int height) { }
     }
@@ -16,14 +14,9 @@ namespace UnityEngine
 
     public sealed class Font : Object
     {
-        private Font(string name) { this.name = name; }
-
         /// <summary>No system fonts here: a named font object stands for the OS font.</summary>
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname);
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font { name = fontname };
     }
 
-    public class Material : Object
-    {
-        internal Material() { }
-    }
+    public class Material : Object { }
 }

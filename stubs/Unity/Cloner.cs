@@ -17,19 +17,10 @@ namespace UnityEngine
     /// </summary>
     internal static class Cloner
     {
-        internal static Object Clone(Object original, Transform parent)
+        internal static GameObject Clone(GameObject source, Transform parent)
         {
-            if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
+            if (!source) throw new ArgumentException("The Object you want to instantiate is null.");
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
-            var source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source == null)
-            {
-                var asset = (Object)Activator.CreateInstance(original.GetType(), true);
-                map[original] = asset;
-                CopyFields(original, asset, map);
-                asset.name = original.name + "(Clone)";
-                return asset;
-            }
             var root = CloneTree(source, map);
             root.name = source.name + "(Clone)";
             foreach (var pair in map.ToArray())
@@ -38,7 +29,7 @@ namespace UnityEngine
             foreach (var g in Engine.Tree(root).ToList())
                 foreach (var c in g.components.ToArray())
                     if (c) Engine.Attached(c);
-            return (Object)map[original];
+            return root;
         }
 
         private static GameObject CloneTree(GameObject source, Dictionary<object, object> map)

@@ -1,37 +1,33 @@
-// Stand-in for UnityEngine.EventSystems: pointer event data and the handler interfaces the host calls on clicks, hover and scroll.
+// Stand-in for UnityEngine.EventSystems: pointer event data and the handler interfaces the host calls on clicks and hover.
 namespace UnityEngine.EventSystems
 {
     /// <summary>Base of the UI components; adding one gives the object a RectTransform.</summary>
     public abstract class UIBehaviour : MonoBehaviour
     {
-        public virtual bool IsActive() => isActiveAndEnabled;
+        public bool IsActive() => isActiveAndEnabled;
     }
 
-    public class EventSystem : UIBehaviour
+    /// <summary>No event system runs here: current stays null.</summary>
+    public class EventSystem
     {
-        public static EventSystem current { get; set; }
+        public static EventSystem current { get; }
     }
 
-    public class BaseEventData
-    {
-        public BaseEventData(EventSystem eventSystem) { }
-    }
-
-    public class PointerEventData : BaseEventData
+    public class PointerEventData
     {
         public enum InputButton { Left, Right, Middle }
 
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+        public PointerEventData(EventSystem eventSystem) { }
 
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
-        public Vector2 scrollDelta { get; set; }
+        public Vector2 scrollDelta { get; }
         public GameObject pointerEnter { get; set; }
     }
 
-    public interface IEventSystemHandler { }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
+    public interface IPointerClickHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface IPointerEnterHandler { void OnPointerEnter(PointerEventData eventData); }
+    public interface IPointerExitHandler { void OnPointerExit(PointerEventData eventData); }
+    /// <summary>Only marks a component; nothing here scrolls.</summary>
+    public interface IScrollHandler { }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Events: UnityEvent with runtime listeners (AddListener/RemoveAllListeners/Invoke).
+// Stand-in for UnityEngine.Events: UnityEvent with runtime listeners (AddListener/Invoke).
 using System;
 using System.Collections.Generic;
 
@@ -11,7 +11,6 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         private protected readonly List<Delegate> listeners = new List<Delegate>();
-        public void RemoveAllListeners() => listeners.Clear();
     }
 
     [Serializable]

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's GameObject/Component/Behaviour/MonoBehaviour (no rendering): components, activity, lookups.
+// Stand-in for UnityEngine's GameObject/Component/MonoBehaviour (no rendering): components, activity, lookups.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,7 +11,6 @@ namespace UnityEngine
         [NonSerialized] private bool active = true;
         public int layer;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -58,7 +57,7 @@ namespace UnityEngine
             rt.parentT = old.parentT;
             rt.children.AddRange(old.children);
             foreach (var c in rt.children) c.parentT = rt;
-            rt.localPosition = old.localPosition;
+            rt.LocalPos = old.LocalPos;
             rt.rotation = old.rotation;
             rt.localScale = old.localScale;
             components[0] = rt;
@@ -73,14 +72,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) =>
             Engine.Tree(this).Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray();
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive)
-        {
-            for (var t = transform; t != null; t = t.parentT)
-                if (includeInactive || t.gameObject.activeInHierarchy)
-                    foreach (var c in t.gameObject.components.OfType<T>()) return c;
-            return default;
-        }
     }
 
     public class Component : Object
@@ -94,14 +85,19 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => go.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => go.GetComponentInParent<T>(includeInactive);
+        public T GetComponentInParent<T>()
+        {
+            for (var t = transform; t != null; t = t.parentT)
+                if (t.gameObject.activeInHierarchy)
+                    foreach (var c in t.gameObject.components.OfType<T>()) return c;
+            return default;
+        }
     }
 
-    public class Behaviour : Component
+    public class MonoBehaviour : Component
     {
         [SerializeField] private bool m_Enabled = true;
+        [NonSerialized] internal bool awoken, started, enabledState;
 
         public bool enabled
         {
@@ -110,16 +106,11 @@ namespace UnityEngine
             {
                 if (m_Enabled == value) return;
                 m_Enabled = value;
-                if (this is MonoBehaviour b && b.awoken && go != null)
-                    if (value && go.activeInHierarchy) Engine.Activate(b); else Engine.Deactivate(b);
+                if (awoken && go != null)
+                    if (value && go.activeInHierarchy) Engine.Activate(this); else Engine.Deactivate(this);
             }
         }
 
         public bool isActiveAndEnabled => m_Enabled && go != null && go.activeInHierarchy;
-    }
-
-    public class MonoBehaviour : Behaviour
-    {
-        [NonSerialized] internal bool awoken, started, enabledState;
     }
 }

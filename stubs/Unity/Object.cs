@@ -18,7 +18,6 @@ namespace UnityEngine
         public Object() { Live.Add(this); }
 
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
-        public override string ToString() => name + " (" + GetType().Name + ")";
 
         private static bool Alive(Object o) => o is not null && !o.destroyed;
         public static implicit operator bool(Object o) => Alive(o);
@@ -34,33 +33,23 @@ namespace UnityEngine
 
         // Unity completes Destroy at the end of the frame; outside a frame it completes at the end of the next one.
         public static void Destroy(Object obj) { if (Alive(obj)) Engine.PendingDestroy.Add(obj); }
-        public static void Destroy(Object obj, float delay) => Destroy(obj);
-        public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            var clone = (T)Cloner.Clone(original, null);
-            Transform t = clone as Transform ?? (clone as GameObject)?.transform ?? (clone as Component)?.transform;
-            if (t != null) { t.position = position; t.rotation = rotation; }
-            return clone;
-        }
+        public static GameObject Instantiate(GameObject original) => Cloner.Clone(original, null);
+        public static GameObject Instantiate(GameObject original, Transform parent) => Cloner.Clone(original, parent);
 
         /// <summary>Live objects of the type; components only on active objects.</summary>
         public static T[] FindObjectsOfType<T>() where T : Object =>
             Live.OfType<T>().Where(o => !(o is Component c) || c.gameObject.activeInHierarchy).ToArray();
 
         // Called when the object is really destroyed.
-        internal virtual void Destroyed() { destroyed = true; Live.Remove(this); }
+        internal void Destroyed() { destroyed = true; Live.Remove(this); }
     }
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type)
+        public static T CreateInstance<T>() where T : ScriptableObject
         {
-            var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            var so = (T)Activator.CreateInstance(typeof(T), true);
             Engine.Call(so, "Awake");
             return so;
         }
@@ -76,7 +65,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.Error.WriteLine("[Info] " + message);
         public static void LogWarning(object message) => Console.Error.WriteLine("[Warning] " + message);
         public static void LogError(object message) => Console.Error.WriteLine("[Error] " + message);
         public static void LogException(Exception exception) => Console.Error.WriteLine("[Exception] " + exception);

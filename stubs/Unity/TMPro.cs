@@ -7,14 +7,8 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    // TextMesh Pro's numbers: horizontal bits 1..32, vertical 256..8192.
-    public enum TextAlignmentOptions
-    {
-        TopLeft = 257, Top = 258, TopRight = 260,
-        Left = 513, Center = 514, Right = 516,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028,
-        MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100,
-    }
+    // TextMesh Pro's numbers.
+    public enum TextAlignmentOptions { Center = 514, MidlineLeft = 4097, MidlineRight = 4100 }
 
     public class TMP_FontAsset : ScriptableObject
     {
@@ -33,17 +27,17 @@ namespace TMPro
         }
     }
 
-    public abstract class TMP_Text : MaskableGraphic
+    public abstract class TMP_Text : Graphic
     {
         [SerializeField] private string m_text = "";
         [SerializeField] private TMP_FontAsset m_fontAsset;
         [SerializeField] private float m_fontSize = 36f;
-        [SerializeField] private TextAlignmentOptions m_textAlignment = TextAlignmentOptions.TopLeft;
 
-        public virtual string text { get => m_text; set => m_text = value ?? ""; }
+        public string text { get => m_text; set => m_text = value ?? ""; }
         public TMP_FontAsset font { get => m_fontAsset; set => m_fontAsset = value; }
         public float fontSize { get => m_fontSize; set => m_fontSize = value; }
-        public TextAlignmentOptions alignment { get => m_textAlignment; set => m_textAlignment = value; }
+        /// <summary>Stored only.</summary>
+        public TextAlignmentOptions alignment { get; set; }
 
         /// <summary>No glyph metrics here: each visible character (rich-text tags left out) is half the font size wide.</summary>
         public float preferredWidth
@@ -71,11 +65,11 @@ namespace TMPro
         [SerializeField] private string m_Text = "";
         [SerializeField] private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
         [SerializeField] private TMP_Text m_TextComponent;
-        [SerializeField] private Graphic m_Placeholder;
 
-        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+        public OnChangeEvent onValueChanged => m_OnValueChanged;
         public TMP_Text textComponent { get => m_TextComponent; set => m_TextComponent = value; }
-        public Graphic placeholder { get => m_Placeholder; set => m_Placeholder = value; }
+        /// <summary>Stored only.</summary>
+        public Graphic placeholder { get; set; }
 
         public string text
         {

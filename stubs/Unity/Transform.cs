@@ -15,8 +15,7 @@ namespace UnityEngine
 
         internal Transform() { }
 
-        public Transform parent { get => parentT; set => SetParent(value); }
-        public void SetParent(Transform p) => SetParent(p, true);
+        public Transform parent => parentT;
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == parentT) return;
@@ -58,7 +57,6 @@ namespace UnityEngine
 
         // The position relative to the parent's origin (a RectTransform's comes from its anchors).
         internal virtual Vector3 LocalPos { get => m_LocalPosition; set => m_LocalPosition = value; }
-        public Vector3 localPosition { get => LocalPos; set => LocalPos = value; }
         public Vector3 position
         {
             get => parentT == null ? LocalPos : parentT.TransformPoint(LocalPos);
@@ -160,10 +158,10 @@ namespace UnityEngine
         public void GetWorldCorners(Vector3[] corners)
         {
             var r = rect;
-            corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin));
-            corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
-            corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax));
-            corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
+            corners[0] = TransformPoint(new Vector2(r.xMin, r.yMin));
+            corners[1] = TransformPoint(new Vector2(r.xMin, r.yMax));
+            corners[2] = TransformPoint(new Vector2(r.xMax, r.yMax));
+            corners[3] = TransformPoint(new Vector2(r.xMax, r.yMin));
         }
     }
 
