@@ -112,9 +112,10 @@ namespace Kindle.Tests
         public void Tracker_PinShowsHaveNeed_StoredForCharacter_CraftingCountsDownAndUnpins()
         {
             string output = HostRun.Once(Open + "select 3\ntypein field 2\nright 3\nshow hud\nclose\nshow tracker\nshow data\n"
-                + Open + "select 3\ncraft\nframes 200\nshow hud\nclose\nshow tracker\nshow data\nquit\n");
+                + "cursor free\nwheel header up\nshow tracker\nclick less\n" + Open + "select 3\ncraft\nframes 200\nshow hud\nclose\nshow tracker\nshow data\nquit\n");
             Assert.Contains("message Center: Tracking Hammer.", output);
             Assert.Contains("amount: x2", output);
+            Assert.Contains("amount: x3", output);
             Assert.Contains("count: 80/6", output);
             Assert.Contains("count: 20/4", output);
             Assert.Contains("data Kindle.trackedRecipes = Recipe_Hammer:Hammer|1|2", output);

@@ -30,6 +30,7 @@ namespace KindleHost
   select N | middle N | right N   left / middle / right click list row N (0-based)
   hover N | hover cell X Y  put the pointer over list row N or inventory cell X,Y
   click NAME [right]        click the active object named NAME
+  wheel NAME up|down        turn the mouse wheel over the active object named NAME
   type TEXT | typein NAME TEXT    type into the focused text field / the field named NAME
   key KEY[+KEY...]          hold those keys for one frame (Unity KeyCode names)
   pad BUTTON | gamepad on|off     press a game button for one frame / gamepad is the input
@@ -98,6 +99,13 @@ namespace KindleHost
                 case "click":
                     bool right = rest.EndsWith(" right");
                     Click(Find(right ? rest.Substring(0, rest.Length - 6).Trim() : rest), right ? InputButton.Right : InputButton.Left);
+                    break;
+                case "wheel":
+                    GameObject wheeled = Find(Arg(0));
+                    Point(wheeled);
+                    PointerEventData turn = Data(InputButton.Middle);
+                    turn.scrollDelta = new Vector2(0f, Arg(1) == "up" ? 1f : -1f);
+                    foreach (IScrollHandler handler in wheeled.GetComponents<IScrollHandler>()) handler.OnScroll(turn);
                     break;
                 case "type": Field(null).text = rest; break;
                 case "typein":

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.EventSystems: pointer event data and the handler interfaces the host calls on clicks and hover.
+// Stand-in for UnityEngine.EventSystems: pointer event data and the handler interfaces the host calls on clicks, hover and the wheel.
 namespace UnityEngine.EventSystems
 {
     /// <summary>Base of the UI components; adding one gives the object a RectTransform.</summary>
@@ -21,13 +21,12 @@ namespace UnityEngine.EventSystems
 
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
-        public Vector2 scrollDelta { get; }
+        public Vector2 scrollDelta { get; set; }
         public GameObject pointerEnter { get; set; }
     }
 
     public interface IPointerClickHandler { void OnPointerClick(PointerEventData eventData); }
     public interface IPointerEnterHandler { void OnPointerEnter(PointerEventData eventData); }
     public interface IPointerExitHandler { void OnPointerExit(PointerEventData eventData); }
-    /// <summary>Only marks a component; nothing here scrolls.</summary>
-    public interface IScrollHandler { }
+    public interface IScrollHandler { void OnScroll(PointerEventData eventData); }
 }
