@@ -1,4 +1,5 @@
 using System.IO;
+using Newtonsoft.Json.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -70,6 +71,23 @@ namespace Kindle.Tests
             Assert.Contains("error: Source files changed; preview again.", host.Send("import apply\n"));
             Assert.Empty(Backups(run));
             Assert.Contains("Return Fraction = 0.5\n", File.ReadAllText(run.ConfigFile));
+        }
+
+        [Fact]
+        public void Import_TakesTheCharactersOpenKeepDataOnce_NeverOverKindlesOwn()
+        {
+            var run = new HostRun();
+            string world = LiveHost.World(run, w =>
+            {
+                w["player"]["customData"] = new JObject { ["OpenKeep.favouriteRecipes"] = "Recipe_Hammer:Hammer", ["OpenKeep.trackedRecipes"] = "Recipe_Bow:Bow|1|1",
+                    ["Kindle.trackedRecipes"] = "Recipe_ArrowWood:ArrowWood|1|1" };
+                w["player"]["uniqueKeys"] = new JObject { ["craftingsearch_desc"] = "1" };
+            });
+            string output = run.Run("frames 2\nshow data\nquit\n", "--world", world);
+            Assert.Contains("data Kindle.favoriteRecipes = Recipe_Hammer:Hammer", output);
+            Assert.Contains("data Kindle.trackedRecipes = Recipe_ArrowWood:ArrowWood|1|1", output);
+            Assert.Contains("data Kindle.importedCraftingSearch = 1", output);
+            Assert.Contains("kindle_sort_desc = 1", output);
         }
     }
 }
