@@ -156,7 +156,7 @@ namespace ZalraRia.Kindle.Runtime
             if (!GameplayAvailable || !AllowsUi) return;
             try
             {
-                KindleSalvage.Tick();
+                KindleSalvage.Rebuild();
                 KindleRecipes.Relabel();
                 KindleTracker.Relabel();
             }

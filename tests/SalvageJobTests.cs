@@ -40,6 +40,13 @@ namespace Kindle.Tests
         }
 
         [Fact]
+        public void Salvage_KeyActsOnTheGamepadCursorCell()
+        {
+            string output = HostRun.Once("open piece_workbench\ngamepad on\nhover cell 1 1\nkey Delete\nshow hud\nquit\n");
+            Assert.Contains("dialog: Salvage / Salvage Stone Äxe? / Yes / No", output);
+        }
+
+        [Fact]
         public void Salvage_RulesFileEditIsPickedUp_ABadOneKeepsTheLastGoodRules()
         {
             var run = new HostRun();
@@ -129,6 +136,14 @@ namespace Kindle.Tests
             Assert.Contains("mod salvage_item Bow: True\n> show hud\nmessage Center: This item carries another mod's data.\nmessage TopLeft: Salvaged Crude bow: 5 Wood, 4 Leather scraps", output);
             Assert.DoesNotContain(" Bow \"Crude bow\"", output);
             Assert.Contains("mod salvage_tab: True", output);
+        }
+
+        [Fact]
+        public void Capabilities_CanSalvageSaysNoWhenTheReturnsDoNotFit()
+        {
+            string output = HostRun.Once("give Wood 20\ngive LeatherScraps 30\ngive RawMeat 415\nmod salvage_can Bow\nmod salvage_item Bow\nquit\n");
+            Assert.Contains("mod salvage_can Bow: False", output);
+            Assert.Contains("mod salvage_item Bow: False", output);
         }
 
         internal static string Repo => Path.GetFullPath(Path.Combine(System.AppContext.BaseDirectory, "..", "..", "..", ".."));

@@ -63,8 +63,9 @@ namespace Kindle.Tests
         [InlineData(true, true, null, 0, false, null, null, 5, true)]            // the no-cost cheat needs nothing else
         [InlineData(true, false, "$forge", 2, false, null, null, 0, false)]      // no recipe
         [InlineData(true, false, null, 0, true, "$forge", null, 0, false)]       // no station
-        [InlineData(true, false, "$forge", 2, true, "$forge", "$bench", 0, false)] // the repair station wins over the crafting one
+        [InlineData(true, false, "$forge", 2, true, "$forge", "$bench", 0, true)]  // made here, repaired elsewhere
         [InlineData(true, false, "$bench", 2, true, "$forge", "$bench", 0, true)]
+        [InlineData(true, false, "$bench", 2, true, "$forge", null, 0, false)]   // neither made nor repaired here
         [InlineData(true, false, "$forge", 1, true, "$forge", null, 0, false)]   // station level below the recipe's
         [InlineData(true, false, "$forge", 2, true, "$forge", null, 2, false)]   // from a higher world level
         public void RepairRule_Qualifies(bool repairable, bool noCost, string station, int level, bool recipe, string crafting, string repair, int itemWorld, bool expected)

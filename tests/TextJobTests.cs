@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using ZalraRia.Kindle.Runtime;
 
 namespace Kindle.Tests
 {
@@ -61,7 +62,7 @@ quit
             Assert.Contains("dialog: Only favourites / Clear all 1 favourite recipes? / Yes / No", output);
             foreach (string key in keys)
                 Assert.DoesNotContain(shown, l => Regex.IsMatch(l, @"(?<![\w$])" + key + @"(?!\w)"));
-            Assert.DoesNotContain(shown, l => l.Contains("$cyribex") || l.StartsWith("error"));
+            Assert.DoesNotContain(shown, l => l.Contains("$") || l.StartsWith("error"));
 
             string german = output.Substring(output.IndexOf("> language German"));
             Assert.Contains("station: Werkbank level 1", german);
@@ -69,6 +70,22 @@ quit
             Assert.Contains("name: Holzpfeil", german);
             Assert.Contains("Kindle_trackerTitle: Tracked recipes", german);
             Assert.DoesNotContain("Kindle language refresh", output);
+        }
+
+        [Fact]
+        public void Texts_ALanguageChangeRelabelsTheSalvageTab()
+        {
+            string output = HostRun.Once("open piece_workbench\ntab salvage\nselect 1\nlanguage German\nshow list\nshow recipe\nquit\n");
+            Assert.Contains("row 1: Steinäxt [selected]", output);
+            Assert.Contains("needs: Holz 2, Stein 2", output);
+        }
+
+        [Fact]
+        public void Texts_WithTheCatalogGone_LookupsAnswerTheKey()
+        {
+            KindleText.Shutdown();
+            Assert.Equal("virtualnone", KindleText.Text("virtualnone"));
+            Assert.Equal("salvage_done", KindleText.Format("salvage_done", "Bow", "5 Wood"));
         }
     }
 }

@@ -28,7 +28,7 @@ namespace KindleHost
   close                     close the inventory
   tab craft|upgrade|salvage press a crafting tab
   select N | middle N | right N   left / middle / right click list row N (0-based)
-  hover N | hover cell X Y  put the pointer over list row N or inventory cell X,Y
+  hover N | hover cell X Y  put the pointer over list row N or inventory cell X,Y (gamepad: the cursor on the cell)
   click NAME [right]        click the active object named NAME
   wheel NAME up|down        turn the mouse wheel over the active object named NAME
   type TEXT | typein NAME TEXT    type into the focused text field / the field named NAME
@@ -95,6 +95,7 @@ namespace KindleHost
                 case "select": Click(Row(Arg(0)), InputButton.Left); break;
                 case "middle": Click(Row(Arg(0)), InputButton.Middle); break;
                 case "right": Click(Row(Arg(0)), InputButton.Right); break;
+                case "hover" when Arg(0) == "cell" && ZInput.IsGamepadActive(): Gui.m_playerGrid.m_selected = new Vector2i(int.Parse(Arg(1)), int.Parse(Arg(2))); break;
                 case "hover": Point(Arg(0) == "cell" ? Find("cell_" + Arg(1) + "_" + Arg(2)) : Row(Arg(0))); break;
                 case "click":
                     bool right = rest.EndsWith(" right");

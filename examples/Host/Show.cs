@@ -164,7 +164,8 @@ namespace KindleHost
         {
             GameObject go = int.TryParse(name, out _) ? Commands.Row(name) : Commands.Find(name);
             KitTooltipData data = go.GetComponent<KitTooltipData>();
-            Console.WriteLine(data ? "tooltip: " + Flat(data.Topic) + " / " + Flat(data.Text) : "tooltip: none");
+            // Shown as the game's tooltip shows it: localized at display.
+            Console.WriteLine(data ? "tooltip: " + Flat(Localization.instance.Localize(data.Topic)) + " / " + Flat(Localization.instance.Localize(data.Text)) : "tooltip: none");
         }
 
         private static bool Active(Transform row, string child) =>

@@ -20,16 +20,15 @@ namespace ZalraRia.Kindle.Repair
     {
         /// <summary>
         /// Under the no-cost cheat any repairable item qualifies. Otherwise the open station must be
-        /// the recipe's repair station (its crafting station when it names none), at the recipe's
-        /// level or higher, and the item no newer than the world.
+        /// the one the recipe makes it at or repairs it at, at the recipe's level or higher, and the
+        /// item no newer than the world.
         /// </summary>
         public static bool Qualifies(ref RepairFacts facts)
         {
             if (!facts.CanBeRepaired) return false;
             if (facts.NoCost) return true;
             if (!facts.HasRecipe || string.IsNullOrEmpty(facts.Station)) return false;
-            string wanted = string.IsNullOrEmpty(facts.RepairStation) ? facts.CraftingStation : facts.RepairStation;
-            return facts.Station == wanted
+            return (facts.Station == facts.CraftingStation || facts.Station == facts.RepairStation)
                 && facts.StationLevel >= facts.MinStationLevel
                 && facts.ItemWorldLevel <= facts.GameWorldLevel;
         }

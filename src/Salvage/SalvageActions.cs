@@ -12,9 +12,16 @@ namespace ZalraRia.Kindle.Runtime.Salvage
     /// </summary>
     public static class SalvageActions
     {
+        /// <summary>
+        /// As the Salvage button: no blocker, something comes back, and an item of the player's
+        /// own has room for its returns.
+        /// </summary>
         public static bool CanSalvage(ItemDrop.ItemData item)
         {
-            return WhyNot(item) == null && Returns(item).Count > 0;
+            if (WhyNot(item) != null) return false;
+            List<SalvageReturn> returns = Returns(item);
+            Inventory own = Player.m_localPlayer.GetInventory();
+            return returns.Count > 0 && (!own.ContainsItem(item) || SalvageInventory.Fits(own, item, returns));
         }
 
         public static string WhyNot(ItemDrop.ItemData item)
