@@ -156,7 +156,7 @@ namespace ZalraRia.Kindle.Runtime
             if (!GameplayAvailable || !AllowsUi) return;
             try
             {
-                KindleSalvage.Rebuild();
+                KindleSalvage.Tick();
                 KindleRecipes.Relabel();
                 KindleTracker.Relabel();
             }

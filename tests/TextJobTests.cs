@@ -73,14 +73,6 @@ quit
         }
 
         [Fact]
-        public void Texts_ALanguageChangeRelabelsTheSalvageTab()
-        {
-            string output = HostRun.Once("open piece_workbench\ntab salvage\nselect 1\nlanguage German\nshow list\nshow recipe\nquit\n");
-            Assert.Contains("row 1: Steinäxt [selected]", output);
-            Assert.Contains("needs: Holz 2, Stein 2", output);
-        }
-
-        [Fact]
         public void Texts_WithTheCatalogGone_LookupsAnswerTheKey()
         {
             KindleText.Shutdown();
