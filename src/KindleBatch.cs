@@ -233,8 +233,8 @@ namespace ZalraRia.Kindle.Runtime
 
             // The Craft button is inset by the stepper's width while it shows.
             float inset = show ? stepper.Root.sizeDelta.x + 6f : 0f;
-            Vector2 min = new Vector2(originalMin.x + inset, originalMin.y + trim);
-            Vector2 max = new Vector2(originalMax.x, originalMax.y - trim);
+            Vector2 min = new Vector2(originalMin.x + inset, originalMin.y + (show ? trim : 0f));
+            Vector2 max = new Vector2(originalMax.x, originalMax.y - (show ? trim : 0f));
             // These are written only when they differ, since this runs on every UpdateRecipe.
             if (craft.offsetMin != min) { craft.offsetMin = min; }
             if (craft.offsetMax != max) { craft.offsetMax = max; }

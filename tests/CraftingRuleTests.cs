@@ -218,6 +218,15 @@ namespace Kindle.Tests
             Assert.Equal(int.MaxValue, TrackerCounts.Need(requirement, new TrackedRecipe("k", 1, 9999, false)));
         }
 
+        [Fact]
+        public void TrackerStep_ShiftMovesByTens_NeverBelowOne()
+        {
+            string output = HostRun.Once("open piece_workbench\nright 3\nclose\ncursor free\nkey LeftShift click more\nshow tracker\n"
+                + "key LeftShift click more\nkey LeftShift click less\nkey LeftShift click less\nshow tracker\nquit\n");
+            Assert.Contains("amount: x10 ", output);
+            Assert.Contains("amount: x1 ", output.Substring(output.LastIndexOf("> show tracker")));
+        }
+
         [Theory]
         [InlineData(true, "true", "count: 100/10")]
         [InlineData(true, "false", "count: 80/10")]
@@ -227,7 +236,7 @@ namespace Kindle.Tests
             // The bow needs 10 wood; the bag holds 80 and the chest beside the workbench 20; counts ask every 1.25 s.
             string script = "set Recipe Tracker.Count Nearby Chests " + setting + "\nopen piece_workbench\nright 1\nclose\nframes 60\nshow tracker\nquit\n";
             string output = provider ? HostRun.Once(script, "--mods") : HostRun.Once(script);
-            Assert.Contains("name: Wood  [size 16.2 #FFFFFF]\n  " + wood, output);
+            Assert.Contains("name: Wood  [size 16.2 #FFFFFF font Valheim-AveriaSansLibre]\n  " + wood, output);
         }
     }
 }

@@ -20,7 +20,7 @@ namespace Kindle.Tests
             Assert.Contains("needs: Wood 2, Stone 2\ncraft: Salvage (usable)", output);
             Assert.Contains("dialog: Salvage / Salvage Stone Äxe? / Yes / No", output);
             Assert.Contains("message TopLeft: Salvaged Stone Äxe: 2 Wood, 2 Stone", output);
-            Assert.DoesNotContain("AxeStone", output.Substring(output.LastIndexOf("> show inventory")));
+            Assert.DoesNotContain("HatchetStone", output.Substring(output.LastIndexOf("> show inventory")));
             Assert.Contains("(1, 3) Wood \"Wood\" x32", output);
             Assert.Equal(File.ReadAllText(Path.Combine(Repo, "src", "config", "Kindle.Salvage.yml")), File.ReadAllText(Path.Combine(run.Config, "Kindle.Salvage.yml")));
         }
@@ -86,7 +86,7 @@ namespace Kindle.Tests
                 w["stations"][1]["position"] = new JArray(100, 0, 0);
                 w["player"]["knownRecipes"] = new JArray("ShieldWood", "Bow", "HelmetBronze");
                 w["player"]["inventory"] = new JArray(Stack("ShieldWood", 0, true, false), Stack("Bow", 1, true, true), Stack("HelmetBronze", 2, true, true),
-                    Stack("AxeStone", 3, false, true), Stack("SwordIron", 4, false, false), Stack("HelmetBronze", 5, false, false));
+                    Stack("HatchetStone", 3, false, true), Stack("SwordIron", 4, false, false), Stack("HelmetBronze", 5, false, false));
             });
             string output = run.Run("mod favourite ShieldWood\n" + Tab + string.Concat(Enumerable.Range(0, 6).Select(i => "show tooltip " + i + "\n")) + "quit\n", "--world", world);
             string[] shown = output.Split('\n').Where(l => l.StartsWith("tooltip: ")).Select(l => l.Split(" | ")[0]).ToArray();

@@ -32,7 +32,7 @@ namespace KindleHost
   click NAME [right]        click the active object named NAME
   wheel NAME up|down        turn the mouse wheel over the active object named NAME
   type TEXT | typein NAME TEXT    type into the focused text field / the field named NAME
-  key KEY[+KEY...]          hold those keys for one frame (Unity KeyCode names)
+  key KEY[+KEY...] [CMD]    hold those keys for one frame (Unity KeyCode names), or while CMD runs
   pad BUTTON | gamepad on|off     press a game button for one frame / gamepad is the input
   craft                     press the Craft button
   use NAME [alt] | hoverobj NAME  use an object (alt: with Alt) / print its hover text
@@ -114,9 +114,14 @@ namespace KindleHost
                     field.text = rest.Substring(a[0].Length).Trim();
                     break;
                 case "key":
-                    foreach (string key in rest.Split('+')) Input.Press(Enum.Parse<KeyCode>(key.Trim(), true));
+                    foreach (string key in Arg(0).Split('+')) Input.Press(Enum.Parse<KeyCode>(key, true));
+                    if (a.Length > 1) return Do(rest.Substring(a[0].Length).Trim());
                     break;
-                case "pad": ZInput.Press(Arg(0)); break;
+                case "pad":
+                    // Pressed for a frame, then released for one, so the next press is a new one.
+                    ZInput.Press(Arg(0));
+                    Frames(1);
+                    break;
                 case "gamepad": ZInput.s_gamepadActive = On(Arg(0)); break;
                 case "craft": Click(Gui.m_craftButton.gameObject, InputButton.Left); break;
                 case "use":

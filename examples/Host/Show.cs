@@ -100,7 +100,7 @@ namespace KindleHost
             GameObject root = Hud.instance ? Hud.instance.m_rootObject : null;
             Transform panel = root ? root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "Kindle_tracker") : null;
             if (!panel || !panel.gameObject.activeInHierarchy) { Console.WriteLine("tracker: hidden"); return; }
-            Console.WriteLine("tracker: shown");
+            Console.WriteLine("tracker: shown, background " + Hex(panel.GetComponent<Image>().color));
             foreach (TMP_Text text in panel.GetComponentsInChildren<TMP_Text>())
                 Console.WriteLine("  " + text.name + ": " + Flat(text.text) + "  [size " + text.fontSize.ToString("0.##") + " " + Hex(text.color)
                                   + (text.font ? " font " + text.font.name : "") + "]");
@@ -156,6 +156,7 @@ namespace KindleHost
                 string line = definition + " = " + (value.Length > 60 ? value.Substring(0, 60) + "... (" + value.Length + " chars)" : value);
                 if (CyribexConfig.TryGetMetadata(entry, out ConfigMetadata meta)) line += "  [" + meta.Scope + ", " + meta.Decision.Source + "]";
                 if (entry.Description.Tags.OfType<ConfigurationManagerAttributes>().Any(t => t.Browsable == false)) line += " (hidden)";
+                if (entry.Description.Tags.OfType<ConfigurationManagerAttributes>().Any(t => t.ReadOnly == true)) line += " (read-only)";
                 Console.WriteLine(line);
             }
         }

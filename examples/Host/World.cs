@@ -29,6 +29,8 @@ namespace KindleHost
     {
         public string Name, Item, Station, RepairStation;
         public int Amount = 1, SortWeight = 100;
+        /// <summary>Any one of the resources is enough.</summary>
+        public bool OnlyOne;
         public List<ResourceDef> Resources = new List<ResourceDef>();
     }
 
@@ -139,6 +141,7 @@ namespace KindleHost
                 recipe.m_craftingStation = d.Station != null ? stationPrefabs[d.Station] : null;
                 recipe.m_repairStation = d.RepairStation != null ? stationPrefabs[d.RepairStation] : null;
                 recipe.m_listSortWeight = d.SortWeight;
+                recipe.m_requireOnlyOneIngredient = d.OnlyOne;
                 recipe.m_resources = d.Resources.Select(r => new Piece.Requirement
                     { m_resItem = Prefab(r.Item), m_amount = r.Amount, m_amountPerLevel = r.PerLevel, m_upgraderResource = r.Upgrader }).ToArray();
                 db.m_recipes.Add(recipe);

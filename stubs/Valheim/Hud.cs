@@ -43,6 +43,9 @@ public class Hud : MonoBehaviour
         star.transform.SetParent(piece.transform, false);
         piece.AddComponent<BuildUiPieceButton>().m_favoriteStar = star;
         m_buildUi.m_pieceButtonPrefab = piece;
+        // The game's own text fonts, loaded with its HUD.
+        foreach (string font in new[] { "Valheim-AveriaSansLibre", "Valheim-AveriaSerifLibre", "Valheim-Norsebold" })
+            ScriptableObject.CreateInstance<TMPro.TMP_FontAsset>().name = font;
     }
 
     private void OnDestroy() { if (instance == this) instance = null; }
