@@ -109,6 +109,16 @@ namespace Kindle.Tests
         }
 
         [Fact]
+        public void Batch_ACraftUnderWayMakesItsPressedAmount_WhenAnotherRecipeIsSelected()
+        {
+            string output = HostRun.Once(Open + "select 3\ntypein field 10\ncraft\nframes 30\nselect 1\nframes 200\nshow inventory\nquit\n");
+            // Ten hammers, though the Crude bow selected meanwhile fits only two.
+            Assert.Contains("Wood \"Wood\" x50", output);
+            Assert.DoesNotContain("Stone \"Stone\"", output);
+            Assert.Equal(1 + 10, Count(output, "Hammer \"Hammer\" x1"));
+        }
+
+        [Fact]
         public void Tracker_PinShowsHaveNeed_StoredForCharacter_CraftingCountsDownAndUnpins()
         {
             string output = HostRun.Once(Open + "select 3\ntypein field 2\nright 3\nshow hud\nclose\nshow tracker\nshow data\n"

@@ -65,9 +65,10 @@ namespace Kindle.Tests
         [InlineData(true, false, null, 0, true, "$forge", null, 0, false)]       // no station
         [InlineData(true, false, "$forge", 2, true, "$forge", "$bench", 0, true)]  // made here, repaired elsewhere
         [InlineData(true, false, "$bench", 2, true, "$forge", "$bench", 0, true)]
-        [InlineData(true, false, "$bench", 2, true, "$forge", null, 0, false)]   // neither made nor repaired here
+        [InlineData(true, false, "$bench", 2, true, "$forge", null, 1, false)]   // neither made nor repaired here
+        [InlineData(true, false, "$bench", 2, true, "$forge", null, 0, true)]    // made at an earlier world level: any station
         [InlineData(true, false, "$forge", 1, true, "$forge", null, 0, false)]   // station level below the recipe's
-        [InlineData(true, false, "$forge", 2, true, "$forge", null, 2, false)]   // from a higher world level
+        [InlineData(true, false, "$forge", 2, true, "$forge", null, 2, true)]    // newer than the world: not refused
         public void RepairRule_Qualifies(bool repairable, bool noCost, string station, int level, bool recipe, string crafting, string repair, int itemWorld, bool expected)
         {
             var facts = new RepairFacts

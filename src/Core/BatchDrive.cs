@@ -42,13 +42,13 @@ namespace ZalraRia.Kindle.Core
         }
 
         /// <summary>
-        /// Just before the game crafts: the craft makes the amount driven (or the amount pressed,
-        /// if driving stopped meanwhile), and the game's values come back once it is done.
+        /// Just before the game crafts: the craft makes the amount its press started with (else the
+        /// amount driven), and the game's values come back once it is done.
         /// </summary>
         public static void Restore(InventoryGui gui)
         {
             if (!gui || !ReferenceEquals(gui, owner)) return;
-            if (!driving && started > 0) Drive(gui, started);
+            if (started > 0) Drive(gui, started);
             putBackAfterCraft = driving;
         }
 

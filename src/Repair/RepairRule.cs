@@ -20,17 +20,17 @@ namespace ZalraRia.Kindle.Repair
     {
         /// <summary>
         /// Under the no-cost cheat any repairable item qualifies. Otherwise the open station must be
-        /// the one the recipe makes it at or repairs it at, at the recipe's level or higher, and the
-        /// item no newer than the world.
+        /// the one the recipe makes it at or repairs it at (any station for an item made at an
+        /// earlier world level), at the recipe's level or higher.
         /// </summary>
         public static bool Qualifies(ref RepairFacts facts)
         {
             if (!facts.CanBeRepaired) return false;
             if (facts.NoCost) return true;
             if (!facts.HasRecipe || string.IsNullOrEmpty(facts.Station)) return false;
-            return (facts.Station == facts.CraftingStation || facts.Station == facts.RepairStation)
-                && facts.StationLevel >= facts.MinStationLevel
-                && facts.ItemWorldLevel <= facts.GameWorldLevel;
+            return (facts.Station == facts.CraftingStation || facts.Station == facts.RepairStation
+                    || facts.ItemWorldLevel < facts.GameWorldLevel)
+                && facts.StationLevel >= facts.MinStationLevel;
         }
     }
 
