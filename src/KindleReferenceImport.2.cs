@@ -131,9 +131,9 @@ public sealed class KindleReferenceImport : System.IDisposable
                     : source.IsEnum && Enum.TryParse(source, pair.Value, true, out var enumValue) ? enumValue
                     : source.IsEnum ? setting.DefaultValue : TomlTypeConverter.ConvertToValue(pair.Value, source);
                 var normalized = IsShortcut(setting) ? value : setting.NormalizeBoxed(value);
-                // Invariant culture keeps decimals in the same form as the cfg text, so a value
-                // only appears as normalized when it really changed.
-                var text = IsShortcut(setting) ? ((KeyboardShortcut)normalized).Serialize() : Convert.ToString(normalized, CultureInfo.InvariantCulture) ?? "";
+                // Invariant culture keeps decimals, and the cfg form keeps booleans lower-case, as in
+                // the cfg text, so a value only appears as normalized when it really changed.
+                var text = IsShortcut(setting) ? ((KeyboardShortcut)normalized).Serialize() : normalized is bool ? TomlTypeConverter.ConvertToString(normalized, source) : Convert.ToString(normalized, CultureInfo.InvariantCulture) ?? "";
                 if (text != pair.Value) normalizations.Add(pair.Key + ": " + pair.Value + " -> " + text + " (normalized)");
                 accepted.Add(new(pair.Key, text));
             }

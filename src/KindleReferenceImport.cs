@@ -128,9 +128,9 @@ internal static class KindleAlmanac
             "com.cyribex.kindle",
             Cyribex.Crucible.ConfigScope.Client,
             requiresHost: true);
-        // Solo sessions are refused even when the decision allows the change, as are decisions
-        // needing a server amendment. Apply therefore only proceeds in a hosted role.
-        if (Cyribex.Crucible.Plugin.Session.Role == SessionRole.Solo || !decision.Allowed || decision.RequiresServerAmendment) throw new InvalidOperationException("Apply this import on the authority machine; this client cannot replace server-controlled configuration.");
+        // Decisions that refuse the change or need a server amendment are refused, so Apply
+        // proceeds only on the authority machine (solo or host).
+        if (!decision.Allowed || decision.RequiresServerAmendment) throw new InvalidOperationException("Apply this import on the authority machine; this client cannot replace server-controlled configuration.");
     }
     /// <summary>
     /// The limit counts encoded UTF-8 bytes rather than characters, matching the read-side cap.

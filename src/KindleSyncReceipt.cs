@@ -21,11 +21,11 @@ namespace ZalraRia.Kindle.Runtime
             server = network != null && !network.IsServer() ? network.GetServerRPC() : null;
             epoch = "";
             world = 0L;
-            // Fields stay cleared on a host, a dropped connection or an unready registry, and the
-            // first read of CurrentGeneration then adopts the session.
+            // Fields stay cleared on a host, a dropped connection, an unready registry or a world id
+            // not yet assigned, and the first read of CurrentGeneration then adopts the session.
             if (server == null || server.IsConnected() == false || CrucibleRegistryPlugin.IsReady == false) return;
             SessionSnapshot session = CrucibleRegistryPlugin.Session;
-            if (session.Role != SessionRole.Remote || string.IsNullOrEmpty(session.SessionId)) return;
+            if (session.Role != SessionRole.Remote || string.IsNullOrEmpty(session.SessionId) || session.WorldId == 0L) return;
             epoch = session.SessionId;
             world = session.WorldId;
         }

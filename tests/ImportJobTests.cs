@@ -20,7 +20,7 @@ namespace Kindle.Tests
         }
 
         [Fact]
-        public void Import_PreviewsOnce_RefusesOnSolo_AppliesOnAHostWithBackupsAndSalvageFiles()
+        public void Import_PreviewsOnce_RefusesOnARemoteClient_AppliesSoloWithBackupsAndSalvageFiles()
         {
             var run = WithOpenKeep("[3. Salvage]\nReturn Fraction = 0.75\n[12. Recipe List]\nUnknown Key = 3\n");
             File.WriteAllText(Path.Combine(run.Config, "OpenKeep.Salvage.yml"), "exclude: [Bow]\n");
@@ -33,10 +33,10 @@ namespace Kindle.Tests
                 Assert.Matches("Source SHA256: [0-9A-F]{64}; target SHA256: [0-9A-F]{64}", preview);
                 Assert.Contains("Return Fraction = 0.5\n", File.ReadAllText(run.ConfigFile));
 
-                Assert.Contains("Import stopped: InvalidOperationException: Apply this import on the authority machine", host.Send("set Import.Apply OpenKeep true\n"));
+                Assert.Contains("Import stopped: InvalidOperationException: Apply this import on the authority machine", host.Send("role remote\nset Import.Apply OpenKeep true\n"));
                 Assert.Empty(Backups(run));
 
-                Assert.Contains("Applied 1 settings; target backup: True", host.Send("role host\nset Import.Apply OpenKeep true\n"));
+                Assert.Contains("Applied 1 settings; target backup: True", host.Send("role solo\nset Import.Apply OpenKeep true\n"));
             }
             Assert.Contains("Return Fraction = 0.75\n", File.ReadAllText(run.ConfigFile));
             Assert.Single(Directory.GetFiles(run.Config, "com.cyribex.kindle.cfg.import-*.bak"));

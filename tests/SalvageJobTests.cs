@@ -62,15 +62,14 @@ namespace Kindle.Tests
         }
 
         [Fact]
-        public void Salvage_EditorSavesCheckedTextWithABackup_RefusesBadTextAndSolo()
+        public void Salvage_EditorSavesCheckedTextWithABackup_RefusesBadText()
         {
             var run = new HostRun();
             string good = Path.Combine(run.Config, "good.txt"), bad = Path.Combine(run.Config, "bad.txt");
             File.WriteAllText(good, "exclude: [Bow]\n");
             File.WriteAllText(bad, "exclude: [Bow\n");
-            string output = run.Run("frames 5\nedit Kindle.Salvage.yml " + good + "\nrole host\nframes 5\nedit Kindle.Salvage.yml " + bad
+            string output = run.Run("frames 5\nedit Kindle.Salvage.yml " + bad
                 + "\nedit Kindle.Salvage.yml " + good + "\n" + Tab + "show tooltip 0\nquit\n");
-            Assert.Contains("Apply this import on the authority machine", output);
             Assert.Contains("edit Kindle.Salvage.yml: refused: Kindle.Salvage.yml: line 2", output);
             Assert.Contains("edit Kindle.Salvage.yml: saved", output);
             Assert.Contains("tooltip: Crude bow / <color=#FF6A5A>The salvage rules exclude this item.", output);

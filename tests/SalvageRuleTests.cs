@@ -2,8 +2,11 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using ZalraRia.Cyribex.Crucible;
+using ZalraRia.Kindle.Runtime;
 using ZalraRia.Kindle.Runtime.Salvage;
 using ZalraRia.Kindle.Salvage;
+using CruciblePlugin = ZalraRia.Cyribex.Crucible.Plugin;
 
 namespace Kindle.Tests
 {
@@ -78,6 +81,30 @@ namespace Kindle.Tests
             FractionOverride bows = Assert.Single(model.Fractions);
             Assert.True(bows.Matches(Item("Bow")));
             Assert.Equal(0.25f, bows.Fraction);
+        }
+
+        [Fact]
+        public void SyncReceipt_ObservedBeforeTheWorldIdIsAssigned_ReportsTheCompleteSession()
+        {
+            var crucible = new GameObject("crucible");
+            crucible.AddComponent<CruciblePlugin>();
+            var net = new GameObject("net").AddComponent<ZNet>();
+            net.m_isServer = false;
+            try
+            {
+                CruciblePlugin.SetSession(SessionRole.Remote, 0L, "s", false);
+                var receipt = new KindleSyncReceipt();
+                receipt.Observe();
+                CruciblePlugin.SetSession(SessionRole.Remote, 7L, "s", false);
+                Assert.Equal(CruciblePlugin.Session.Generation, receipt.CurrentGeneration);
+            }
+            finally
+            {
+                CruciblePlugin.SetSession(SessionRole.Solo, 0L, "", false);
+                Object.Destroy(net.gameObject);
+                Object.Destroy(crucible);
+                Engine.Frame(0f);
+            }
         }
 
         private static ItemDrop.ItemData Item(string name) => new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = name } };
