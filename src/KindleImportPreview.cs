@@ -84,7 +84,7 @@ public sealed class KindleImportResult
     public override string ToString() => string.Join("\n", new[] { "Applied " + Written.ToString() + " settings; config backup " + (BackedUp ? "created" : "no config changes") }.Concat(Messages).Concat(Backups.Select(p => "Backup: " + p)).Concat(new[] { "Source SHA256: " + SourceSha256, "Target SHA256: " + TargetSha256 }));
 }
 
-internal static class KindleAlmanac
+internal static class KindleConfigFiles
 {
     internal const int MaxBytes = 1048576;
     /// <summary>

@@ -145,7 +145,7 @@ public sealed class KindleReferenceImport : System.IDisposable
         // A salvage file is keyed by its Kindle destination, so its imported text replaces any
         // existing target file with that name when the full set is checked.
         foreach (var source in sources.Where(p => p.Key != SourcePath)) allYaml[Destination(source.Key)] = ImportedText(source.Key, source.Value);
-        if (allYaml.Count != 0) { var model = new Runtime.Salvage.SalvageModel(); model.LoadAll(KindleAlmanac.Ordered(allYaml)); errors.AddRange(model.Errors); }
+        if (allYaml.Count != 0) { var model = new Runtime.Salvage.SalvageModel(); model.LoadAll(KindleConfigFiles.Ordered(allYaml)); errors.AddRange(model.Errors); }
         // This snapshot is taken before the final-binding check, so it never holds a shortcut
         // collision that comes from the current Binding Overrides text.
         var errorArray = errors.ToArray();
@@ -172,10 +172,10 @@ public sealed class KindleReferenceImport : System.IDisposable
         var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase); var hashes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // Hashing before and after the read rejects a file that changed while it was being read,
         // so the text and the hash recorded with it always describe the same bytes.
-        foreach (var file in files) { var before = KindleAlmanac.FileHash(file); var text = KindleAlmanac.ReadText(file); if (KindleAlmanac.FileHash(file) != before) throw new System.InvalidOperationException("Source changed while preparing the import."); result.Add(file, text); hashes.Add(file, before); }
-        hash = KindleAlmanac.SetHash(hashes); return result;
+        foreach (var file in files) { var before = KindleConfigFiles.FileHash(file); var text = KindleConfigFiles.ReadText(file); if (KindleConfigFiles.FileHash(file) != before) throw new System.InvalidOperationException("Source changed while preparing the import."); result.Add(file, text); hashes.Add(file, before); }
+        hash = KindleConfigFiles.SetHash(hashes); return result;
     }
-    private Dictionary<string, string> ReadTargetYaml() => System.IO.Directory.GetFiles(BepInEx.Paths.ConfigPath, "Kindle.Salvage*.yml").ToDictionary(p => p, KindleAlmanac.ReadText, StringComparer.OrdinalIgnoreCase);
+    private Dictionary<string, string> ReadTargetYaml() => System.IO.Directory.GetFiles(BepInEx.Paths.ConfigPath, "Kindle.Salvage*.yml").ToDictionary(p => p, KindleConfigFiles.ReadText, StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// Every "OpenKeep." in the file name is replaced. For example, OpenKeep.Salvage.Tools.yml
     /// becomes Kindle.Salvage.Tools.yml.
@@ -188,12 +188,12 @@ public sealed class KindleReferenceImport : System.IDisposable
             .Select(k => new KeyValuePair<string, string>(k.Section.Length + ":" + k.Section + k.Key.Length + ":" + k.Key, TomlTypeConverter.ConvertToString(config[k].BoxedValue, config[k].SettingType))).ToList();
         // The hash covers the parsed values, the raw config bytes and the target YAML set, so any
         // change to these between preview and apply is detected.
-        rows.Add(new("config-bytes", KindleAlmanac.FileHash(config.ConfigFilePath))); rows.Add(new("yaml-set", KindleAlmanac.SetHash(ReadTargetYaml()))); return KindleAlmanac.SetHash(rows);
+        rows.Add(new("config-bytes", KindleConfigFiles.FileHash(config.ConfigFilePath))); rows.Add(new("yaml-set", KindleConfigFiles.SetHash(ReadTargetYaml()))); return KindleConfigFiles.SetHash(rows);
     }
     private void Admission(KindleImportPreview document, bool target = true)
     {
         Check(); if (document == null || !ReferenceEquals(document.Owner, this)) throw new System.ArgumentException("Preview belongs to another Kindle importer.");
-        KindleAlmanac.Authority();
+        KindleConfigFiles.Authority();
         if (Cyribex.Plugin.Session.Generation != document.Generation) throw new System.InvalidOperationException("Session changed; preview again.");
         ReadSources(out var source); if (source != document.SourceSha256) throw new System.InvalidOperationException("Source files changed; preview again.");
         // CopyYaml changes the target itself, so it passes false here and tracks the target hash
@@ -310,11 +310,11 @@ public sealed class KindleReferenceImport : System.IDisposable
         {
             var path = owner.config.ConfigFilePath; var directory = System.IO.Path.GetDirectoryName(path)!;
             var pattern = System.IO.Path.GetFileName(path) + ".import-*.bak"; var before = System.IO.Directory.GetFiles(directory, pattern);
-            var hash = KindleAlmanac.FileHash(path); target.Backup();
+            var hash = KindleConfigFiles.FileHash(path); target.Backup();
             var created = System.IO.Directory.GetFiles(directory, pattern).Except(before, StringComparer.OrdinalIgnoreCase).ToArray();
             // Exactly one new backup file must appear, with the hash taken just before it was
             // made. Anything else counts as unverified.
-            if (created.Length != 1 || KindleAlmanac.FileHash(created[0]) != hash) throw new System.IO.IOException("The exact target backup could not be verified.");
+            if (created.Length != 1 || KindleConfigFiles.FileHash(created[0]) != hash) throw new System.IO.IOException("The exact target backup could not be verified.");
             Backups.Add(created[0]);
         }
         private bool backupRequested, written;
@@ -344,15 +344,15 @@ public sealed class KindleReferenceImport : System.IDisposable
             // starts.
             Admission(document, false); if (TargetHash() != start) throw new System.InvalidOperationException("Target changed during YAML import.");
             var dest = Destination(source.Key); var content = ImportedText(source.Key, source.Value);
-            var previous = System.IO.File.Exists(dest) ? KindleAlmanac.ReadText(dest) : null; var temp = KindleAlmanac.Temporary(dest, content); string? backup = null;
+            var previous = System.IO.File.Exists(dest) ? KindleConfigFiles.ReadText(dest) : null; var temp = KindleConfigFiles.Temporary(dest, content); string? backup = null;
             try
             {
                 Admission(document, false); if (TargetHash() != start) throw new System.InvalidOperationException("Target changed at YAML publication.");
                 // An existing destination is swapped out with a backup. A new file is simply moved
                 // into place.
-                if (previous != null) { backup = KindleAlmanac.Backup(dest); System.IO.File.Replace(temp, dest, backup); backups.Add(backup); }
+                if (previous != null) { backup = KindleConfigFiles.Backup(dest); System.IO.File.Replace(temp, dest, backup); backups.Add(backup); }
                 else System.IO.File.Move(temp, dest);
-                if (KindleAlmanac.ReadText(dest) != content) throw new System.IO.IOException("Imported YAML verification failed; backup: " + backup);
+                if (KindleConfigFiles.ReadText(dest) != content) throw new System.IO.IOException("Imported YAML verification failed; backup: " + backup);
                 // The baseline moves forward because this copy changed the YAML set.
                 start = TargetHash(); report.Add("Copied " + System.IO.Path.GetFileName(dest) + (backup != null ? " (existing target backed up)" : " (new target; no previous bytes)"));
             }

@@ -181,25 +181,25 @@ namespace ZalraRia.Kindle.Runtime.Salvage
                     throw new InvalidOperationException("Current-session salvage content is not ready.");
                 return current;
             }
-            return KindleAlmanac.ReadText(Path.Combine(Paths.ConfigPath, name));
+            return KindleConfigFiles.ReadText(Path.Combine(Paths.ConfigPath, name));
         }
         private static Dictionary<string, string> DiskDocuments()
         {
             return Directory.GetFiles(Paths.ConfigPath, "Kindle.Salvage*.yml")
                 .ToDictionary(path => Path.GetFileName(path),
-                    path => KindleAlmanac.ReadText(path), StringComparer.OrdinalIgnoreCase);
+                    path => KindleConfigFiles.ReadText(path), StringComparer.OrdinalIgnoreCase);
         }
         private static IReadOnlyList<string> ValidateDocument(string name, string text)
         {
             DocumentOwner();
             // Limit is 1048576 UTF-8 bytes, not characters; null text gets the same message.
-            if (text == null || System.Text.Encoding.UTF8.GetByteCount(text) > 1048576)
+            if (text == null || System.Text.Encoding.UTF8.GetByteCount(text) > KindleConfigFiles.MaxBytes)
                 return new[] { "Salvage text exceeds 1 MiB." };
             var docs = Cyribex.Crucible.Plugin.Session.Role == SessionRole.Remote ? Files.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase) : DiskDocuments();
             if (!docs.ContainsKey(name)) return new[] { "The registered salvage file no longer exists." };
             docs[name] = text;
             var model = new SalvageModel();
-            model.LoadAll(KindleAlmanac.Ordered(docs));
+            model.LoadAll(KindleConfigFiles.Ordered(docs));
             // On clients validation always reports at least one error, so ApplyDocument never
             // writes there.
             if (Cyribex.Crucible.Plugin.Session.Role == SessionRole.Remote)
@@ -208,7 +208,7 @@ namespace ZalraRia.Kindle.Runtime.Salvage
         }
         private static bool ApplyDocument(string name, string original, string text)
         {
-            DocumentOwner(); KindleAlmanac.Authority();
+            DocumentOwner(); KindleConfigFiles.Authority();
             long session = Cyribex.Crucible.Plugin.Session.Generation;
             var before = DiskDocuments();
             // The editor's original text must match disk exactly, so an edit based on stale
@@ -218,20 +218,20 @@ namespace ZalraRia.Kindle.Runtime.Salvage
             if (ValidateDocument(name, text).Count > 0) return false;
             // The hash covers every salvage file; it is compared again after temp and backup exist
             // to catch any file added, removed or changed meanwhile.
-            string beforeHash = KindleAlmanac.SetHash(before);
+            string beforeHash = KindleConfigFiles.SetHash(before);
             string path = Path.Combine(Paths.ConfigPath, name);
-            string temp = KindleAlmanac.Temporary(path, text);
-            string backup = KindleAlmanac.Backup(path);
+            string temp = KindleConfigFiles.Temporary(path, text);
+            string backup = KindleConfigFiles.Backup(path);
             bool written = false;
             try
             {
-                DocumentOwner(); KindleAlmanac.Authority();
-                if (Cyribex.Crucible.Plugin.Session.Generation != session || KindleAlmanac.SetHash(DiskDocuments()) != beforeHash)
+                DocumentOwner(); KindleConfigFiles.Authority();
+                if (Cyribex.Crucible.Plugin.Session.Generation != session || KindleConfigFiles.SetHash(DiskDocuments()) != beforeHash)
                     throw new InvalidOperationException("Salvage file-set or session changed during this edit.");
                 // File.Replace moves the temp file over the target and keeps the previous content
                 // as the backup.
                 File.Replace(temp, path, backup); written = true;
-                if (KindleAlmanac.ReadText(path) != text)
+                if (KindleConfigFiles.ReadText(path) != text)
                     throw new IOException("Salvage publication did not retain the requested text.");
                 Reload();
                 // Writing alone is not success; the reload must accept the set and expose exactly
@@ -246,10 +246,10 @@ namespace ZalraRia.Kindle.Runtime.Salvage
                 {
                     try
                     {
-                        DocumentOwner(); KindleAlmanac.Authority();
+                        DocumentOwner(); KindleConfigFiles.Authority();
                         // Rollback runs only while the session is unchanged and the file still
                         // holds this edit's text, so a later write is never overwritten.
-                        if (Cyribex.Crucible.Plugin.Session.Generation != session || KindleAlmanac.ReadText(path) != text)
+                        if (Cyribex.Crucible.Plugin.Session.Generation != session || KindleConfigFiles.ReadText(path) != text)
                             throw new InvalidOperationException("Current authority/content changed; rollback refused.");
                         // The backup is copied rather than used directly, because File.Replace
                         // consumes its source and the backup must survive for manual recovery.
