@@ -17,7 +17,7 @@ public sealed class KindleReferenceImport : System.IDisposable
     private readonly BepInEx.Configuration.ConfigFile config;
     private readonly BepInEx.Configuration.ConfigEntry<string> marker;
     private readonly BepInEx.Configuration.ConfigEntry<bool> apply, preview;
-    private readonly BepInEx.Configuration.ConfigEntry<string> choices;
+    private readonly BepInEx.Configuration.ConfigEntry<string> overrides;
     private readonly Dictionary<string, Config.KindleSetting> mappings = new(StringComparer.Ordinal);
     private readonly Cyribex.ConfigConverter converter;
     private readonly Cyribex.CyribexLog log;
@@ -34,7 +34,7 @@ public sealed class KindleReferenceImport : System.IDisposable
         marker = Cyribex.CyribexConfig.BindHidden(config, "Import", "Imported Sources", "", "Managed by Kindle.");
         preview = Cyribex.CyribexConfig.Bind(config, "Import", "Preview OpenKeep", false, "Write a preview report without changing any source or target settings. Resets after running.");
         apply = Cyribex.CyribexConfig.Bind(config, "Import", "Apply OpenKeep", false, "Apply the previewed reference settings with a target backup. Source files remain intact. Resets after running.");
-        choices = Cyribex.CyribexConfig.Bind(config, "Import", "Binding Overrides", "", "Replacement shortcuts as Section.Key=value, separated by semicolons, for collisions shown by Preview.");
+        overrides = Cyribex.CyribexConfig.Bind(config, "Import", "Binding Overrides", "", "Replacement shortcuts as Section.Key=value, separated by semicolons, for collisions shown by Preview.");
         foreach (var setting in Config.KindleSettings.All)
         {
             var section = setting.Section == "Recipe List" ? "12. Recipe List" : setting.Section == "Batch Crafting" ? "10. Batch Crafting" : setting.Section == "Recipe Tracker" ? "13. Recipe Tracker" : setting.Section == "Salvage" ? "3. Salvage" : setting.Section == "Cart Workbench" ? "6. Carts" : "";
@@ -50,7 +50,7 @@ public sealed class KindleReferenceImport : System.IDisposable
         registration = Cyribex.CyribexConversion.Register(new("kindle.openkeep","com.cyribex.kindle","milkyteam.openkeep","OpenKeep",
             () => !disposed && (System.IO.File.Exists(SourcePath) || System.IO.Directory.GetFiles(BepInEx.Paths.ConfigPath, "OpenKeep.Salvage*.yml").Length != 0),
             () => Preview(),
-            (document, resolutions, backup) => { if (!backup) throw new System.InvalidOperationException("Kindle import requires a backup."); var configOverrides = new Dictionary<string, string>(StringComparer.Ordinal); var salvageOverrides = new Dictionary<string, string>(StringComparer.Ordinal); foreach (var resolution in resolutions) if (resolution.Key.StartsWith("binding:", StringComparison.Ordinal)) salvageOverrides.Add(resolution.Key[8..], resolution.Value); else if (Config.KindleSettings.All.Any(s => s.Id == resolution.Key && IsShortcut(s)) && !mappings.ContainsKey(resolution.Value)) salvageOverrides.Add(resolution.Key, resolution.Value); else configOverrides.Add(resolution.Key, resolution.Value); return Apply(document as KindleImportPreview ?? throw new System.ArgumentException("Wrong Kindle import preview."), configOverrides, salvageOverrides); }));
+            (document, resolutions, backup) => { if (!backup) throw new System.InvalidOperationException("Kindle import requires a backup."); var configOverrides = new Dictionary<string, string>(StringComparer.Ordinal); var bindingOverrides = new Dictionary<string, string>(StringComparer.Ordinal); foreach (var resolution in resolutions) if (resolution.Key.StartsWith("binding:", StringComparison.Ordinal)) bindingOverrides.Add(resolution.Key[8..], resolution.Value); else if (Config.KindleSettings.All.Any(s => s.Id == resolution.Key && IsShortcut(s)) && !mappings.ContainsKey(resolution.Value)) bindingOverrides.Add(resolution.Key, resolution.Value); else configOverrides.Add(resolution.Key, resolution.Value); return Apply(document as KindleImportPreview ?? throw new System.ArgumentException("Wrong Kindle import preview."), configOverrides, bindingOverrides); }));
     }
     public string SourcePath => System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "milkyteam.openkeep.cfg");
     private void Check()
@@ -126,14 +126,14 @@ public sealed class KindleReferenceImport : System.IDisposable
             if (settings.IsLocked(setting) || resolved.Source is Cyribex.ConfigValueSource.Server or Cyribex.ConfigValueSource.FileServer) { skipped.Add(pair.Key + ": target is locked or server-provided"); continue; }
             try
             {
-                var source = setting.ValueType; var value = IsShortcut(setting)
+                var type = setting.ValueType; var value = IsShortcut(setting)
                     ? KeyboardShortcut.Deserialize(pair.Value)
-                    : source.IsEnum && Enum.TryParse(source, pair.Value, true, out var enumValue) ? enumValue
-                    : source.IsEnum ? setting.DefaultValue : TomlTypeConverter.ConvertToValue(pair.Value, source);
+                    : type.IsEnum && Enum.TryParse(type, pair.Value, true, out var enumValue) ? enumValue
+                    : type.IsEnum ? setting.DefaultValue : TomlTypeConverter.ConvertToValue(pair.Value, type);
                 var normalized = IsShortcut(setting) ? value : setting.NormalizeBoxed(value);
                 // Invariant culture keeps decimals, and the cfg form keeps booleans lower-case, as in
                 // the cfg text, so a value only appears as normalized when it really changed.
-                var text = IsShortcut(setting) ? ((KeyboardShortcut)normalized).Serialize() : normalized is bool ? TomlTypeConverter.ConvertToString(normalized, source) : Convert.ToString(normalized, CultureInfo.InvariantCulture) ?? "";
+                var text = IsShortcut(setting) ? ((KeyboardShortcut)normalized).Serialize() : normalized is bool ? TomlTypeConverter.ConvertToString(normalized, type) : Convert.ToString(normalized, CultureInfo.InvariantCulture) ?? "";
                 if (text != pair.Value) normalizations.Add(pair.Key + ": " + pair.Value + " -> " + text + " (normalized)");
                 accepted.Add(new(pair.Key, text));
             }
@@ -148,19 +148,19 @@ public sealed class KindleReferenceImport : System.IDisposable
         if (allYaml.Count != 0) { var model = new Runtime.Salvage.SalvageModel(); model.LoadAll(KindleConfigFiles.Ordered(allYaml)); errors.AddRange(model.Errors); }
         // This snapshot is taken before the final-binding check, so it never holds a shortcut
         // collision that comes from the current Binding Overrides text.
-        var errorArray = errors.ToArray();
+        var prepareErrors = errors.ToArray();
         try { ValidateFinalBindings(plan, ReadOverrides()); } catch (System.Exception error) { errors.Add(error.GetBaseException().Message); }
         // The previewed values are shown next to each target's current serialized value. Every
         // target id must match exactly one config key.
         var values = plan.Values.Select(v => new KindleImportValue(v.SourceId, v.TargetId, raw.First(p => p.Key == v.SourceId).Value, Convert.ToString(v.Value, CultureInfo.InvariantCulture) ?? "", config[config.Keys.Single(k => k.Section + "." + k.Key == v.TargetId)].GetSerializedValue()));
-        return new(this, plan, values, errors, errorArray, skipped, normalizations, sources, sourceHash, TargetHash(), Cyribex.Plugin.Session.Generation);
+        return new(this, plan, values, errors, prepareErrors, skipped, normalizations, sources, sourceHash, TargetHash(), Cyribex.Plugin.Session.Generation);
     }
     private System.Collections.Generic.Dictionary<string, string> ReadOverrides()
     {
         var result = new System.Collections.Generic.Dictionary<string, string>(StringComparer.Ordinal);
         // Items without '=' or with nothing before it are ignored. For a repeated key, the last
         // value wins.
-        foreach (var item in choices.Value.Split(';')) { var separator = item.IndexOf('='); if (separator > 0) result[item[..separator].Trim()] = item[(separator + 1)..].Trim(); }
+        foreach (var item in overrides.Value.Split(';')) { var separator = item.IndexOf('='); if (separator > 0) result[item[..separator].Trim()] = item[(separator + 1)..].Trim(); }
         return result;
     }
     private Dictionary<string, string> ReadSources(out string hash)
@@ -195,7 +195,7 @@ public sealed class KindleReferenceImport : System.IDisposable
         Check(); if (document == null || !ReferenceEquals(document.Owner, this)) throw new System.ArgumentException("Preview belongs to another Kindle importer.");
         KindleConfigFiles.Authority();
         if (Cyribex.Plugin.Session.Generation != document.Generation) throw new System.InvalidOperationException("Session changed; preview again.");
-        ReadSources(out var source); if (source != document.SourceSha256) throw new System.InvalidOperationException("Source files changed; preview again.");
+        ReadSources(out var sourceHash); if (sourceHash != document.SourceSha256) throw new System.InvalidOperationException("Source files changed; preview again.");
         // CopyYaml changes the target itself, so it passes false here and tracks the target hash
         // on its own.
         if (target && TargetHash() != document.TargetSha256) throw new System.InvalidOperationException("Target configuration or salvage files changed; preview again.");
@@ -254,7 +254,7 @@ public sealed class KindleReferenceImport : System.IDisposable
     private void ValidateFinalBindings(Cyribex.ConversionPreview plan, IReadOnlyDictionary<string, string> overrides)
     {
         var finals = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (var setting in Config.KindleSettings.All.Where(IsShortcut)) finals[setting.Id] = settingsEntry(setting).GetSerializedValue();
+        foreach (var setting in Config.KindleSettings.All.Where(IsShortcut)) finals[setting.Id] = SettingsEntry(setting).GetSerializedValue();
         // Only shortcut targets are replaced here. Non-shortcut plan values cannot collide.
         foreach (var value in plan.Values) if (finals.ContainsKey(value.TargetId)) finals[value.TargetId] = Convert.ToString(value.Value, CultureInfo.InvariantCulture) ?? "";
         foreach (var pair in overrides) if (finals.ContainsKey(pair.Key)) finals[pair.Key] = pair.Value;
@@ -283,7 +283,7 @@ public sealed class KindleReferenceImport : System.IDisposable
             foreach (var value in values)
             {
                 var setting = Config.KindleSettings.All.SingleOrDefault(s => s.Id == value.Key) ?? throw new System.ArgumentException("Unknown Kindle import target: " + value.Key);
-                var entry = owner.settingsEntry(setting);
+                var entry = owner.SettingsEntry(setting);
                 if (!Cyribex.CyribexConfig.TryGetMetadata(entry, out var meta) || meta.ProductId != "com.cyribex.kindle" || !meta.Decision.Allowed || meta.Decision.RequiresServerAmendment || owner.settings.IsLocked(setting)) throw new System.InvalidOperationException("An import target is now locked: " + value.Key);
                 var typed = entry.SettingType.IsInstanceOfType(value.Value) ? value.Value : TomlTypeConverter.ConvertToValue(Convert.ToString(value.Value, CultureInfo.InvariantCulture), entry.SettingType);
                 if (entry.Description.AcceptableValues != null && !entry.Description.AcceptableValues.IsValid(typed)) throw new System.ArgumentException("Invalid Kindle import target value: " + value.Key);
@@ -334,7 +334,7 @@ public sealed class KindleReferenceImport : System.IDisposable
             catch (System.Exception error) when (written) { throw new System.IO.IOException("Kindle settings were saved locally, but synchronization did not complete. Salvage files and the import marker were not updated; review synchronization before continuing.", error); }
         }
     }
-    private BepInEx.Configuration.ConfigEntryBase settingsEntry(Config.KindleSetting setting) => config[new(setting.Section, setting.Key)];
+    private BepInEx.Configuration.ConfigEntryBase SettingsEntry(Config.KindleSetting setting) => config[new(setting.Section, setting.Key)];
     private void CopyYaml(KindleImportPreview document, List<string> report, List<string> backups)
     {
         var start = TargetHash();
