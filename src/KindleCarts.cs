@@ -47,10 +47,10 @@ namespace ZalraRia.Kindle.Runtime
             // A settings change re-applies at once rather than waiting for the next scan.
             settings.Changed += OnSettingsChanged;
             patches = new Harmony("com.cyribex.kindle.carts");
-            Type[] probes = new Type[] { typeof(AwakePatch), typeof(InteractPatch), typeof(HoverPatch), typeof(LevelPatch) };
-            foreach (Type probe in probes)
+            Type[] patchTypes = new Type[] { typeof(AwakePatch), typeof(InteractPatch), typeof(HoverPatch), typeof(LevelPatch) };
+            foreach (Type patchType in patchTypes)
             {
-                patches.CreateClassProcessor(probe).Patch();
+                patches.CreateClassProcessor(patchType).Patch();
             }
         }
 

@@ -11,8 +11,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using C = ZalraRia.Kindle.Runtime.Salvage.SalvageChests;
-using K = ZalraRia.Kindle.Config.KindleSettings.Salvage;
 
 namespace ZalraRia.Kindle.Runtime
 {
@@ -146,7 +144,7 @@ namespace ZalraRia.Kindle.Runtime
             float now = Time.unscaledTime;
             if (wasActive && now < nextChestCheck) return false;
             nextChestCheck = now + 0.5f;
-            int stamp = C.Stamp();
+            int stamp = SalvageChests.Stamp();
             bool changed = wasActive && stamp != chestStamp;
             chestStamp = stamp;
             return changed;
@@ -157,7 +155,7 @@ namespace ZalraRia.Kindle.Runtime
             if (!initialized) return;
             // Chest and YAML ticking runs before the UI checks, so both keep running even when no
             // tab is drawn.
-            C.Tick();
+            SalvageChests.Tick();
             SalvageYaml.Tick();
             if (!Plugin.AllowsUi || Plugin.SteppedAside) return;
             Ensure(InventoryGui.instance);
@@ -297,7 +295,7 @@ namespace ZalraRia.Kindle.Runtime
                 if (SalvageInterop.ListedCell(Player.m_localPlayer, item)) AddRow(item, SalvageActions.WhyNot(item), null);
 
             // And once per chest, labelled with where it lives.
-            foreach (var entry in C.Items())
+            foreach (var entry in SalvageChests.Items())
             {
                 // An item reference already added is skipped, so an item reported under more than
                 // one chest keeps the first chest.
@@ -448,7 +446,7 @@ namespace ZalraRia.Kindle.Runtime
 
             // Chest rows go through the chest path. All other rows salvage from the player's own
             // inventory.
-            if (chestOf.TryGetValue(selected, out var chest)) C.Confirm(actor, chest, selected, whenDone);
+            if (chestOf.TryGetValue(selected, out var chest)) SalvageChests.Confirm(actor, chest, selected, whenDone);
             else SalvageActions.Confirm(actor, selected, whenDone);
             return false;
         }
@@ -462,7 +460,7 @@ namespace ZalraRia.Kindle.Runtime
             if (!Ready || !SalvageSettings.Enabled.Value || !InventoryGui.IsVisible() || UnifiedPopup.IsVisible() || instance.m_dragItem != null ||
                 !CyribexInput.Allows(InputContext.Character))
                 return;
-            if (!HotkeyRules.Pressed(CyribexInput.Chord(Plugin.Settings.Shortcut(K.SalvageKey)), CyribexInput.Typing,
+            if (!HotkeyRules.Pressed(CyribexInput.Chord(Plugin.Settings.Shortcut(KindleSettings.Salvage.SalvageKey)), CyribexInput.Typing,
                     key => Enum.TryParse<KeyCode>(key, out var code) && Input.GetKeyDown(code),
                     key => Enum.TryParse<KeyCode>(key, out var code) && (HotkeyRules.ReadsThroughGame(key) ? ZInput.GetKey(code) && Input.GetKey(code) : Input.GetKey(code))))
                 return;
@@ -569,7 +567,7 @@ namespace ZalraRia.Kindle.Runtime
             string blocked = SalvageRules.Blocker(player, item, inChest ? chest.GetInventory() : null);
             if (blocked == null && returns.Count == 0) blocked = SalvageWords.Nothing;
             if (blocked == null && !inChest && !SalvageInventory.Fits(player.GetInventory(), item, returns)) blocked = SalvageWords.NoFit;
-            if (blocked == null && inChest && C.Busy) blocked = SalvageWords.ChestWait;
+            if (blocked == null && inChest && SalvageChests.Busy) blocked = SalvageWords.ChestWait;
             instance.m_craftButton.interactable = blocked == null;
             KitTooltip.Set(instance.m_craftButton.gameObject, SalvageWords.Salvage, blocked ?? "");
         }
@@ -616,7 +614,7 @@ namespace ZalraRia.Kindle.Runtime
             tab = null;
             SalvageYaml.Shutdown();
             SalvageRarity.Shutdown();
-            C.Shutdown();
+            SalvageChests.Shutdown();
             selected = null;
             warning = null;
             warned.Clear();

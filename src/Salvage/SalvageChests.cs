@@ -132,7 +132,7 @@ namespace ZalraRia.Kindle.Runtime.Salvage
             return hash;
         }
 
-        // ---- selling ------------------------------------------------------------
+        // ---- salvaging ----------------------------------------------------------
 
         internal static void Confirm(Player player, Container chest, ItemDrop.ItemData item, Action afterwards)
         {
@@ -344,12 +344,12 @@ namespace ZalraRia.Kindle.Runtime.Salvage
                     {
                         // Dropped one unit ahead of and above the player. A failure is only logged
                         // and nothing is retried.
-                        Transform player_transform = player.transform;
+                        Transform playerTransform = player.transform;
                         ItemDrop dropped = ItemDrop.DropItem(
                             SalvageInventory.NewStack(entry.Item, count),
                             count,
-                            player_transform.position + player_transform.forward + player_transform.up,
-                            player_transform.rotation);
+                            playerTransform.position + playerTransform.forward + playerTransform.up,
+                            playerTransform.rotation);
                         if (dropped != null)
                         {
                             dropped.OnPlayerDrop();
