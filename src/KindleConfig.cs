@@ -54,7 +54,7 @@ namespace ZalraRia.Kindle.Runtime
                     .GetField("<Tags>k__BackingField",
                         System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                     ?.SetValue(nearbyDescription,
-                        ((object[])nearbyDescription.Tags).Concat(new object[] { nearbyTag }).ToArray());
+                        nearbyDescription.Tags.Concat(new object[] { nearbyTag }).ToArray());
 
                 // This entry is hidden and read-only. It is bound after the loop and so has no
                 // entry in the dictionaries, and Entry() rejects it.
@@ -311,9 +311,9 @@ namespace ZalraRia.Kindle.Runtime
                     case KindleSetting<int> n:
                         // For int and float settings, Minimum and Maximum become the accepted
                         // range the config manager enforces.
-                        entry = Bind(n, new AcceptableValueRange<int>((int)n.Minimum, (int)n.Maximum)); break;
+                        entry = Bind(n, new AcceptableValueRange<int>(n.Minimum, n.Maximum)); break;
                     case KindleSetting<float> f:
-                        entry = Bind(f, new AcceptableValueRange<float>((float)f.Minimum, (float)f.Maximum)); break;
+                        entry = Bind(f, new AcceptableValueRange<float>(f.Minimum, f.Maximum)); break;
                     case KindleSetting<string> s: entry = Bind(s, null); break;
                     case KindleSetting<RecipeView> rv: entry = Bind(rv, null); break;
                     case KindleSetting<TrackerFont> tf: entry = Bind(tf, null); break;

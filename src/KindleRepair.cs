@@ -46,7 +46,7 @@ namespace ZalraRia.Kindle.Runtime {
         /// <summary>
         /// The Unity bool conversion also treats a destroyed local player as absent.
         /// </summary>
-        static bool Active => Plugin.GameplayAvailable && Plugin.AllowsUi && (bool)Player.m_localPlayer;
+        static bool Active => Plugin.GameplayAvailable && Plugin.AllowsUi && Player.m_localPlayer;
 
         // `worn` is a reused scan buffer.
         static readonly List<ItemDrop.ItemData> worn = new();
